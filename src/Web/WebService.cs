@@ -1,0 +1,187 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json;
+using GalmeTor;
+using Logger = RoRGauntlet.Log;
+
+namespace RoRGauntlet.Web
+{
+    public sealed class WebService
+    {
+        private delegate void HttpHandler(HttpListenerRequest request, HttpListenerResponse response);
+
+        public static readonly WebService Instance = new WebService();
+        
+        private HttpListener _listener;
+        private string _username;
+        public int NegotiatedPort { get; private set; }
+        private WebService() { }
+
+        public async void Startup()
+        {
+            // Listen for incoming user registration/validation connections
+            _listener = new HttpListener();
+            bool success = false;
+ 
+            for (int port = 49152; port < 65536 && !success; port++)
+            {
+                try
+                {
+                    _listener.Prefixes.Add($"http://*:{port}/");
+                    _listener.Start();
+                    success = true;
+                    Logger.Info($"Listening for user on port {port}");
+                    NegotiatedPort = port;
+                }
+                catch (Exception ex)
+                {
+                    _listener.Prefixes.Clear();
+                    Logger.Error_NoCallerPrefix(ex);
+                    continue;
+                }
+                break;
+            }
+
+            if (!success)
+            {
+                Logger.Error("Failed to bind any port for server");
+                return;
+            }
+            
+            try
+            {
+                do
+                {
+                    var context = await _listener.GetContextAsync();
+                    var request = context.Request;
+                    var response = context.Response;
+                    addCorsHeaders(request, response);
+                    Handle(request, response);
+
+                } while (_listener.IsListening);
+            } catch(ObjectDisposedException /* expected */) {}
+        }
+
+        public void Shutdown()
+        {
+            _listener.Close();
+        }
+
+        private void Handle(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            if (request.HttpMethod == HttpMethod.Options.Method)
+            {
+                response.OutputStream.Close();
+                return;
+            }
+
+            var rType = request.Url.Segments[request.Url.Segments.Length - 1];
+            HttpHandler handler = GetHandlerForResource(rType);
+            try
+            {
+                handler(request, response);
+            }
+            catch (Exception e)
+            {
+                Logger.Error_NoCallerPrefix($"Failed to handle request {e}");
+            }
+        }
+
+        private HttpHandler GetHandlerForResource(string resource)
+        {
+            switch (resource)
+            {
+                case "authorize":
+                    return HandleAuthorize;
+                case "joinRace":
+                    return HandleJoinRace;
+                case "ping":
+                    return (_, response) =>
+                    {
+                        var bs = Encoding.UTF8.GetBytes("pong");
+                        response.OutputStream.Write(bs, 0, bs.Length);
+                        response.OutputStream.Close();
+                    };
+                default:
+                    return (_, response) =>
+                    {
+                        response.StatusCode = (int) HttpStatusCode.NotFound;
+                        response.OutputStream.Close();
+                    };
+            }
+        }
+        
+        public event EventHandler<UserInfo>? SignedIn;
+
+        private void HandleAuthorize(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            using var reader = new StreamReader(request.InputStream,
+                request.ContentEncoding);
+            var content = reader.ReadToEnd();
+            var userInfo = JsonConvert.DeserializeObject<UserInfo>(content);
+            SignedIn?.Invoke(this, userInfo);
+            _username = userInfo.User.Username;
+            response.OutputStream.Close();
+        }
+
+        public event EventHandler<string>? JoinRace;
+        private void HandleJoinRace(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            var auth = request.Headers["Authorization"];
+
+            if (string.IsNullOrEmpty(_username) || string.IsNullOrEmpty(auth))
+            {
+                response.StatusCode = (int)HttpStatusCode.Unauthorized;
+                var bs = Encoding.UTF8.GetBytes("No authorization, call /authorize first");
+                response.OutputStream.Write(bs, 0, bs.Length);
+                response.OutputStream.Close();
+                return;
+            }
+
+            if (_username != auth)
+            {
+                response.StatusCode = (int)HttpStatusCode.Forbidden;
+                var bs = Encoding.UTF8.GetBytes("Authorization changed, need to re-authorize mod");
+                response.OutputStream.Write(bs, 0, bs.Length);
+                response.OutputStream.Close();
+                return;
+            }
+
+            using var reader = new StreamReader(request.InputStream,
+                request.ContentEncoding);
+            var body = reader.ReadToEnd();
+            var parsed =
+                JsonConvert.DeserializeAnonymousType(body, new { lobbyCode = "" });
+            
+            if (!string.IsNullOrEmpty(parsed.lobbyCode))
+            {
+                JoinRace?.Invoke(this, parsed.lobbyCode);
+            }
+            else
+            {
+                response.StatusCode = 400;
+            }
+            response.OutputStream.Close();
+        }
+
+        /// <summary>
+        /// Only accept requests from origins we trust
+        /// </summary>
+        private void addCorsHeaders(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            // Append CORS headers for allowed origins only
+            var origin = request.Headers.Get("origin");
+            if (origin != null
+                && (origin.EndsWith("racehub.example") || origin.EndsWith("localhost")))
+            {
+
+                response.AddHeader("Access-Control-Allow-Headers", "Authorization,Content-Type");
+                response.AddHeader("Access-Control-Allow-Methods", "POST,OPTIONS");
+                response.AddHeader("Access-Control-Allow-Origin", origin);
+            }
+        }
+    }   
+}
