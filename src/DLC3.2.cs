@@ -5,7 +5,6 @@ using HG;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using static RoRGauntlet.Utilities.InteractableUtils;
 using MonoMod.Cil;
 using Mono.Cecil.Cil;
 using RoRGauntlet.Utilities.Extensions;

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using RoRGauntlet.Components;
 using UnityEngine;
 
 namespace RoRGauntlet {

@@ -3,6 +3,8 @@ using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
 
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
+
 namespace RoRGauntlet
 {
     /// <summary>
@@ -54,6 +56,7 @@ namespace RoRGauntlet
             gameObject.AddComponent<ConfigurablePillars>();
             gameObject.AddComponent<Stopwatch>();
             gameObject.AddComponent<SaveManager>();
+            gameObject.AddComponent<Web.WebServiceComponent>();
             // Every race-only feature lives on this child object, so a single SetActive turns them
             // all on or off together.
             _gauntletGameObject = new GameObject("Gauntlet", typeof(ConcedeUI),

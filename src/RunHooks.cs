@@ -1,6 +1,5 @@
 using System.Collections;
 using RoR2;
-using R2API.Utils;
 using UnityEngine;
 
 namespace RoRGauntlet

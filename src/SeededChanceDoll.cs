@@ -5,7 +5,6 @@ using MonoMod.RuntimeDetour;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 using RoRGauntlet.Utilities.Extensions;

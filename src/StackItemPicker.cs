@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2;
 using UnityEngine;
 
 namespace RoRGauntlet;

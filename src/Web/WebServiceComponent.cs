@@ -3,6 +3,7 @@ using RoR2.UI;
 using GalmeTor;
 using UnityEngine;
 using Console = RoR2.Console;
+using MainMenu = RoR2.UI.MainMenu;
 
 namespace RoRGauntlet.Web
 {

@@ -1,0 +1,396 @@
+// Stand-in for the game's interactables and the rewards they drop: chests, shops, shrines, the
+// teleporter and its boss group, pickups and pickup pickers, the recycler, printers' item costs.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HG;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public class Interactor : MonoBehaviour
+    {
+    }
+
+    public enum Interactability
+    {
+        Disabled,
+        ConditionsNotMet,
+        Available,
+    }
+
+    public class GenericInteraction : NetworkBehaviour
+    {
+        public class InteractorUnityEvent : UnityEvent<Interactor>
+        {
+        }
+
+        public InteractorUnityEvent onActivation = new InteractorUnityEvent();
+        public Interactability interactability = Interactability.Available;
+
+        public Interactability Networkinteractability { get => interactability; set => interactability = value; }
+    }
+
+    public enum CostTypeIndex
+    {
+        None = -1,
+    }
+
+    public class CostTypeDef
+    {
+        public delegate void PayCostDelegate(PayCostContext context, PayCostResults result);
+
+        public class PayCostContext
+        {
+            public Xoroshiro128Plus rng;
+            public int cost;
+            public CostTypeDef costTypeDef;
+            public Interactor activator;
+            public CharacterBody activatorBody;
+            public CharacterMaster activatorMaster;
+            public Inventory activatorInventory;
+            public GameObject purchasedObject;
+            public ItemIndex avoidedItemIndex = ItemIndex.None;
+        }
+
+        public class PayCostResults
+        {
+            public List<ItemIndex> itemsTaken = new List<ItemIndex>();
+        }
+
+        public ItemTier itemTier = ItemTier.NoTier;
+        public PayCostDelegate payCost;
+
+        public void PayCost(PayCostContext context, PayCostResults results) => payCost?.Invoke(context, results);
+    }
+
+    public static partial class CostTypeCatalog
+    {
+        private static CostTypeDef[] costTypeDefs = Array.Empty<CostTypeDef>();
+
+        public static int costTypeCount => costTypeDefs.Length;
+        public static CostTypeDef GetCostTypeDef(CostTypeIndex index) => costTypeDefs.GetSafe((int)index);
+    }
+
+    public class PurchaseInteraction : NetworkBehaviour
+    {
+        public CostTypeIndex costType;
+        public int cost;
+        public bool saleStarCompatible;
+        public Xoroshiro128Plus rng;
+
+        private void Awake() => throw new NotImplementedException();
+
+        public void OnInteractionBegin(Interactor activator) => throw new NotImplementedException();
+    }
+
+    public class ChestBehavior : NetworkBehaviour
+    {
+        public PickupDropTable dropTable;
+        public int dropCount = 1;
+        public Xoroshiro128Plus rng;
+
+        private void Start() => throw new NotImplementedException();
+
+        public void BaseItemDrop() => throw new NotImplementedException();
+    }
+
+    public class OptionChestBehavior : NetworkBehaviour
+    {
+        public PickupDropTable dropTable;
+        public Xoroshiro128Plus rng;
+
+        private void Start() => throw new NotImplementedException();
+    }
+
+    public class MultiShopController : NetworkBehaviour
+    {
+        public GameObject[] terminalGameObjects = Array.Empty<GameObject>();
+        public Xoroshiro128Plus rng;
+
+        private void Awake() => throw new NotImplementedException();
+    }
+
+    public class ShopTerminalBehavior : NetworkBehaviour
+    {
+        public UniquePickup pickup = UniquePickup.none;
+        public bool hidden, hasBeenPurchased;
+        public PickupDropTable dropTable;
+        public MultiShopController serverMultiShopController;
+        public Xoroshiro128Plus rng;
+
+        private void Start() => throw new NotImplementedException();
+
+        public void SetPickup(UniquePickup newPickup, bool newHidden) => throw new NotImplementedException();
+
+        public void DropPickup() => throw new NotImplementedException();
+
+        public void RerollPickup() => throw new NotImplementedException();
+
+        public static UniquePickup? GenerateReroll(UniquePickup original, PickupDropTable dropTable, Xoroshiro128Plus rng) => throw new NotImplementedException();
+    }
+
+    public class PickupDistributorBehavior : NetworkBehaviour
+    {
+        public UniquePickup pickup = UniquePickup.none;
+        public PickupDropTable dropTable;
+
+        public void RerollPickup() => throw new NotImplementedException();
+    }
+
+    public class ShrineChanceBehavior : NetworkBehaviour
+    {
+        public float failureChance = 0.45f;
+        public Xoroshiro128Plus rng;
+
+        private void Start() => throw new NotImplementedException();
+
+        public void AddShrineStack(Interactor activator) => throw new NotImplementedException();
+    }
+
+    public class HalcyoniteShrineInteractable : NetworkBehaviour
+    {
+        internal Xoroshiro128Plus rng;
+
+        private void Start() => throw new NotImplementedException();
+
+        public void DrainConditionMet() => throw new NotImplementedException();
+
+        public void DropRewards() => throw new NotImplementedException();
+    }
+
+    public class SpawnCard : ScriptableObject
+    {
+        public GameObject prefab;
+    }
+
+    public class InteractableSpawnCard : SpawnCard
+    {
+    }
+
+    public class PortalSpawner : MonoBehaviour
+    {
+        public string spawnMessageToken, spawnPreviewMessageToken, previewChildName;
+        public InteractableSpawnCard portalSpawnCard;
+        public string[] invalidStages = Array.Empty<string>();
+    }
+
+    public class GenericPickupController : MonoBehaviour
+    {
+        private UniquePickup _pickup;
+
+        public UniquePickup pickup { get => _pickup; set => _pickup = value; }
+    }
+
+    public static class PickupDropletController
+    {
+        public static readonly List<(UniquePickup pickup, Vector3 position, Vector3 velocity)> created = new List<(UniquePickup, Vector3, Vector3)>();
+
+        public static void CreatePickupDroplet(UniquePickup pickup, Vector3 position, Vector3 velocity) => created.Add((pickup, position, velocity));
+    }
+
+    public struct EquipmentLocation
+    {
+        public int slot;
+    }
+
+    public class EquipmentSlot : NetworkBehaviour
+    {
+        public CharacterBody characterBody => GetComponent<CharacterBody>();
+
+        public bool FireRecycle() => throw new NotImplementedException();
+    }
+
+    public class DirectorCard
+    {
+        public SpawnCard spawnCard;
+
+        public SpawnCard GetSpawnCard() => spawnCard;
+    }
+
+    public class CombatDirector : MonoBehaviour
+    {
+        public DirectorCard currentMonsterCard;
+    }
+
+    public class BossGroup : MonoBehaviour
+    {
+        public Xoroshiro128Plus rng;
+        public List<PickupDropTable> bossDropTables = new List<PickupDropTable>();
+        public bool skipTotalChoicesDepressed;
+        public PickupDropTable dropTable;
+
+        private void Awake() => throw new NotImplementedException();
+
+        public void DropRewards() => throw new NotImplementedException();
+    }
+
+    public class TeleporterInteraction : NetworkBehaviour
+    {
+        public enum ActivationState
+        {
+            Idle,
+            IdleToCharging,
+            Charging,
+            Charged,
+            Finished,
+        }
+
+        public static TeleporterInteraction instance;
+        public bool locked;
+        public ActivationState activationState;
+        public bool isAccessingCodes;
+        public CombatDirector companionBoss;
+
+        public bool shouldAttemptToSpawnShopPortal { get; set; }
+        public float baseShopSpawnChance = 0.375f;
+        public Xoroshiro128Plus rng;
+
+        private void Awake() => instance = this;
+
+        /// <summary>Whether a shop portal opens when the teleporter is charged is rolled as it starts.</summary>
+        private void Start()
+        {
+            rng = new Xoroshiro128Plus(Run.instance ? Run.instance.stageRng.nextUlong : 0);
+            shouldAttemptToSpawnShopPortal = rng.nextNormalizedFloat < baseShopSpawnChance;
+        }
+    }
+
+    public class MoonBatteryMissionController : NetworkBehaviour
+    {
+        public int _numRequiredBatteries;
+        public GameObject[] batteryHolders = new GameObject[4];
+
+        public int numRequiredBatteries => _numRequiredBatteries;
+
+        /// <summary>Every pillar on the moon must be charged.</summary>
+        private void Awake() => _numRequiredBatteries = batteryHolders.Length;
+    }
+
+    public class PickupPickerController : NetworkBehaviour
+    {
+        public struct Option
+        {
+            public UniquePickup pickup;
+            public bool available;
+        }
+
+        public Option[] options = Array.Empty<Option>();
+
+        public static Option[] GenerateOptionsFromDropTablePlusForcedStorm(int numOptions, PickupDropTable dropTable, PickupDropTable stormDropTable, Xoroshiro128Plus rng) => throw new NotImplementedException();
+
+        public void RerollCurrentOptions() => throw new NotImplementedException();
+    }
+
+    public static partial class Util
+    {
+        public static ItemIndex RollTemporaryItemFromItemIndex(ItemIndex itemIndex) => throw new NotImplementedException();
+    }
+
+    public class SolusFight : NetworkBehaviour
+    {
+        public void TriggerServer() => throw new NotImplementedException();
+        public void TriggerSirensCallPortal() => throw new NotImplementedException();
+        public bool RunHasRequiredExpansion() => throw new NotImplementedException();
+        public void OverrideBossFight() => throw new NotImplementedException();
+    }
+
+    public class SolusWebMissionController : NetworkBehaviour
+    {
+        public GameObject PortalPrefab, VoidPrefab;
+    }
+
+    public class AccessCodesMissionController : NetworkBehaviour
+    {
+        public static AccessCodesMissionController instance;
+
+        public void ActivateCode() => throw new NotImplementedException();
+
+        public void OnStartServer() => throw new NotImplementedException();
+    }
+
+    public class DrifterCleanupController : NetworkBehaviour
+    {
+        public Xoroshiro128Plus rng;
+
+        public void InitRng() => throw new NotImplementedException();
+    }
+
+    public class CraftingController : NetworkBehaviour
+    {
+        public bool CanTakePickupAfterUseByIngredientSlots(PickupIndex pickupIndex, PickupIndex[] consumedIngredients) => throw new NotImplementedException();
+    }
+
+    public static class CraftableCatalog
+    {
+        public class RecipeEntry
+        {
+            public PickupIndex result;
+            public PickupIndex[] ingredients = Array.Empty<PickupIndex>();
+
+            public IEnumerable<PickupIndex> GetOtherIngredients(PickupIndex[] consumedIngredients) => throw new NotImplementedException();
+            public bool ValidateSelection(Inventory inventory) => throw new NotImplementedException();
+        }
+
+        public static readonly Dictionary<PickupIndex, List<RecipeEntry>> resultToRecipeSearchTable = new Dictionary<PickupIndex, List<RecipeEntry>>();
+    }
+
+    public class TinkerableObjectAttributes : MonoBehaviour
+    {
+    }
+}
+
+namespace RoR2.PointOfInterest
+{
+    public class PointOfInterest : MonoBehaviour
+    {
+    }
+}
+
+namespace RoR2.Items
+{
+    public static class RandomlyLunarUtils
+    {
+        public static UniquePickup CheckForLunarReplacement(UniquePickup pickup, Xoroshiro128Plus rng) => throw new NotImplementedException();
+
+        public static void CheckForLunarReplacementUniqueArray(PickupIndex[] pickupIndices, Xoroshiro128Plus rng) => throw new NotImplementedException();
+    }
+}
+
+namespace RoR2.Artifacts
+{
+    public static class EnigmaArtifactManager
+    {
+        public static Xoroshiro128Plus serverInitialEquipmentRng, serverActivationEquipmentRng;
+
+        public static EquipmentIndex GetRandomEquipment(Xoroshiro128Plus rng, int offset) => throw new NotImplementedException();
+
+        public static void TriggerEnigmaServer(EquipmentSlot equipmentSlot, EquipmentIndex equipmentIndex, in EquipmentLocation location) => throw new NotImplementedException();
+    }
+}
+
+namespace RoR2.Projectile
+{
+    public class TinkerProjectile : MonoBehaviour
+    {
+        public void ManageMonster(CharacterBody monster) => throw new NotImplementedException();
+    }
+
+}
+
+namespace RoR2
+{
+    public static class ProjectileCatalog
+    {
+        private static GameObject[] projectilePrefabs = Array.Empty<GameObject>();
+
+        public static int FindProjectileIndex(string projectileName) => Array.FindIndex(projectilePrefabs, p => p.name == projectileName);
+        public static GameObject GetProjectilePrefab(int projectileIndex) => projectilePrefabs.GetSafe(projectileIndex);
+
+        [SystemInitializer]
+        private static void Init() => projectilePrefabs = ContentManagement.ContentManager.projectilePrefabs.ToArray();
+    }
+}
