@@ -30,7 +30,8 @@ namespace MonoMod.RuntimeDetour.HookGen
         static readonly Dictionary<(Module, int), Hooks> hooks = new Dictionary<(Module, int), Hooks>();
         static readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         static readonly DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
-        static readonly Dictionary<Type, Func<Func<object[], object>, Delegate>> origFactories = new Dictionary<Type, Func<Func<object[], object>, Delegate>>();
+        static readonly Dictionary<Type, Func<Func<object[], object>, Delegate>> origFactories =
+            new Dictionary<Type, Func<Func<object[], object>, Delegate>>();
         // Set by the innermost orig while it re-enters the method, so the prefix lets that one call
         // through to the (possibly IL-hooked) body.
         [ThreadStatic] static Hooks passThrough;
@@ -46,9 +47,10 @@ namespace MonoMod.RuntimeDetour.HookGen
             return h;
         }
 
-        static MethodInfo Patch(string name) => typeof(HookEndpointManager).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
+        static MethodInfo Own(string name) => typeof(HookEndpointManager).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
 
-        static MethodInfo Prefix(MethodBase method) => Patch(method is MethodInfo m && m.ReturnType != typeof(void) ? nameof(PrefixResult) : nameof(PrefixVoid));
+        static MethodInfo Prefix(MethodBase method) =>
+            Own(method is MethodInfo m && m.ReturnType != typeof(void) ? nameof(PrefixResult) : nameof(PrefixVoid));
 
         public static void Add(MethodBase method, Delegate hook)
         {
@@ -69,15 +71,19 @@ namespace MonoMod.RuntimeDetour.HookGen
                 harmony.Unpatch(method, Prefix(method));
         }
 
-        static bool PrefixVoid(MethodBase __originalMethod, object __instance, object[] __args) => Run(__originalMethod, __instance, __args, out _);
+        static bool PrefixVoid(MethodBase __originalMethod, object __instance, object[] __args)
+        {
+            object result = null;
+            return Run(__originalMethod, __instance, __args, ref result);
+        }
 
+        // __result is left alone when the call passes through: Harmony unboxes it afterwards.
         static bool PrefixResult(MethodBase __originalMethod, object __instance, object[] __args, ref object __result) =>
-            Run(__originalMethod, __instance, __args, out __result);
+            Run(__originalMethod, __instance, __args, ref __result);
 
-        static bool Run(MethodBase method, object instance, object[] args, out object result)
+        static bool Run(MethodBase method, object instance, object[] args, ref object result)
         {
             var h = Get(method);
-            result = null;
             if (passThrough == h)
             {
                 // Cleared at once, so a recursive call goes through the hooks again.
@@ -115,7 +121,8 @@ namespace MonoMod.RuntimeDetour.HookGen
                     }
                 }
                 var hook = chain[k];
-                var orig = Orig(hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType, a => Call(h, chain, k - 1, a));
+                var origType = hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
+                var orig = Orig(origType, a => Call(h, chain, k - 1, a));
                 var withOrig = Prepend(orig, args);
                 var value = hook.DynamicInvoke(withOrig);
                 Array.Copy(withOrig, 1, args, 0, args.Length);
@@ -214,7 +221,7 @@ namespace MonoMod.RuntimeDetour.HookGen
 
         static void Transpile(Hooks h, ILContext body)
         {
-            var transpiler = Patch(nameof(Transpiler));
+            var transpiler = Own(nameof(Transpiler));
             if (h.Body != null)
                 harmony.Unpatch(h.Method, transpiler);
             h.Body = body;

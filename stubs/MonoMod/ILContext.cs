@@ -176,12 +176,13 @@ namespace MonoMod.Cil
                     // Cecil resolved into another assembly, in that loaded assembly.
                     var module = reference.Module == Module ? target.Module : Assembly.Load(reference.Module.Assembly.FullName).ManifestModule;
                     return module.ResolveMember(reference.MetadataToken.ToInt32(), typeArgs, methodArgs);
+                // Types in signatures (a variable's type, a call's result) carry no token.
                 case GenericInstanceType generic:
-                    return ((Type)Resolve(generic.ElementType)).MakeGenericType(generic.GenericArguments.Select(a => (Type)Resolve(a)).ToArray());
-                case GenericInstanceMethod generic:
-                    return ((MethodInfo)Resolve(generic.ElementMethod)).MakeGenericMethod(generic.GenericArguments.Select(a => (Type)Resolve(a)).ToArray());
+                    var arguments = generic.GenericArguments.Select(a => (Type)Resolve(a)).ToArray();
+                    return ((Type)Resolve(generic.ElementType)).MakeGenericType(arguments);
                 case ArrayType array:
-                    return array.IsVector ? ((Type)Resolve(array.ElementType)).MakeArrayType() : ((Type)Resolve(array.ElementType)).MakeArrayType(array.Rank);
+                    var element = (Type)Resolve(array.ElementType);
+                    return array.IsVector ? element.MakeArrayType() : element.MakeArrayType(array.Rank);
                 case TypeReference type:
                     var assembly = type.Scope as AssemblyNameReference ?? type.Module.Assembly.Name;
                     return Type.GetType(type.FullName.Replace('/', '+') + ", " + assembly.FullName, true);

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Mono.Cecil;
 using Mono.Cecil.Cil;
 
 namespace MonoMod.Cil
@@ -38,7 +37,8 @@ namespace MonoMod.Cil
             set => Goto(value);
         }
 
-        public ILCursor Clone() => new ILCursor(Context) { next = next, SearchTarget = SearchTarget, afterLabels = afterLabels.ToList() };
+        public ILCursor Clone() =>
+            new ILCursor(Context) { next = next, SearchTarget = SearchTarget, afterLabels = afterLabels.ToList() };
 
         public ILCursor Goto(int index, MoveType moveType = MoveType.Before) =>
             Goto(index < Context.Instrs.Count ? Context.Instrs[index] : null, moveType);

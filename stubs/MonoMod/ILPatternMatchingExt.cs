@@ -20,9 +20,12 @@ namespace MonoMod.Cil
         };
 
         public static bool MatchLdloc(this Instruction instr, int value) => instr.MatchLdloc(out int index) && index == value;
-        public static bool MatchLdloc(this Instruction instr, out int value) => Local(instr, Code.Ldloc, Code.Ldloc_S, Code.Ldloc_0, out value);
-        public static bool MatchLdloca(this Instruction instr, out int value) => Local(instr, Code.Ldloca, Code.Ldloca_S, null, out value);
-        public static bool MatchStloc(this Instruction instr, out int value) => Local(instr, Code.Stloc, Code.Stloc_S, Code.Stloc_0, out value);
+        public static bool MatchLdloc(this Instruction instr, out int value) =>
+            Local(instr, Code.Ldloc, Code.Ldloc_S, Code.Ldloc_0, out value);
+        public static bool MatchLdloca(this Instruction instr, out int value) =>
+            Local(instr, Code.Ldloca, Code.Ldloca_S, null, out value);
+        public static bool MatchStloc(this Instruction instr, out int value) =>
+            Local(instr, Code.Stloc, Code.Stloc_S, Code.Stloc_0, out value);
 
         public static bool MatchLdcI4(this Instruction instr, int value) => instr.OpCode.Code switch
         {
@@ -32,7 +35,8 @@ namespace MonoMod.Cil
             _ => false
         };
 
-        public static bool MatchLdstr(this Instruction instr, string value) => instr.OpCode.Code == Code.Ldstr && (string)instr.Operand == value;
+        public static bool MatchLdstr(this Instruction instr, string value) =>
+            instr.OpCode.Code == Code.Ldstr && (string)instr.Operand == value;
         public static bool MatchLdlen(this Instruction instr) => instr.OpCode.Code == Code.Ldlen;
         public static bool MatchConvI4(this Instruction instr) => instr.OpCode.Code == Code.Conv_I4;
         public static bool MatchLdelemI4(this Instruction instr) => instr.OpCode.Code == Code.Ldelem_I4;
@@ -42,11 +46,16 @@ namespace MonoMod.Cil
         public static bool MatchBleUn(this Instruction instr, out ILLabel value) => Branch(instr, Code.Ble_Un, Code.Ble_Un_S, out value);
         public static bool MatchBlt(this Instruction instr, out ILLabel value) => Branch(instr, Code.Blt, Code.Blt_S, out value);
 
-        public static bool MatchCall(this Instruction instr, MethodBase method) => instr.OpCode.Code == Code.Call && Is(instr.Operand as MethodReference, method);
-        public static bool MatchCall(this Instruction instr, Type type, string name) => instr.OpCode.Code == Code.Call && Is(instr.Operand as MethodReference, type, name);
-        public static bool MatchCallvirt(this Instruction instr, MethodBase method) => instr.OpCode.Code == Code.Callvirt && Is(instr.Operand as MethodReference, method);
-        public static bool MatchCallOrCallvirt(this Instruction instr, MethodBase method) => instr.MatchCallOrCallvirt(out var m) && Is(m, method);
-        public static bool MatchCallOrCallvirt<T>(this Instruction instr, string name) => instr.MatchCallOrCallvirt(out var m) && Is(m, typeof(T), name);
+        public static bool MatchCall(this Instruction instr, MethodBase method) =>
+            instr.OpCode.Code == Code.Call && Is(instr.Operand as MethodReference, method);
+        public static bool MatchCall(this Instruction instr, Type type, string name) =>
+            instr.OpCode.Code == Code.Call && Is(instr.Operand as MethodReference, type, name);
+        public static bool MatchCallvirt(this Instruction instr, MethodBase method) =>
+            instr.OpCode.Code == Code.Callvirt && Is(instr.Operand as MethodReference, method);
+        public static bool MatchCallOrCallvirt(this Instruction instr, MethodBase method) =>
+            instr.MatchCallOrCallvirt(out var m) && Is(m, method);
+        public static bool MatchCallOrCallvirt<T>(this Instruction instr, string name) =>
+            instr.MatchCallOrCallvirt(out var m) && Is(m, typeof(T), name);
 
         public static bool MatchCallOrCallvirt(this Instruction instr, out MethodReference value)
         {
@@ -54,12 +63,15 @@ namespace MonoMod.Cil
             return value != null;
         }
 
-        public static bool MatchNewobj<T>(this Instruction instr) => instr.OpCode.Code == Code.Newobj && instr.Operand is MethodReference m && m.DeclaringType.Is(typeof(T));
+        public static bool MatchNewobj<T>(this Instruction instr) =>
+            instr.OpCode.Code == Code.Newobj && instr.Operand is MethodReference m && m.DeclaringType.Is(typeof(T));
 
         public static bool MatchLdfld<T>(this Instruction instr, string name) => Field(instr, Code.Ldfld, typeof(T), name);
-        public static bool MatchLdfld(this Instruction instr, FieldInfo field) => field != null && Field(instr, Code.Ldfld, field.DeclaringType, field.Name);
+        public static bool MatchLdfld(this Instruction instr, FieldInfo field) =>
+            field != null && Field(instr, Code.Ldfld, field.DeclaringType, field.Name);
         public static bool MatchStfld<T>(this Instruction instr, string name) => Field(instr, Code.Stfld, typeof(T), name);
-        public static bool MatchStfld(this Instruction instr, FieldInfo field) => field != null && Field(instr, Code.Stfld, field.DeclaringType, field.Name);
+        public static bool MatchStfld(this Instruction instr, FieldInfo field) =>
+            field != null && Field(instr, Code.Stfld, field.DeclaringType, field.Name);
         public static bool MatchLdsfld(this Instruction instr, Type type, string name) => Field(instr, Code.Ldsfld, type, name);
 
         static bool Is(MethodReference m, Type type, string name) => m != null && m.Name == name && m.DeclaringType.Is(type);

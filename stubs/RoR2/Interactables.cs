@@ -223,7 +223,8 @@ namespace RoR2
         public bool skipTotalChoicesDepressed;
         public PickupDropTable dropTable;
 
-        private void Awake() => throw new NotImplementedException();
+        /// <summary>The boss rewards follow the run's boss reward stream.</summary>
+        private void Awake() => rng = new Xoroshiro128Plus(Run.instance.bossRewardRng.nextUlong);
 
         public void DropRewards() => throw new NotImplementedException();
     }

@@ -18,11 +18,9 @@ namespace RoRGauntlet.Utilities.Extensions
             return variable;
         }
 
-        /// <summary>
-        /// The cursor stands before a call. The branch (e.g. Brtrue on a bool pushed before it), when
-        /// taken, skips the call: its arguments are dropped and emitSkippedReturnValue, or the
-        /// default of the call's type, gives its result. The cursor ends after the call.
-        /// </summary>
+        // The cursor stands before a call. The branch (e.g. Brtrue on a bool pushed before it), when
+        // taken, skips the call: its arguments are dropped and emitSkippedReturnValue, or the default
+        // of the call's type, gives its result. The cursor ends after the call.
         public static void EmitSkipMethodCall(this ILCursor c, OpCode branch, Action<ILCursor> emitSkippedReturnValue = null)
         {
             var method = (MethodReference)c.Next.Operand;
