@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Text;
+using RaceServer;
+using RoR2;
+using RoR2.UI.MainMenu;
 using RoRGauntlet.Example;
 using UnityEngine;
 using Xunit;
@@ -59,6 +62,49 @@ namespace RoRGauntlet.Tests
             }
 
             public override void WriteLine(string value) => Write(value + Environment.NewLine);
+        }
+    }
+
+    /// <summary>The race hub stand-in, started in process for the whole test run, and the ways a
+    /// player gets into a race with it (environment dbg).</summary>
+    public static class Hub
+    {
+        public static readonly RaceHub Instance = new RaceHub(RaceHub.SampleRaces, "racer");
+
+        public static void SignIn()
+        {
+            _ = Instance;
+            Game.Type("set_env dbg");
+            if (string.IsNullOrEmpty(Main.UserId.Value) || string.IsNullOrEmpty(Main.instance.authorization))
+            {
+                Game.Type("sign_in");
+                Assert.True(Engine.RunUntil(() => !string.IsNullOrEmpty(Main.instance.authorization)));
+            }
+        }
+
+        public static void ToTitle()
+        {
+            if (!MainMenuController.instance) Game.Type("disconnect");
+            Assert.True(Engine.RunUntil(() => MainMenuController.instance && !Run.instance));
+        }
+
+        /// <summary>Joins the race from the title screen and waits in its lobby, with the loadout chosen.</summary>
+        public static void Join(string code, int loadout = 1)
+        {
+            ToTitle();
+            SignIn();
+            Game.Type($"set_loadout {loadout}");
+            Game.Type($"join_race {code}");
+            Assert.True(Engine.RunUntil(() => PreGameController.instance));
+        }
+
+        /// <summary>Joins the race and starts the loadout's run: waits for its first stage.</summary>
+        public static Run StartRun(string code = "OPEN1", int loadout = 1)
+        {
+            Join(code, loadout);
+            Game.Type("click ReadyButton");
+            Assert.True(Engine.RunUntil(() => Stage.instance && Run.instance));
+            return Run.instance;
         }
     }
 

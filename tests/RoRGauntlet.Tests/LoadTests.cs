@@ -15,12 +15,9 @@ namespace RoRGauntlet.Tests
         [Fact]
         public void J1_PluginLoadsWithItsConfigComponentsAndCommands()
         {
-            Assert.Contains("Loadout Number = 1", ConfigText);
-            Assert.Contains("Environment = prd", ConfigText);
-            Assert.Contains("Race Difficulty = Eclipse8", ConfigText);
-            Assert.Contains("Solus Heart Ending = false", ConfigText);
-            Assert.Contains("Loop Protection = true", ConfigText);
-            Assert.Contains("User Id = \n", ConfigText.Replace("\r", ""));
+            string config = ConfigText.Replace("\r", "");
+            foreach (string entry in new[] { "Default value: \nUser Id", "Default value: 1\nLoadout Number", "Default value: prd\nEnvironment", "Default value: Eclipse8\nRace Difficulty", "Default value: false\nSolus Heart Ending", "Default value: true\nLoop Protection" })
+                Assert.Contains(entry, config);
             GameObject manager = Main.instance.gameObject;
             foreach (var type in new[] { typeof(MainMenuLobbyUI), typeof(LazarusResurrection), typeof(ConfigurablePillars), typeof(Stopwatch), typeof(SaveManager), typeof(Web.WebServiceComponent) })
                 Assert.NotNull(manager.GetComponent(type));
