@@ -82,7 +82,10 @@ namespace RoR2
         public bool saleStarCompatible;
         public Xoroshiro128Plus rng;
 
-        private void Awake() => throw new NotImplementedException();
+        private void Awake()
+        {
+            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+        }
 
         public void OnInteractionBegin(Interactor activator) => throw new NotImplementedException();
     }
@@ -93,9 +96,17 @@ namespace RoR2
         public int dropCount = 1;
         public Xoroshiro128Plus rng;
 
-        private void Start() => throw new NotImplementedException();
+        private void Start()
+        {
+            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+        }
 
-        public void BaseItemDrop() => throw new NotImplementedException();
+        /// <summary>Drops its count of items from its drop table, drawn with its own stream.</summary>
+        public void BaseItemDrop()
+        {
+            for (int i = 0; i < dropCount; i++)
+                PickupDropletController.CreatePickupDroplet(dropTable.GeneratePickup(rng), transform.position, Vector3.up * 20f);
+        }
     }
 
     public class OptionChestBehavior : NetworkBehaviour
@@ -103,7 +114,10 @@ namespace RoR2
         public PickupDropTable dropTable;
         public Xoroshiro128Plus rng;
 
-        private void Start() => throw new NotImplementedException();
+        private void Start()
+        {
+            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+        }
     }
 
     public class MultiShopController : NetworkBehaviour
@@ -111,7 +125,10 @@ namespace RoR2
         public GameObject[] terminalGameObjects = Array.Empty<GameObject>();
         public Xoroshiro128Plus rng;
 
-        private void Awake() => throw new NotImplementedException();
+        private void Awake()
+        {
+            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+        }
     }
 
     public class ShopTerminalBehavior : NetworkBehaviour
@@ -122,11 +139,23 @@ namespace RoR2
         public MultiShopController serverMultiShopController;
         public Xoroshiro128Plus rng;
 
-        private void Start() => throw new NotImplementedException();
+        private void Start()
+        {
+            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+        }
 
-        public void SetPickup(UniquePickup newPickup, bool newHidden) => throw new NotImplementedException();
+        public void SetPickup(UniquePickup newPickup, bool newHidden)
+        {
+            pickup = newPickup;
+            hidden = newHidden;
+        }
 
-        public void DropPickup() => throw new NotImplementedException();
+        /// <summary>The bought terminal drops what it holds.</summary>
+        public void DropPickup()
+        {
+            hasBeenPurchased = true;
+            PickupDropletController.CreatePickupDroplet(pickup, transform.position, Vector3.up * 20f);
+        }
 
         public void RerollPickup() => throw new NotImplementedException();
 
