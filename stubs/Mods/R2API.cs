@@ -1,5 +1,6 @@
 // Stand-in for R2API, the mod library the plug-in registers its item and effect with: added
-// content reaches the game's catalogs when they are built at load.
+// content reaches the game's catalogs when they are built at load, an item's display rules the
+// rule sets of the bodies' models named in them.
 using System.Collections.Generic;
 using RoR2;
 using RoR2.ContentManagement;
@@ -37,6 +38,12 @@ namespace R2API
         {
             items.Add(item);
             ContentManager.itemDefs.Add(item.ItemDef);
+            foreach (GameObject body in ContentManager.bodyPrefabs)
+            {
+                CharacterModel model = body.GetComponentInChildren<CharacterModel>(true);
+                if (model && model.itemDisplayRuleSet && (item.ItemDisplayRules.rules.TryGetValue(model.name, out var rules) || (rules = item.ItemDisplayRules.defaultRules).Length > 0))
+                    model.itemDisplayRuleSet.SetDisplayRuleGroup(item.ItemDef, new DisplayRuleGroup { rules = rules });
+            }
             return true;
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the game's characters: masters, bodies, inventories, players, damage and deaths,
-// effects, item displays, and the navigation graphs bodies spawn on.
+// effects, item displays, the navigation graphs bodies spawn on, and the body states.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,10 +24,37 @@ namespace RoR2
         public PlayerCharacterMasterController playerCharacterMasterController;
         public event Action<CharacterBody> onBodyStart;
 
+        private void Awake() => inventory = GetComponent<Inventory>();
+
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         public GameObject GetBodyObject() => bodyInstanceObject;
 
         public bool IsDeadAndOutOfLivesServer() => !bodyInstanceObject && !preventGameOver;
+
+        /// <summary>Stand-in only: the body dies where it stands, as the game's death handling ends
+        /// it (the caller is what killed it). A held ExtraLife is spent and brings the master back
+        /// there 2 s later; without one the master is out of lives.</summary>
+        public void OnBodyDeath(CharacterBody body, bool killedByUnsafeArea = false)
+        {
+            deathFootPosition = body.transform.position;
+            this.killedByUnsafeArea = killedByUnsafeArea;
+            Destroy(body.gameObject);
+            bodyInstanceObject = null;
+            bool extraLife = inventory.GetItemCountPermanent(RoR2Content.Items.ExtraLife) > 0;
+            preventGameOver = extraLife;
+            if (extraLife)
+            {
+                inventory.RemoveItemPermanent(RoR2Content.Items.ExtraLife.itemIndex);
+                StartCoroutine(RespawnAfter(2f, deathFootPosition));
+            }
+            GlobalEventManager.RaiseDeath(new DamageReport { victimBody = body, victimMaster = this, damageInfo = new DamageInfo { position = deathFootPosition } });
+        }
+
+        private System.Collections.IEnumerator RespawnAfter(float seconds, Vector3 footPosition)
+        {
+            yield return new WaitForSeconds(seconds);
+            Respawn(footPosition, Quaternion.identity);
+        }
 
         /// <summary>A new body of the master's body prefab at the given place.</summary>
         public CharacterBody Respawn(Vector3 footPosition, Quaternion rotation, bool wasRevivedMidStage = false)
@@ -61,6 +88,7 @@ namespace RoR2
         public bool isChampion, isPlayerControlled, wasLucky;
         public CharacterMaster master;
         private readonly Dictionary<BuffIndex, int> _buffs = new Dictionary<BuffIndex, int>();
+        private readonly List<(BuffDef buff, float end)> _timedBuffs = new List<(BuffDef, float)>();
 
         public bool isElite => false;
 
@@ -74,7 +102,22 @@ namespace RoR2
         public void RemoveBuff(BuffDef buffDef) => _buffs[buffDef.buffIndex] = Math.Max(0, GetBuffCount(buffDef) - 1);
         public int GetBuffCount(BuffDef buffDef) => _buffs.TryGetValue(buffDef.buffIndex, out int n) ? n : 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
-        public void AddTimedBuff(BuffDef buffDef, float duration) => throw new NotImplementedException();
+
+        /// <summary>The buff is held until its time is up.</summary>
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            _timedBuffs.Add((buffDef, Time.fixedTime + duration));
+        }
+
+        private void FixedUpdate()
+        {
+            foreach (var timed in _timedBuffs.Where(t => t.end <= Time.fixedTime).ToArray())
+            {
+                _timedBuffs.Remove(timed);
+                RemoveBuff(timed.buff);
+            }
+        }
     }
 
     public class CharacterMotor : MonoBehaviour
@@ -171,10 +214,21 @@ namespace RoR2
         public CharacterMaster victimMaster, attackerMaster;
     }
 
+    /// <summary>Runs one entity state at a time; it starts in its initial state (a body's spawn
+    /// state) when its object starts.</summary>
     public class EntityStateMachine : MonoBehaviour
     {
         public EntityStates.SerializableEntityStateType initialStateType, mainStateType;
         public string customName;
+        public EntityStates.EntityState state;
+
+        private void Start()
+        {
+            if (initialStateType.stateType == null) return;
+            state = (EntityStates.EntityState)Activator.CreateInstance(initialStateType.stateType);
+            state.gameObject = gameObject;
+            state.OnEnter();
+        }
     }
 
     public class EffectComponent : MonoBehaviour
@@ -191,7 +245,9 @@ namespace RoR2
     {
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
-            if (effectPrefab) UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
+            // Only a prefab with an EffectComponent can be spawned as an effect.
+            if (!effectPrefab || !effectPrefab.GetComponent<EffectComponent>()) Debug.LogError($"Unable to spawn effect {(effectPrefab ? effectPrefab.name : "null")}: it is not an effect.");
+            else UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
         }
     }
 
@@ -233,7 +289,14 @@ namespace RoR2
 
     public static class TeleportHelper
     {
-        public static Vector3? FindSafeTeleportDestination(Vector3 characterFootPosition, CharacterBody characterBodyOrPrefabComponent, Xoroshiro128Plus rng) => throw new NotImplementedException();
+        /// <summary>The closest ground node of the stage that a body of this hull may spawn on.</summary>
+        public static Vector3? FindSafeTeleportDestination(Vector3 characterFootPosition, CharacterBody characterBodyOrPrefabComponent, Xoroshiro128Plus rng)
+        {
+            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
+            if (!graph) return null;
+            NodeGraph.NodeIndex node = graph.FindClosestNodeWithFlagConditions(characterFootPosition, characterBodyOrPrefabComponent.hullClassification, NodeFlags.None, NodeFlags.NoCharacterSpawn, false);
+            return graph.GetNodePosition(node, out Vector3 position) ? position : (Vector3?)null;
+        }
     }
 
     public class GlobalEventManager : MonoBehaviour
@@ -279,9 +342,74 @@ namespace RoR2
         public ItemDisplayRule[] rules;
     }
 
+    /// <summary>A model's display rules, one group per item or equipment (its key asset).</summary>
+    public class ItemDisplayRuleSet : ScriptableObject
+    {
+        private readonly Dictionary<UnityEngine.Object, DisplayRuleGroup> _groups = new Dictionary<UnityEngine.Object, DisplayRuleGroup>();
+
+        public void SetDisplayRuleGroup(UnityEngine.Object keyAsset, DisplayRuleGroup displayRuleGroup) => _groups[keyAsset] = displayRuleGroup;
+        public DisplayRuleGroup FindDisplayRuleGroup(UnityEngine.Object keyAsset) => keyAsset && _groups.TryGetValue(keyAsset, out var group) ? group : default;
+    }
+
+    /// <summary>A body's model: shows the items its body's inventory holds as its rule set says.</summary>
     public class CharacterModel : MonoBehaviour
     {
-        public void InstantiateDisplayRuleGroup(DisplayRuleGroup displayRuleGroup, ItemIndex itemIndex, EquipmentIndex equipmentIndex) => throw new NotImplementedException();
+        public CharacterBody body;
+        public ItemDisplayRuleSet itemDisplayRuleSet;
+        private readonly Dictionary<ItemIndex, List<GameObject>> _itemDisplays = new Dictionary<ItemIndex, List<GameObject>>();
+
+        private void OnEnable() => Inventory.onInventoryChangedGlobal += OnInventoryChanged;
+        private void OnDisable() => Inventory.onInventoryChangedGlobal -= OnInventoryChanged;
+        private void Start() => OnInventoryChanged(body ? body.inventory : null);
+
+        private void OnInventoryChanged(Inventory inventory)
+        {
+            if (!inventory || !body || inventory != body.inventory || !itemDisplayRuleSet) return;
+            foreach (ItemIndex item in _itemDisplays.Keys.Except(inventory.itemAcquisitionOrder).ToArray())
+            {
+                _itemDisplays[item].ForEach(Destroy);
+                _itemDisplays.Remove(item);
+            }
+            foreach (ItemIndex item in inventory.itemAcquisitionOrder.Except(_itemDisplays.Keys).ToArray())
+            {
+                _itemDisplays[item] = new List<GameObject>();
+                InstantiateDisplayRuleGroup(itemDisplayRuleSet.FindDisplayRuleGroup(ItemCatalog.GetItemDef(item)), item, EquipmentIndex.None);
+            }
+        }
+
+        /// <summary>Each rule's follower, loaded from its address when that is set, otherwise its
+        /// prefab, parented to the named child.</summary>
+        public void InstantiateDisplayRuleGroup(DisplayRuleGroup displayRuleGroup, ItemIndex itemIndex, EquipmentIndex equipmentIndex)
+        {
+            if (displayRuleGroup.rules == null) return;
+            foreach (ItemDisplayRule rule in displayRuleGroup.rules)
+            {
+                GameObject prefab;
+                if (rule.followerPrefabAddress.RuntimeKeyIsValid())
+                {
+                    prefab = rule.followerPrefabAddress.LoadAssetAsync<GameObject>().WaitForCompletion();
+                }
+                else
+                {
+                    prefab = rule.followerPrefab;
+                }
+                Transform parent = GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == rule.childName) ?? transform;
+                GameObject display = Instantiate(prefab, parent);
+                display.transform.localPosition = rule.localPos;
+                display.transform.localRotation = Quaternion.Euler(rule.localAngles);
+                display.transform.localScale = rule.localScale;
+                // Only a follower with an ItemDisplay is kept as the item's display.
+                if (!display.GetComponent<ItemDisplay>())
+                {
+                    Debug.LogError($"{prefab.name} has no ItemDisplay.");
+                    Destroy(display);
+                }
+                else if (_itemDisplays.TryGetValue(itemIndex, out var displays))
+                {
+                    displays.Add(display);
+                }
+            }
+        }
     }
 }
 
@@ -306,8 +434,26 @@ namespace RoR2.Navigation
         }
     }
 
+    /// <summary>Places where characters can stand, and links between them that bodies of the
+    /// link's hulls can travel.</summary>
     public class NodeGraph : ScriptableObject
     {
+        public struct Node
+        {
+            public Vector3 position;
+            public NodeFlags flags;
+            public HullMask forbiddenHulls;
+        }
+
+        public struct Link
+        {
+            public NodeIndex nodeIndexA, nodeIndexB;
+            public HullMask hullMask;
+        }
+
+        public Node[] nodes = Array.Empty<Node>();
+        public Link[] links = Array.Empty<Link>();
+
         public struct NodeIndex : IEquatable<NodeIndex>
         {
             public int nodeIndex;
@@ -322,9 +468,59 @@ namespace RoR2.Navigation
             public static bool operator !=(NodeIndex a, NodeIndex b) => a.nodeIndex != b.nodeIndex;
         }
 
-        public NodeIndex FindClosestNodeWithFlagConditions(Vector3 position, HullClassification hullClassification, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool preventOverhead) => throw new NotImplementedException();
-        public bool GetNodeFlags(NodeIndex nodeIndex, out NodeFlags flags) => throw new NotImplementedException();
-        public bool GetNodePosition(NodeIndex nodeIndex, out Vector3 position) => throw new NotImplementedException();
+        /// <summary>Stand-in only: a square grid of size × size nodes, spacing apart around the
+        /// centre, each linked to its neighbours for human- and golem-sized hulls.</summary>
+        public static NodeGraph Grid(string name, Vector3 centre, int size, float spacing)
+        {
+            var graph = CreateInstance<NodeGraph>();
+            graph.name = name;
+            graph.nodes = new Node[size * size];
+            var links = new List<Link>();
+            for (int i = 0; i < graph.nodes.Length; i++)
+            {
+                int x = i % size, z = i / size;
+                graph.nodes[i].flags = NodeFlags.NoCeiling;
+                graph.nodes[i].position = centre + new Vector3(x - (size - 1) / 2f, 0, z - (size - 1) / 2f) * spacing;
+                foreach (int j in new[] { x > 0 ? i - 1 : -1, x < size - 1 ? i + 1 : -1, z > 0 ? i - size : -1, z < size - 1 ? i + size : -1 })
+                    if (j >= 0) links.Add(new Link { nodeIndexA = new NodeIndex(i), nodeIndexB = new NodeIndex(j), hullMask = HullMask.Human | HullMask.Golem });
+            }
+            graph.links = links.ToArray();
+            return graph;
+        }
+
+        private bool IsValid(NodeIndex nodeIndex) => nodeIndex.nodeIndex >= 0 && nodeIndex.nodeIndex < nodes.Length;
+
+        /// <summary>The closest node that has the required flags, none of the forbidden ones (open
+        /// sky when overhead cover must be avoided) and admits the hull.</summary>
+        public NodeIndex FindClosestNodeWithFlagConditions(Vector3 position, HullClassification hullClassification, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool preventOverhead)
+        {
+            if (preventOverhead) requiredFlags |= NodeFlags.NoCeiling;
+            NodeIndex best = NodeIndex.invalid;
+            float bestDistance = float.PositiveInfinity;
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                Node node = nodes[i];
+                float distance = (node.position - position).sqrMagnitude;
+                if ((node.flags & requiredFlags) == requiredFlags && (node.flags & forbiddenFlags) == 0 && (node.forbiddenHulls & (HullMask)(1 << (int)hullClassification)) == 0 && distance < bestDistance)
+                {
+                    best = new NodeIndex(i);
+                    bestDistance = distance;
+                }
+            }
+            return best;
+        }
+
+        public bool GetNodeFlags(NodeIndex nodeIndex, out NodeFlags flags)
+        {
+            flags = IsValid(nodeIndex) ? nodes[nodeIndex.nodeIndex].flags : NodeFlags.None;
+            return IsValid(nodeIndex);
+        }
+
+        public bool GetNodePosition(NodeIndex nodeIndex, out Vector3 position)
+        {
+            position = IsValid(nodeIndex) ? nodes[nodeIndex.nodeIndex].position : Vector3.zero;
+            return IsValid(nodeIndex);
+        }
     }
 
     public class NodeGraphSpider
@@ -335,11 +531,36 @@ namespace RoR2.Navigation
         }
 
         public readonly List<StepInfo> collectedSteps = new List<StepInfo>();
+        private readonly NodeGraph _graph;
+        private readonly HullMask _hullMask;
+        private List<NodeGraph.NodeIndex> _nextStep = new List<NodeGraph.NodeIndex>();
+        private readonly HashSet<NodeGraph.NodeIndex> _visited = new HashSet<NodeGraph.NodeIndex>();
 
-        public NodeGraphSpider(NodeGraph nodeGraph, HullMask hullMask) => throw new NotImplementedException();
+        public NodeGraphSpider(NodeGraph nodeGraph, HullMask hullMask)
+        {
+            _graph = nodeGraph;
+            _hullMask = hullMask;
+        }
 
-        public void AddNodeForNextStep(NodeGraph.NodeIndex nodeIndex) => throw new NotImplementedException();
-        public bool PerformStep() => throw new NotImplementedException();
+        public void AddNodeForNextStep(NodeGraph.NodeIndex nodeIndex)
+        {
+            if (nodeIndex != NodeGraph.NodeIndex.invalid && _visited.Add(nodeIndex)) _nextStep.Add(nodeIndex);
+        }
+
+        /// <summary>One breadth-first step: collects the nodes waiting for it and queues their
+        /// unvisited neighbours over links the hulls may use; false once nothing is left.</summary>
+        public bool PerformStep()
+        {
+            List<NodeGraph.NodeIndex> step = _nextStep;
+            _nextStep = new List<NodeGraph.NodeIndex>();
+            foreach (NodeGraph.NodeIndex node in step)
+            {
+                collectedSteps.Add(new StepInfo { node = node });
+                foreach (NodeGraph.Link link in _graph.links)
+                    if (link.nodeIndexA == node && (link.hullMask & _hullMask) != 0) AddNodeForNextStep(link.nodeIndexB);
+            }
+            return step.Count > 0;
+        }
     }
 }
 
@@ -348,5 +569,17 @@ namespace KinematicCharacterController
     public class KinematicCharacterMotor : MonoBehaviour
     {
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
+    }
+}
+
+namespace EntityStates
+{
+    /// <summary>A body's states: it appears, then is driven by its player or AI.</summary>
+    public class SpawnTeleporterState : EntityState
+    {
+    }
+
+    public class GenericCharacterMain : EntityState
+    {
     }
 }

@@ -80,6 +80,7 @@ namespace RoR2
             var stage = new GameObject("Stage", typeof(Stage), typeof(SceneInfo)).GetComponent<Stage>();
             stage.sceneDef = scene;
             new GameObject("Teleporter1", typeof(TeleporterInteraction), typeof(SceneExitController), typeof(BossGroup));
+            new GameObject("RunTimer", typeof(UI.TimerText), typeof(UI.RunTimerUIController));
             return stage;
         }
 
@@ -139,6 +140,16 @@ namespace RoR2
         public NodeGraph groundNodes, airNodes;
 
         public NodeGraph GetNodeGraph(MapNodeGroup.GraphType graphType) => graphType == MapNodeGroup.GraphType.Air ? airNodes : groundNodes;
+
+        /// <summary>Each stage's small graphs around its spawn point: ground nodes on a 5 × 5 grid,
+        /// no character spawning at the centre where the teleporter stands, air nodes above.</summary>
+        private void Awake()
+        {
+            instance = this;
+            groundNodes = NodeGraph.Grid(SceneCatalog.mostRecentSceneDef?.cachedName + "GroundNodes", transform.position, 5, 10f);
+            groundNodes.nodes[12].flags |= NodeFlags.NoCharacterSpawn;
+            airNodes = NodeGraph.Grid(SceneCatalog.mostRecentSceneDef?.cachedName + "AirNodes", transform.position + new Vector3(0, 20, 0), 3, 20f);
+        }
     }
 }
 

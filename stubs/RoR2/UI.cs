@@ -270,7 +270,13 @@ namespace RoR2.UI
     {
         public TimerText runStopwatchTimerTextController;
 
-        private void Update() => throw new NotImplementedException();
+        private void Awake() => runStopwatchTimerTextController = GetComponent<TimerText>();
+
+        /// <summary>Shows the run's stopwatch.</summary>
+        private void Update()
+        {
+            if (Run.instance) runStopwatchTimerTextController.seconds = Run.instance.GetRunStopwatch();
+        }
     }
 
     public class HUD : MonoBehaviour
