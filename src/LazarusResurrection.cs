@@ -246,7 +246,7 @@ namespace RoRGauntlet {
             // who disconnected no longer contribute to the penalty.
             deathCount = 0;
             foreach(PlayerCharacterMasterController pcmc in PlayerCharacterMasterController.instances) {
-                if(pcmc && pcmc.master && pcmc.master.inventory) {
+                if(pcmc && pcmc.isConnected && pcmc.master && pcmc.master.inventory) {
                     deathCount += pcmc.master.inventory.GetItemCountPermanent(itemIndex);
                 }
             }
