@@ -27,7 +27,11 @@ namespace RoRGauntlet.Example
                 Register("iHarbHD.DebugToolkit", typeof(DebugToolkit.Code.MacroSystem));
                 UnityEngine.Object.DontDestroyOnLoad(new GameObject("DebugToolkit", typeof(DebugToolkit.Code.MacroSystem)));
             }
-            if (scrollableLobbyUI) Register("com.KingEnderBrine.ScrollableLobbyUI", typeof(ScrollableLobbyUI.CharacterSelectBarControllerExtra));
+            if (scrollableLobbyUI)
+            {
+                Register("com.KingEnderBrine.ScrollableLobbyUI", typeof(ScrollableLobbyUI.CharacterSelectBarControllerExtra));
+                UnityEngine.Object.DontDestroyOnLoad(new GameObject("ScrollableLobbyUI", typeof(ScrollableLobbyUI.ScrollableLobbyUIPlugin)));
+            }
             Register(RoRGauntlet.Main.PluginGUID, typeof(RoRGauntlet.Main));
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);

@@ -55,11 +55,23 @@ namespace DebugToolkit.Code
 
 namespace ScrollableLobbyUI
 {
+    /// <summary>The mod itself: gives each survivor bar the lobby opens with its scrolling part.</summary>
+    public class ScrollableLobbyUIPlugin : MonoBehaviour
+    {
+        private void Update()
+        {
+            foreach (CharacterSelectBarController bar in FindObjectsOfType<CharacterSelectBarController>())
+                if (!bar.GetComponent<CharacterSelectBarControllerExtra>()) bar.gameObject.AddComponent<CharacterSelectBarControllerExtra>();
+        }
+    }
+
     /// <summary>Gathers the survivors for its scrolling bar the same way the game's bar does.</summary>
     public class CharacterSelectBarControllerExtra : MonoBehaviour
     {
         public List<SurvivorDef> gatheredSurvivors = new List<SurvivorDef>();
         public int survivorCount;
+
+        private void Start() => GatherSurvivorsInfo();
 
         private void GatherSurvivorsInfo()
         {

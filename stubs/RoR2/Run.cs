@@ -116,15 +116,23 @@ namespace RoR2
 
         public bool isRunStopwatchPaused => runStopwatch.isPaused;
 
+        // The players' profiles are new: nothing is unlocked yet, and anything may be earned.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool IsUnlockableUnlocked(UnlockableDef unlockableDef) => unlockableDef == null;
         public virtual bool IsUnlockableUnlocked(string unlockableName) => string.IsNullOrEmpty(unlockableName);
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool CanUnlockableBeGrantedThisRun(UnlockableDef unlockableDef) => true;
         public virtual bool CanUnlockableBeGrantedThisRun(string unlockableName) => true;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool DoesEveryoneHaveThisUnlockableUnlocked(UnlockableDef unlockableDef) => unlockableDef == null;
         public virtual bool DoesEveryoneHaveThisUnlockableUnlocked(string unlockableName) => string.IsNullOrEmpty(unlockableName);
 
+        /// <summary>The game's own choices: an expansion that no player owns is off.</summary>
         public virtual void OverrideRuleChoices(RuleChoiceMask mustInclude, RuleChoiceMask mustExclude, ulong runSeed)
         {
+            foreach (ExpansionDef expansion in ExpansionCatalog.expansionDefs)
+                if (!EntitlementManagement.EntitlementManager.networkUserEntitlementTracker.AnyUserHasEntitlement(expansion.requiredEntitlement))
+                    ForceChoice(mustInclude, mustExclude, expansion.enabledChoice.ruleDef.FindChoice("Off"));
         }
 
         public void ForceChoice(RuleChoiceMask mustInclude, RuleChoiceMask mustExclude, RuleChoiceDef choiceDef)
@@ -278,6 +286,8 @@ namespace RoR2
                 RuleChoiceDef choice = rule.AddChoice(d.ToString());
                 choice.difficultyIndex = d;
                 choice.excludeByDefault = d >= DifficultyIndex.Eclipse1;
+                // Each Eclipse level is earned by beating the one before.
+                if (choice.excludeByDefault) choice.requiredUnlockable = ScriptableObject.CreateInstance<UnlockableDef>();
             }
             rule.defaultChoiceIndex = (int)DifficultyIndex.Normal;
             return rule;

@@ -92,6 +92,7 @@ namespace RoR2
                 if (!AnyUserHasUnlockable(choice.requiredUnlockable)) unavailableChoices.Add(choice);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool AnyUserHasUnlockable(UnlockableDef unlockableDef) => unlockableDef == null;
 
         /// <summary>Stand-in only: `host` opens the lobby scene.</summary>
@@ -167,19 +168,22 @@ namespace RoR2
             if (survivorIconControllers.elements.Count > 0) PickIcon(survivorIconControllers.elements[0]);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void OnCreateSurvivorIcon(int index, SurvivorIconController controller) => controller.hgButton.onClick.AddListener(() => PickIcon(controller));
 
         public void PickIcon(SurvivorIconController newPickedIcon)
         {
+            // Picking the picked icon again does nothing, so a listener that picks ends the chain.
             if (_pickedIcon == newPickedIcon) return;
             _pickedIcon = newPickedIcon;
             PreGameController.instance.pickedSurvivor = newPickedIcon.survivorDef;
-            onSurvivorPicked.Invoke(new SurvivorPickInfo { localUser = currentLocalUser, pickedSurvivor = newPickedIcon.survivorDef });
             if (FindObjectOfType<LoadoutPanelController>() is LoadoutPanelController panel)
             {
                 panel.bodyIndex = BodyCatalog.FindBodyIndex(newPickedIcon.survivorDef.bodyPrefab);
                 panel.Rebuild();
             }
+            // Raised last: a listener's own pick then leaves the panel showing its survivor.
+            onSurvivorPicked.Invoke(new SurvivorPickInfo { localUser = currentLocalUser, pickedSurvivor = newPickedIcon.survivorDef });
         }
     }
 
@@ -256,6 +260,7 @@ namespace RoR2.UI
                 return row;
             }
 
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public void AddButton(LoadoutPanelController owner, Sprite icon, string titleToken, string bodyToken, Color tooltipColor, UnityAction callback, string unlockableName, ViewablesCatalog.Node viewableNode, bool isWip = false, int defIndex = -1) =>
                 buttons.Add(new Button { titleToken = titleToken, isWip = isWip, callback = callback });
         }
