@@ -12,7 +12,7 @@ namespace RoRGauntlet
         {
             // Stops at the last loadout instead of wrapping; the log still prints the unchanged
             // value.
-            if (Main.CurrentLoadout.Value < LoadoutHandler.Instance.GetLoadouts().Count - 1)
+            if (Main.CurrentLoadout.Value < LoadoutHandler.Instance.GetLoadouts().Count)
             {
                 Main.CurrentLoadout.Value++;
             }
