@@ -284,15 +284,50 @@ namespace RoR2.UI
         }
     }
 
+    /// <summary>The in-run HUD, made from its prefab when a stage starts; the scoreboard key (Tab)
+    /// opens and closes the scoreboard.</summary>
     public class HUD : MonoBehaviour
     {
-        public GameObject mainContainer;
+        private static GameObject prefab;
+        public static readonly List<HUD> readOnlyInstanceList = new List<HUD>();
 
-        private void Awake() => throw new NotImplementedException();
+        public GameObject mainContainer, scoreboardPanel;
 
-        public void ActivateScoreboard() => throw new NotImplementedException();
+        [SystemInitializer]
+        private static void Init()
+        {
+            prefab = Engine.Prefab("HUDSimple", hud =>
+            {
+                GameObject Child(string name, GameObject parent)
+                {
+                    var child = new GameObject(name, typeof(RectTransform));
+                    child.transform.SetParent(parent.transform);
+                    return child;
+                }
+                var main = Child("MainContainer", hud);
+                Child("AllyCardContainer", Child("LeftCluster", Child("MainUIArea", main)));
+                var component = hud.AddComponent<HUD>();
+                component.mainContainer = main;
+                component.scoreboardPanel = Child("ScoreboardPanel", main);
+                component.scoreboardPanel.SetActive(false);
+            }, typeof(RectTransform));
+            Stage.onStageStartGlobal += _ => Instantiate(prefab);
+        }
 
-        public void DeactivateScoreboard() => throw new NotImplementedException();
+        private void Awake() => readOnlyInstanceList.Add(this);
+
+        private void OnDestroy() => readOnlyInstanceList.Remove(this);
+
+        private void Update()
+        {
+            if (!Input.GetKeyDown("tab")) return;
+            if (scoreboardPanel.activeSelf) DeactivateScoreboard();
+            else ActivateScoreboard();
+        }
+
+        public void ActivateScoreboard() => scoreboardPanel.SetActive(true);
+
+        public void DeactivateScoreboard() => scoreboardPanel.SetActive(false);
     }
 
     public class PauseScreenController : MonoBehaviour

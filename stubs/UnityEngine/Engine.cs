@@ -273,7 +273,7 @@ namespace UnityEngine
         /// <summary>Instantiate: clones the hierarchy with field copies of every component;
         /// references to objects inside the cloned hierarchy point at their clones, and UnityEvents
         /// start without runtime listeners. Messages run once the whole clone exists.</summary>
-        internal static GameObject Clone(GameObject original, Transform parent)
+        internal static GameObject Clone(GameObject original, Transform parent, (Vector3 position, Quaternion rotation)? placement)
         {
             var map = new Dictionary<Object, Object>();
             GameObject clone = CloneTree(original, map);
@@ -283,6 +283,11 @@ namespace UnityEngine
                     foreach (FieldInfo f in Fields(c.GetType()))
                         f.SetValue(c, Remap(f.GetValue(c), map));
             if (parent) clone.transform.SetParent(parent, false);
+            if (placement is var (position, rotation))
+            {
+                clone.transform.position = position;
+                clone.transform.rotation = rotation;
+            }
             foreach (Transform t in clone.transform.SelfAndDescendants())
                 foreach (MonoBehaviour b in t.gameObject.components.OfType<MonoBehaviour>().ToArray())
                     Added(b);

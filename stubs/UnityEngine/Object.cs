@@ -47,30 +47,23 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, null);
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, null, (position, rotation));
+
+        /// <summary>The clone is placed before its messages run, like Unity does.</summary>
+        private static T Instantiate<T>(T original, Transform parent, (Vector3, Quaternion)? placement) where T : Object
         {
             switch (original)
             {
                 case GameObject go:
-                    return Engine.Clone(go, parent) as T;
+                    return Engine.Clone(go, parent, placement) as T;
                 case Component c:
-                    GameObject clone = Engine.Clone(c.gameObject, parent);
+                    GameObject clone = Engine.Clone(c.gameObject, parent, placement);
                     return clone.components[c.gameObject.components.IndexOf(c)] as T;
                 default:
                     return (T)original.MemberwiseClone();
             }
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T clone = Instantiate(original, null);
-            Transform t = clone is GameObject g ? g.transform : (clone as Component)?.transform;
-            if (t)
-            {
-                t.position = position;
-                t.rotation = rotation;
-            }
-            return clone;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
