@@ -8,6 +8,8 @@ namespace RoRGauntlet;
 
 internal static class SetupCommands
 {
+    // The team set_team keeps for join_race calls that give none.
+    private static int _team;
 
     [ConCommand(commandName = "sign_in", flags = ConVarFlags.None, helpText = "Sign into the race using your twitch/youtube username. 'sign_in [Username]'")]
     static void SignIn(ConCommandArgs args)
@@ -49,7 +51,7 @@ internal static class SetupCommands
     static void SetTeam(ConCommandArgs args)
     {
         LogEnv();
-        var team = args.GetArgInt(0);
+        var team = _team = args.GetArgInt(0);
         Log.Info($"Team number has been set to : {team}");
     }
 
@@ -97,7 +99,7 @@ internal static class SetupCommands
                 {
                     LoadoutHandler.Instance.RegisterRace(race!);
                     RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0; \"", false);
-                }, team ?? 0));
+                }, team ?? _team));
         }
 
     }
