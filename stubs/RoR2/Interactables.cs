@@ -87,7 +87,25 @@ namespace RoR2
             if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
         }
 
-        public void OnInteractionBegin(Interactor activator) => throw new NotImplementedException();
+        /// <summary>The activator pays the cost; a chest then opens, with one extra drop when it
+        /// takes sale stars, the activator holds one and its 30% roll succeeds.</summary>
+        public void OnInteractionBegin(Interactor activator)
+        {
+            CharacterBody body = activator.GetComponent<CharacterBody>();
+            CharacterMaster master = body ? body.master : null;
+            CostTypeDef costTypeDef = CostTypeCatalog.GetCostTypeDef(costType);
+            costTypeDef?.PayCost(new CostTypeDef.PayCostContext
+            {
+                rng = rng, cost = cost, costTypeDef = costTypeDef, activator = activator, activatorBody = body,
+                activatorMaster = master, activatorInventory = master ? master.inventory : null, purchasedObject = gameObject,
+            }, new CostTypeDef.PayCostResults());
+            ChestBehavior chest = GetComponent<ChestBehavior>();
+            if (!chest) return;
+            int count = 1;
+            if (saleStarCompatible && master && master.inventory.GetItemCountEffective(DLC2Content.Items.LowerPricedChests) > 0 && Util.CheckRoll(30f, master)) count++;
+            chest.dropCount = count;
+            chest.BaseItemDrop();
+        }
     }
 
     public class ChestBehavior : NetworkBehaviour
@@ -102,6 +120,7 @@ namespace RoR2
         }
 
         /// <summary>Drops its count of items from its drop table, drawn with its own stream.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void BaseItemDrop()
         {
             for (int i = 0; i < dropCount; i++)
@@ -184,9 +203,18 @@ namespace RoR2
     {
         internal Xoroshiro128Plus rng;
 
-        private void Start() => throw new NotImplementedException();
+        /// <summary>The portals that will open when the shrine is drained show their preview.</summary>
+        private void Start()
+        {
+            foreach (PortalSpawner spawner in GetComponents<PortalSpawner>()) spawner.ShowPreview();
+        }
 
-        public void DrainConditionMet() => throw new NotImplementedException();
+        /// <summary>Drained: the rewards get their stream and the portals open.</summary>
+        public void DrainConditionMet()
+        {
+            rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+            foreach (PortalSpawner spawner in GetComponents<PortalSpawner>()) spawner.SpawnPortal();
+        }
 
         public void DropRewards() => throw new NotImplementedException();
     }
@@ -200,11 +228,29 @@ namespace RoR2
     {
     }
 
+    /// <summary>Opens its card's portal beside its object, except on the stages listed as invalid.</summary>
     public class PortalSpawner : MonoBehaviour
     {
         public string spawnMessageToken, spawnPreviewMessageToken, previewChildName;
         public InteractableSpawnCard portalSpawnCard;
         public string[] invalidStages = Array.Empty<string>();
+
+        private bool validStage => portalSpawnCard && !invalidStages.Contains(SceneCatalog.mostRecentSceneDef?.baseSceneName);
+
+        /// <summary>The indicator child shows and the message tells that the portal will open.</summary>
+        public void ShowPreview()
+        {
+            if (!validStage) return;
+            transform.Find(previewChildName)?.gameObject.SetActive(true);
+            Debug.Log(spawnPreviewMessageToken);
+        }
+
+        public GameObject SpawnPortal()
+        {
+            if (!validStage) return null;
+            Debug.Log(spawnMessageToken);
+            return Instantiate(portalSpawnCard.prefab, transform.position + Vector3.forward * 10f, transform.rotation);
+        }
     }
 
     public class GenericPickupController : MonoBehaviour
@@ -310,7 +356,15 @@ namespace RoR2
 
         public Option[] options = Array.Empty<Option>();
 
-        public static Option[] GenerateOptionsFromDropTablePlusForcedStorm(int numOptions, PickupDropTable dropTable, PickupDropTable stormDropTable, Xoroshiro128Plus rng) => throw new NotImplementedException();
+        /// <summary>numOptions different choices from the drop table, the last of them from the storm's.</summary>
+        public static Option[] GenerateOptionsFromDropTablePlusForcedStorm(int numOptions, PickupDropTable dropTable, PickupDropTable stormDropTable, Xoroshiro128Plus rng)
+        {
+            var pickups = new List<UniquePickup>();
+            dropTable.GenerateDistinctPickups(pickups, numOptions, rng);
+            if (pickups.Count > 0) pickups.RemoveAt(pickups.Count - 1);
+            pickups.Add(stormDropTable.GeneratePickup(rng));
+            return pickups.Select(p => new Option { pickup = p, available = true }).ToArray();
+        }
 
         public void RerollCurrentOptions() => throw new NotImplementedException();
     }
