@@ -44,6 +44,7 @@ namespace RoR2
             RegisterScenes();
             RegisterPrefabs();
             RegisterLazarus();
+            RegisterDLC2();
         }
 
         private static void RegisterItems()
