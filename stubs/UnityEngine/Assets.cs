@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -103,9 +104,17 @@ namespace UnityEngine.SceneManagement
         public string name;
     }
 
+    public enum LoadSceneMode
+    {
+        Single,
+    }
+
     public static class SceneManager
     {
         private static Scene _active = new Scene { name = "title" };
+
+        /// <summary>Raised once a scene is loaded: the game builds a scene's own objects then.</summary>
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
         public static Scene GetActiveScene() => _active;
 
@@ -114,6 +123,7 @@ namespace UnityEngine.SceneManagement
         {
             Engine.UnloadScene();
             _active = new Scene { name = sceneName };
+            sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
         }
     }
 }

@@ -105,6 +105,10 @@ namespace UnityEngine.Networking
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkInstanceId netId => GetComponent<NetworkIdentity>()?.netId ?? default;
+
+        public virtual void OnStartServer()
+        {
+        }
     }
 
     public sealed class NetworkIdentity : MonoBehaviour
@@ -120,8 +124,10 @@ namespace UnityEngine.Networking
         /// <summary>The game sets it while it hosts a game.</summary>
         public static bool active { get; set; }
 
+        /// <summary>The object starts on the server: its network behaviours are told so.</summary>
         public static void Spawn(GameObject obj)
         {
+            foreach (NetworkBehaviour behaviour in obj.GetComponents<NetworkBehaviour>()) behaviour.OnStartServer();
         }
     }
 
