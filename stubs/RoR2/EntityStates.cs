@@ -1,5 +1,6 @@
 // Stand-in for the game's entity states: only the states the plug-in hooks.
 using System;
+using System.Runtime.CompilerServices;
 using RoR2;
 using UnityEngine;
 
@@ -58,18 +59,37 @@ namespace EntityStates.LunarTeleporter
 
 namespace EntityStates.Drifter
 {
+    /// <summary>The drifter salvages: it finds items, drawn from the run's treasure stream.</summary>
     public class Salvage : EntityState
     {
-        public override void OnEnter() => throw new NotImplementedException();
+        private const int itemCount = 2;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            Xoroshiro128Plus rng = Run.instance.treasureRng;
+            for (int i = 0; i < itemCount; i++)
+                PickupDropletController.CreatePickupDroplet(new UniquePickup(rng.NextElementUniform(Run.instance.availableTier1DropList)), gameObject.transform.position, Vector3.up * 20f);
+        }
     }
 }
 
 namespace EntityStates.Drone.DroneJunk
 {
+    /// <summary>The junk drone's surprise: it drops an item drawn with its own stream.</summary>
     public class Surprise : EntityState
     {
         public Xoroshiro128Plus rng;
 
-        public void DropTempItemServer() => throw new NotImplementedException();
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+            DropTempItemServer();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DropTempItemServer() =>
+            PickupDropletController.CreatePickupDroplet(new UniquePickup(rng.NextElementUniform(Run.instance.availableTier1DropList)), gameObject.transform.position, Vector3.up * 20f);
     }
 }

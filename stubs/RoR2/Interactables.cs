@@ -157,17 +157,46 @@ namespace RoR2
             PickupDropletController.CreatePickupDroplet(pickup, transform.position, Vector3.up * 20f);
         }
 
-        public void RerollPickup() => throw new NotImplementedException();
+        /// <summary>The tinker turns the held pickup into another one of the terminal's drop table.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RerollPickup()
+        {
+            UniquePickup? newPickup = GenerateReroll(pickup, dropTable, rng);
+            if (newPickup.HasValue) SetPickup(newPickup.Value, hidden);
+        }
 
-        public static UniquePickup? GenerateReroll(UniquePickup original, PickupDropTable dropTable, Xoroshiro128Plus rng) => throw new NotImplementedException();
+        /// <summary>A pickup of the drop table other than the original, or none when the table
+        /// gives nothing else.</summary>
+        public static UniquePickup? GenerateReroll(UniquePickup original, PickupDropTable dropTable, Xoroshiro128Plus rng)
+        {
+            for (int tries = 0; dropTable && tries < 10; tries++)
+            {
+                UniquePickup pickup = dropTable.GeneratePickup(rng);
+                if (pickup.isValid && pickup.pickupIndex != original.pickupIndex) return original.WithPickupIndex(pickup.pickupIndex);
+            }
+            return null;
+        }
     }
 
+    /// <summary>Holds a pickup of its drop table for the players; the tinker rerolls it as it does
+    /// a terminal's.</summary>
     public class PickupDistributorBehavior : NetworkBehaviour
     {
         public UniquePickup pickup = UniquePickup.none;
         public PickupDropTable dropTable;
+        public Xoroshiro128Plus rng;
 
-        public void RerollPickup() => throw new NotImplementedException();
+        private void Start()
+        {
+            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RerollPickup()
+        {
+            UniquePickup? newPickup = ShopTerminalBehavior.GenerateReroll(pickup, dropTable, rng);
+            if (newPickup.HasValue) pickup = newPickup.Value;
+        }
     }
 
     public class ShrineChanceBehavior : NetworkBehaviour
@@ -312,48 +341,122 @@ namespace RoR2
 
         public static Option[] GenerateOptionsFromDropTablePlusForcedStorm(int numOptions, PickupDropTable dropTable, PickupDropTable stormDropTable, Xoroshiro128Plus rng) => throw new NotImplementedException();
 
-        public void RerollCurrentOptions() => throw new NotImplementedException();
+        /// <summary>Each option turns into another pickup of its group, drawn from the run's
+        /// treasure stream.</summary>
+        public void RerollCurrentOptions()
+        {
+            Xoroshiro128Plus rng = Run.instance.treasureRng;
+            for (int i = 0; i < options.Length; i++)
+            {
+                UniquePickup original = options[i].pickup;
+                PickupIndex[] group = PickupTransmutationManager.GetAvailableGroupFromPickupIndex(original.pickupIndex);
+                if (group != null && group.Length > 0) options[i].pickup = original.WithPickupIndex(rng.NextElementUniform(group));
+            }
+        }
     }
 
     public static partial class Util
     {
-        public static ItemIndex RollTemporaryItemFromItemIndex(ItemIndex itemIndex) => throw new NotImplementedException();
+        /// <summary>A temporary item of the given item's group, drawn unseeded; none when the group
+        /// allows none.</summary>
+        public static ItemIndex RollTemporaryItemFromItemIndex(ItemIndex itemIndex)
+        {
+            static bool PickupIsNonBlacklistedItem(PickupIndex pickupIndex)
+            {
+                ItemDef itemDef = ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickupIndex)?.itemIndex ?? ItemIndex.None);
+                return itemDef && itemDef.DoesNotContainTag(ItemTag.NoTemporary) && itemDef.DoesNotContainTag(ItemTag.Scrap) && itemDef.DoesNotContainTag(ItemTag.WorldUnique);
+            }
+            PickupIndex[] candidates = PickupTransmutationManager.GetAvailableGroupFromPickupIndex(PickupCatalog.FindPickupIndex(itemIndex))?.Where(PickupIsNonBlacklistedItem).ToArray();
+            if (candidates == null || candidates.Length == 0) return ItemIndex.None;
+            return PickupCatalog.GetPickupDef(candidates[UnityEngine.Random.Range(0, candidates.Length)]).itemIndex;
+        }
     }
 
+    /// <summary>The Solus fight, in runs with its expansion: once triggered, its director becomes
+    /// the teleporter's companion boss and the sirens' call portal opens.</summary>
     public class SolusFight : NetworkBehaviour
     {
-        public void TriggerServer() => throw new NotImplementedException();
-        public void TriggerSirensCallPortal() => throw new NotImplementedException();
-        public bool RunHasRequiredExpansion() => throw new NotImplementedException();
-        public void OverrideBossFight() => throw new NotImplementedException();
+        public ExpansionManagement.ExpansionDef requiredExpansion;
+        public GameObject sirensCallPortal;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TriggerServer()
+        {
+            if (!RunHasRequiredExpansion()) return;
+            OverrideBossFight();
+            TriggerSirensCallPortal();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TriggerSirensCallPortal() => sirensCallPortal = new GameObject("SirensCallPortal");
+
+        public bool RunHasRequiredExpansion() => Run.instance && Run.instance.IsExpansionEnabled(requiredExpansion);
+
+        public void OverrideBossFight() => TeleporterInteraction.instance.companionBoss = GetComponent<CombatDirector>();
     }
 
+    /// <summary>The solus web's mission, on the object of its boss group, with the portal and the
+    /// void it opens.</summary>
     public class SolusWebMissionController : NetworkBehaviour
     {
         public GameObject PortalPrefab, VoidPrefab;
+
+        private void OnEnable() => InstanceTracker.Add(this);
+        private void OnDisable() => InstanceTracker.Remove(this);
     }
 
+    /// <summary>The access codes mission: its group's points of interest hold the codes, activated
+    /// one after the other.</summary>
     public class AccessCodesMissionController : NetworkBehaviour
     {
         public static AccessCodesMissionController instance;
+        public PointOfInterest.PointOfInterest[] codeNodes = Array.Empty<PointOfInterest.PointOfInterest>();
+        public PointOfInterest.PointOfInterest activeCode;
 
-        public void ActivateCode() => throw new NotImplementedException();
+        private void OnDisable() => SingletonHelper.Unassign(ref instance, this);
 
-        public void OnStartServer() => throw new NotImplementedException();
+        /// <summary>The mission starts with the points of interest of its group; the game lets any
+        /// number of them through.</summary>
+        public override void OnStartServer()
+        {
+            PointOfInterest.PointOfInterest[] points = transform.parent ? transform.parent.GetComponentsInChildren<PointOfInterest.PointOfInterest>() : Array.Empty<PointOfInterest.PointOfInterest>();
+            if (points.Length >= 0)
+            {
+                codeNodes = points;
+                SingletonHelper.Assign(ref instance, this);
+            }
+        }
+
+        /// <summary>The next code node becomes the active code.</summary>
+        public void ActivateCode()
+        {
+            int next = Array.IndexOf(codeNodes, activeCode) + 1;
+            activeCode = next < codeNodes.Length ? codeNodes[next] : null;
+        }
     }
 
+    /// <summary>The drifter's cleanup: its rolls draw from its own stream, seeded as it wakes.</summary>
     public class DrifterCleanupController : NetworkBehaviour
     {
         public Xoroshiro128Plus rng;
 
-        public void InitRng() => throw new NotImplementedException();
+        private void Awake()
+        {
+            if (NetworkServer.active) InitRng();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InitRng() => rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
     }
 
+    /// <summary>The crafter: an ingredient put in may be taken back unless the craft consumed it.</summary>
     public class CraftingController : NetworkBehaviour
     {
-        public bool CanTakePickupAfterUseByIngredientSlots(PickupIndex pickupIndex, PickupIndex[] consumedIngredients) => throw new NotImplementedException();
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CanTakePickupAfterUseByIngredientSlots(PickupIndex pickupIndex, PickupIndex[] consumedIngredients) => Array.IndexOf(consumedIngredients, pickupIndex) < 0;
     }
 
+    /// <summary>The crafting recipes by their result, built from the content's recipes at load.</summary>
     public static class CraftableCatalog
     {
         public class RecipeEntry
@@ -361,11 +464,32 @@ namespace RoR2
             public PickupIndex result;
             public PickupIndex[] ingredients = Array.Empty<PickupIndex>();
 
-            public IEnumerable<PickupIndex> GetOtherIngredients(PickupIndex[] consumedIngredients) => throw new NotImplementedException();
-            public bool ValidateSelection(Inventory inventory) => throw new NotImplementedException();
+            /// <summary>The ingredients still wanted once the consumed ones are in.</summary>
+            public IEnumerable<PickupIndex> GetOtherIngredients(PickupIndex[] consumedIngredients)
+            {
+                List<PickupIndex> others = ingredients.ToList();
+                foreach (PickupIndex consumed in consumedIngredients) others.Remove(consumed);
+                return others;
+            }
+
+            /// <summary>Whether the inventory holds every ingredient.</summary>
+            public bool ValidateSelection(Inventory inventory) =>
+                ingredients.GroupBy(i => i).All(g => inventory.GetItemCountPermanent(PickupCatalog.GetPickupDef(g.Key).itemIndex) >= g.Count());
         }
 
+        internal static readonly List<(ItemDef result, ItemDef[] ingredients)> recipes = new List<(ItemDef, ItemDef[])>();
         public static readonly Dictionary<PickupIndex, List<RecipeEntry>> resultToRecipeSearchTable = new Dictionary<PickupIndex, List<RecipeEntry>>();
+
+        [SystemInitializer(typeof(PickupCatalog))]
+        private static void Init()
+        {
+            foreach ((ItemDef result, ItemDef[] ingredients) in recipes)
+            {
+                var entry = new RecipeEntry { result = PickupCatalog.FindPickupIndex(result.itemIndex), ingredients = ingredients.Select(i => PickupCatalog.FindPickupIndex(i.itemIndex)).ToArray() };
+                if (!resultToRecipeSearchTable.TryGetValue(entry.result, out List<RecipeEntry> list)) resultToRecipeSearchTable[entry.result] = list = new List<RecipeEntry>();
+                list.Add(entry);
+            }
+        }
     }
 
     public class TinkerableObjectAttributes : MonoBehaviour
@@ -404,9 +528,12 @@ namespace RoR2.Artifacts
 
 namespace RoR2.Projectile
 {
+    /// <summary>The tinker's wave: a monster it reaches gets a random debuff.</summary>
     public class TinkerProjectile : MonoBehaviour
     {
-        public void ManageMonster(CharacterBody monster) => throw new NotImplementedException();
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ManageMonster(CharacterBody monster) =>
+            monster.AddBuff(BuffCatalog.buffDefs[(int)BuffCatalog.debuffIndiciesRandomEligible[UnityEngine.Random.Range(0, BuffCatalog.debuffIndiciesRandomEligible.Length)]]);
     }
 
 }

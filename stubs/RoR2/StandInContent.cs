@@ -43,6 +43,7 @@ namespace RoR2
             RegisterSurvivors();
             RegisterScenes();
             RegisterPrefabs();
+            RegisterDLC3();
         }
 
         private static void RegisterItems()
