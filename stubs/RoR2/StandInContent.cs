@@ -45,6 +45,7 @@ namespace RoR2
             RegisterPrefabs();
             RegisterLazarus();
             RegisterDLC2();
+            RegisterDLC3();
         }
 
         private static void RegisterItems()
