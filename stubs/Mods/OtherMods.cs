@@ -7,6 +7,9 @@ using System.Linq;
 using RoR2;
 using UnityEngine;
 
+// The console registers the macro command from this assembly as it does the game's.
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
+
 namespace ProperSave.Data
 {
     public class ModdedData
@@ -47,9 +50,24 @@ namespace ProperSave
 
 namespace DebugToolkit.Code
 {
+    /// <summary>Console macros: `macro_bind key commands` binds the commands to a key (a key alone
+    /// unbinds it); each frame the commands of the bound keys pressed run.</summary>
     public class MacroSystem : MonoBehaviour
     {
-        private void Update() => throw new NotImplementedException();
+        private static readonly Dictionary<string, string> macros = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        [ConCommand(commandName = "macro_bind", helpText = "Binds console commands to a key: 'macro_bind <key> [commands]'.")]
+        private static void CCMacroBind(ConCommandArgs args)
+        {
+            if (args.Count > 1) macros[args.GetArgString(0)] = string.Join(" ", args.userArgs.Skip(1));
+            else macros.Remove(args.GetArgString(0));
+        }
+
+        private void Update()
+        {
+            foreach (KeyValuePair<string, string> macro in macros.ToArray())
+                if (Input.GetKeyDown(macro.Key)) RoR2.Console.instance.SubmitCmd(null, macro.Value);
+        }
     }
 }
 

@@ -77,6 +77,14 @@ namespace RoR2
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
 
+        /// <summary>The player pauses with Escape: the pause menu opens, or closes when open.</summary>
+        private void Update()
+        {
+            if (!Input.GetKeyDown("Escape")) return;
+            if (FindObjectOfType<UI.PauseScreenController>() is UI.PauseScreenController open) Destroy(open.gameObject);
+            else new GameObject("PauseScreen", typeof(RectTransform), typeof(UI.PauseScreenController));
+        }
+
         private void OnDestroy()
         {
             onRunDestroyGlobal?.Invoke(this);
@@ -248,10 +256,18 @@ namespace RoR2
             public CharacterMaster master;
         }
 
-        public static RunReport Generate(Run run, GameEndingDef gameEnding)
+        /// <summary>The run's result: its stopwatch, rules and ending, and a copy of each player's stats.</summary>
+        public static RunReport Generate(Run run, GameEndingDef gameEnding) => new RunReport
         {
-            throw new NotImplementedException();
-        }
+            runStopwatchValue = run.GetRunStopwatch(),
+            ruleBook = run.ruleBook,
+            gameEnding = gameEnding,
+            playerInfos = PlayerCharacterMasterController.instances.Select(p => new PlayerInfo
+            {
+                master = p.master,
+                statSheet = new Stats.StatSheet { fields = (Stats.StatField[])p.GetComponent<Stats.PlayerStatsComponent>().currentStats.fields.Clone() },
+            }).ToArray(),
+        };
     }
 
     /// <summary>One rule, e.g. the difficulty, an expansion or an artifact, with its choices.</summary>

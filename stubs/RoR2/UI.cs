@@ -284,9 +284,16 @@ namespace RoR2.UI
         public void DeactivateScoreboard() => throw new NotImplementedException();
     }
 
+    /// <summary>The pause menu: its skinned buttons resume the run or quit to the title screen.</summary>
     public class PauseScreenController : MonoBehaviour
     {
-        private void Awake() => throw new NotImplementedException();
+        private void Awake()
+        {
+            var panel = new GameObject("GenericMenuButtonPanel", typeof(RectTransform));
+            panel.transform.SetParent(transform);
+            SimpleDialogBox.AddButton(panel.transform, "GenericMenuButton (Resume)", "PAUSE_RESUME", () => Destroy(gameObject));
+            SimpleDialogBox.AddButton(panel.transform, "GenericMenuButton (Quit)", "PAUSE_QUIT_MENU", () => Console.instance.SubmitCmd(null, "disconnect"));
+        }
     }
 
     public class SimpleDialogBox : MonoBehaviour
@@ -306,11 +313,30 @@ namespace RoR2.UI
         public static readonly List<SimpleDialogBox> instancesList = new List<SimpleDialogBox>();
         public TokenParamsPair headerToken, descriptionToken;
 
-        public static SimpleDialogBox Create() => throw new NotImplementedException();
+        public static SimpleDialogBox Create() => new GameObject("SimpleDialogBox", typeof(RectTransform), typeof(SimpleDialogBox)).GetComponent<SimpleDialogBox>();
 
-        public void AddActionButton(UnityAction action, string token, bool closeAfterAction = true, params object[] formatParams) => throw new NotImplementedException();
+        private void Awake() => instancesList.Add(this);
 
-        public void AddCancelButton(string token, params object[] formatParams) => throw new NotImplementedException();
+        private void OnDestroy() => instancesList.Remove(this);
+
+        /// <summary>A button named after its label, as the player reads and clicks it.</summary>
+        public void AddActionButton(UnityAction action, string token, bool closeAfterAction = true, params object[] formatParams) =>
+            AddButton(transform, string.Format(Language.GetString(token), formatParams), token, () =>
+            {
+                action();
+                if (closeAfterAction) Destroy(gameObject);
+            });
+
+        public void AddCancelButton(string token, params object[] formatParams) => AddActionButton(() => { }, token, true, formatParams);
+
+        /// <summary>Stand-in only: one of the game's skinned buttons.</summary>
+        internal static void AddButton(Transform parent, string name, string token, UnityAction onClick)
+        {
+            var button = new GameObject(name, typeof(RectTransform), typeof(HGButton), typeof(SkinControllers.ButtonSkinController), typeof(LanguageTextMeshController));
+            button.transform.SetParent(parent);
+            button.GetComponent<LanguageTextMeshController>().token = token;
+            button.GetComponent<HGButton>().onClick.AddListener(onClick);
+        }
     }
 }
 
