@@ -30,6 +30,8 @@ namespace MonoMod.Cil
         // netstandard2.1 reference facade does not forward, so the list is reached untyped.
         static readonly FieldInfo labelsField = typeof(CodeInstruction).GetField("labels");
 
+        static readonly List<Delegate> delegates = new List<Delegate>();
+
         internal readonly List<ILLabel> Labels = new List<ILLabel>();
         // What the references made while manipulating stand for: the reflection member they were
         // imported from, or the delegate of an EmitDelegate call.
@@ -44,6 +46,31 @@ namespace MonoMod.Cil
                 var opcode = (SRE.OpCode)field.GetValue(null);
                 opcodes[opcode.Value] = opcodesByName[opcode.Name] = opcode;
             }
+        }
+
+        public static Delegate GetDelegate(int index)
+        {
+            lock (delegates) return delegates[index];
+        }
+
+        /// <summary>A method taking the delegate's arguments that fetches the delegate and invokes it.</summary>
+        static SRE.DynamicMethod DelegateStub(Delegate closure)
+        {
+            MethodInfo invoke = closure.GetType().GetMethod("Invoke");
+            Type[] args = invoke.GetParameters().Select(p => p.ParameterType).ToArray();
+            var stub = new SRE.DynamicMethod("EmitDelegate", invoke.ReturnType, args, typeof(ILContext).Module, true);
+            SRE.ILGenerator il = stub.GetILGenerator();
+            lock (delegates)
+            {
+                il.Emit(SRE.OpCodes.Ldc_I4, delegates.Count);
+                delegates.Add(closure);
+            }
+            il.Emit(SRE.OpCodes.Call, typeof(ILContext).GetMethod(nameof(GetDelegate)));
+            il.Emit(SRE.OpCodes.Castclass, closure.GetType());
+            for (short i = 0; i < args.Length; i++) il.Emit(SRE.OpCodes.Ldarg, i);
+            il.Emit(SRE.OpCodes.Callvirt, invoke);
+            il.Emit(SRE.OpCodes.Ret);
+            return stub;
         }
 
         internal ILContext(MethodDefinition method, MethodBase target)
@@ -115,8 +142,16 @@ namespace MonoMod.Cil
                     (opcode, operand) = (SRE.OpCodes.Stloc, locals[code - Code.Stloc_0]);
                 else if (operand is MethodReference method && refs.TryGetValue(method, out var member) && member is Delegate closure)
                 {
-                    var call = (CodeInstruction)callClosure.MakeGenericMethod(closure.GetType()).Invoke(null, new object[] { closure });
-                    (opcode, operand) = (call.opcode, call.operand);
+                    // Harmony's CallClosure keeps the target only when its type has public instance
+                    // fields (a compiler closure); any other target, such as a component whose method
+                    // was passed, would be replaced by a new instance, so that delegate gets a stub.
+                    if (closure.Target != null && !closure.Target.GetType().GetFields().Any(f => !f.IsStatic))
+                        (opcode, operand) = (SRE.OpCodes.Call, DelegateStub(closure));
+                    else
+                    {
+                        var call = (CodeInstruction)callClosure.MakeGenericMethod(closure.GetType()).Invoke(null, new object[] { closure });
+                        (opcode, operand) = (call.opcode, call.operand);
+                    }
                 }
                 else
                     operand = operand switch
