@@ -280,6 +280,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef ItemDropChanceOnKill;
+            public static ItemDef ExtraShrineItem;
         }
     }
 

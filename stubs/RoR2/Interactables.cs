@@ -37,6 +37,12 @@ namespace RoR2
     public enum CostTypeIndex
     {
         None = -1,
+        Equipment,
+        WhiteItem,
+        GreenItem,
+        RedItem,
+        BossItem,
+        LunarItemOrEquipment,
     }
 
     public class CostTypeDef
@@ -73,6 +79,53 @@ namespace RoR2
 
         public static int costTypeCount => costTypeDefs.Length;
         public static CostTypeDef GetCostTypeDef(CostTypeIndex index) => costTypeDefs.GetSafe((int)index);
+
+        /// <summary>The equipment cost, then one item cost per tier that printers and cauldrons take.</summary>
+        [SystemInitializer(typeof(ItemCatalog))]
+        private static void Init()
+        {
+            var defs = new List<CostTypeDef> { new CostTypeDef { payCost = (context, results) => context.activatorInventory.SetEquipmentIndex(EquipmentIndex.None) } };
+            foreach (ItemTier tier in new[] { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss, ItemTier.Lunar })
+                defs.Add(new CostTypeDef { itemTier = tier, payCost = PayCostItems });
+            costTypeDefs = defs.ToArray();
+
+            // Takes the cost in items of the cost's tier: priority scrap first, then scrap, then the
+            // other items, each drawn by how many the activator holds; the avoided item is never taken.
+            void PayCostItems(CostTypeDef.PayCostContext context, CostTypeDef.PayCostResults results)
+            {
+                Inventory inventory = context.activatorInventory;
+                List<ItemIndex> itemsToTake = new List<ItemIndex>();
+                var priorityScrap = new WeightedSelection<ItemIndex>();
+                var scrap = new WeightedSelection<ItemIndex>();
+                var others = new WeightedSelection<ItemIndex>();
+                foreach (ItemIndex item in inventory.itemAcquisitionOrder)
+                {
+                    ItemDef def = ItemCatalog.GetItemDef(item);
+                    int count = inventory.GetItemCountPermanent(item);
+                    if (def.tier == context.costTypeDef.itemTier && def.canRemove && count > 0)
+                        (def.ContainsTag(ItemTag.PriorityScrap) ? priorityScrap : def.ContainsTag(ItemTag.Scrap) ? scrap : others).AddChoice(item, count);
+                }
+                TakeItemsFromWeightedSelection(priorityScrap);
+                TakeItemsFromWeightedSelection(scrap);
+                TakeItemsFromWeightedSelection(others);
+                foreach (ItemIndex item in itemsToTake) inventory.RemoveItemPermanent(item);
+                results.itemsTaken.AddRange(itemsToTake);
+
+                // One draw per item until the cost is met; a drawn avoided item leaves the selection.
+                void TakeItemsFromWeightedSelection(WeightedSelection<ItemIndex> selection)
+                {
+                    while (itemsToTake.Count < context.cost && selection.Count > 0)
+                    {
+                        int index = selection.EvaluateToChoiceIndex(context.rng.nextNormalizedFloat);
+                        WeightedSelection<ItemIndex>.ChoiceInfo choice = selection.GetChoice(index);
+                        bool avoided = choice.value == context.avoidedItemIndex;
+                        if (avoided || choice.weight <= 1) selection.RemoveChoice(index);
+                        else selection.ModifyChoiceWeight(index, choice.weight - 1);
+                        if (!avoided) itemsToTake.Add(choice.value);
+                    }
+                }
+            }
+        }
     }
 
     public class PurchaseInteraction : NetworkBehaviour
@@ -173,11 +226,31 @@ namespace RoR2
     public class ShrineChanceBehavior : NetworkBehaviour
     {
         public float failureChance = 0.45f;
+        public PickupDropTable dropTable;
         public Xoroshiro128Plus rng;
 
-        private void Start() => throw new NotImplementedException();
+        private void Start()
+        {
+            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+        }
 
-        public void AddShrineStack(Interactor activator) => throw new NotImplementedException();
+        /// <summary>One paid try: the shrine's stream says whether it pays out; the activator's chance
+        /// doll may then raise the payout a tier.</summary>
+        public void AddShrineStack(Interactor activator)
+        {
+            CharacterBody body = activator.GetComponent<CharacterBody>();
+            if (rng.nextNormalizedFloat > failureChance)
+            {
+                UniquePickup pickup = dropTable.GeneratePickup(rng);
+                int dolls = body.inventory ? body.inventory.GetItemCountEffective(DLC2Content.Items.ExtraShrineItem) : 0;
+                if (dolls > 0 && Util.CheckRoll(30f + 10f * (dolls - 1), body.master))
+                {
+                    bool white = PickupCatalog.GetPickupDef(pickup.pickupIndex)?.itemTier == ItemTier.Tier1;
+                    pickup = new UniquePickup(rng.NextElementUniform(white ? Run.instance.availableTier2DropList : Run.instance.availableTier3DropList));
+                }
+                PickupDropletController.CreatePickupDroplet(pickup, transform.position, Vector3.up * 20f);
+            }
+        }
     }
 
     public class HalcyoniteShrineInteractable : NetworkBehaviour
@@ -230,7 +303,15 @@ namespace RoR2
     {
         public CharacterBody characterBody => GetComponent<CharacterBody>();
 
-        public bool FireRecycle() => throw new NotImplementedException();
+        /// <summary>Turns the nearest pickup into another of its group, drawn from the run's treasure stream.</summary>
+        public bool FireRecycle()
+        {
+            GenericPickupController target = FindObjectsOfType<GenericPickupController>().OrderBy(p => (p.transform.position - transform.position).sqrMagnitude).FirstOrDefault();
+            PickupIndex[] group = target ? PickupTransmutationManager.GetAvailableGroupFromPickupIndex(target.pickup.pickupIndex) : null;
+            if (group == null || group.Length == 0) return false;
+            target.pickup = target.pickup.WithPickupIndex(Run.instance.treasureRng.NextElementUniform(group));
+            return true;
+        }
     }
 
     public class DirectorCard

@@ -43,6 +43,7 @@ namespace RoR2
             RegisterSurvivors();
             RegisterScenes();
             RegisterPrefabs();
+            RegisterSeeded();
         }
 
         private static void RegisterItems()
