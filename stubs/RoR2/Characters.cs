@@ -41,7 +41,40 @@ namespace RoR2
             return body;
         }
 
-        public void TryCloverVoidUpgrades() => throw new NotImplementedException();
+        /// <summary>Each void clover turns one white or green item into one of the next tier, at random.</summary>
+        public void TryCloverVoidUpgrades()
+        {
+            int upgrades = inventory.GetItemCountEffective(RoR2Content.Items.CloverVoid);
+            for (int i = 0; i < upgrades; i++)
+            {
+                List<ItemIndex> transformable = new List<ItemIndex>(inventory.itemAcquisitionOrder);
+                transformable.RemoveAll(item => ItemCatalog.GetItemDef(item).tier != ItemTier.Tier1 && ItemCatalog.GetItemDef(item).tier != ItemTier.Tier2);
+                if (transformable.Count == 0) return;
+                ItemIndex taken = transformable[RoR2Application.rng.RangeInt(0, transformable.Count)];
+                ItemTier tier = ItemCatalog.GetItemDef(taken).tier;
+                List<PickupIndex> candidates = tier == ItemTier.Tier1 ? new List<PickupIndex>(Run.instance.availableTier2DropList)
+                    : tier == ItemTier.Tier2 ? new List<PickupIndex>(Run.instance.availableTier3DropList) : null;
+                ItemDef result = null;
+                if (candidates != null)
+                {
+                    candidates.Sort((a, b) => a.value.CompareTo(b.value));
+                    result = ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(candidates[RoR2Application.rng.RangeInt(0, candidates.Count)]).itemIndex);
+                }
+                if (result)
+                {
+                    inventory.RemoveItemPermanent(taken);
+                    inventory.GiveItemPermanent(result);
+                }
+            }
+        }
+
+        /// <summary>The void clover acts as each stage begins.</summary>
+        [SystemInitializer]
+        private static void InitCloverVoidUpgrades() => Stage.onServerStageBegin += stage =>
+        {
+            foreach (CharacterMaster master in FindObjectsOfType<CharacterMaster>())
+                if (master.inventory && master.inventory.GetItemCountEffective(RoR2Content.Items.CloverVoid) > 0) master.TryCloverVoidUpgrades();
+        };
 
         internal void OnBodyStart(CharacterBody body) => onBodyStart?.Invoke(body);
     }
@@ -58,11 +91,9 @@ namespace RoR2
 
         public BodyFlags bodyFlags;
         public HullClassification hullClassification;
-        public bool isChampion, isPlayerControlled, wasLucky;
+        public bool isChampion, isElite, isPlayerControlled, wasLucky;
         public CharacterMaster master;
         private readonly Dictionary<BuffIndex, int> _buffs = new Dictionary<BuffIndex, int>();
-
-        public bool isElite => false;
 
         private void Start()
         {
@@ -246,7 +277,22 @@ namespace RoR2
             public static PickupDropTable dtSonorousEchoPath;
         }
 
-        public void OnCharacterDeath(DamageReport damageReport) => throw new NotImplementedException();
+        public void OnCharacterDeath(DamageReport damageReport)
+        {
+            CharacterBody victimBody = damageReport.victimBody;
+            Inventory inventory = damageReport.attackerBody ? damageReport.attackerBody.inventory : null;
+            if (victimBody && inventory)
+            {
+                // Sonorous whispers: an elite or champion kill may drop an item.
+                int dropChanceOnKillCount = inventory.GetItemCountEffective(DLC2Content.Items.ItemDropChanceOnKill);
+                if (dropChanceOnKillCount > 0 && (victimBody.isElite || victimBody.isChampion))
+                {
+                    if (Util.CheckRoll(victimBody.isChampion ? 100f : 4f + dropChanceOnKillCount, damageReport.attackerMaster))
+                        PickupDropletController.CreatePickupDroplet(CommonAssets.dtSonorousEchoPath.GeneratePickup(Run.instance.treasureRng),
+                            victimBody.transform.position + Vector3.up * 1.5f, Vector3.up * 20f + UnityEngine.Random.onUnitSphere * 2f);
+                }
+            }
+        }
 
         internal static void RaiseDeath(DamageReport report) => onCharacterDeathGlobal?.Invoke(report);
     }
