@@ -21,7 +21,11 @@ namespace RoRGauntlet.Example
             Engine.Attach();
             RoR2.RoR2Application.Boot();
             Register("com.bepis.r2api.items", typeof(R2API.ItemAPI));
-            if (properSave) Register("com.KingEnderBrine.ProperSave", typeof(ProperSave.SaveFile));
+            if (properSave)
+            {
+                Register("com.KingEnderBrine.ProperSave", typeof(ProperSave.SaveFile));
+                UnityEngine.Object.DontDestroyOnLoad(new GameObject("ProperSave", typeof(ProperSave.ProperSavePlugin)));
+            }
             if (debugToolkit)
             {
                 Register("iHarbHD.DebugToolkit", typeof(DebugToolkit.Code.MacroSystem));

@@ -9,6 +9,7 @@ using UnityEngine;
 
 namespace ProperSave.Data
 {
+    /// <summary>A mod's saved value, with the type it is restored as.</summary>
     public class ModdedData
     {
         public string ObjectType;
@@ -18,30 +19,153 @@ namespace ProperSave.Data
     public class RunData
     {
         public string sceneName;
+        public ulong seed;
+        public int stageClearCount;
+        public ulong[] rng = Array.Empty<ulong>();
+    }
+
+    /// <summary>A player's items in the order they were acquired, and stats.</summary>
+    public class PlayerData
+    {
+        public List<ItemIndex> items = new List<ItemIndex>();
+        public List<int> counts = new List<int>();
+        public double[] stats = Array.Empty<double>();
     }
 }
 
 namespace ProperSave
 {
+    using System.IO;
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
     using ProperSave.Data;
+    using RoR2.Stats;
 
+    /// <summary>The run saved as a stage starts: its random streams, the players, and what other
+    /// mods add to it.</summary>
     public class SaveFile
     {
         public static event Action<Dictionary<string, object>> OnGatherSaveData;
+        internal static readonly string path = Path.Combine("ProperSave", "Saves", "save.json");
 
         public RunData RunData = new RunData();
+        public List<PlayerData> PlayersData = new List<PlayerData>();
         public Dictionary<string, ModdedData> ModdedData = new Dictionary<string, ModdedData>();
-        public List<object> PlayersData = new List<object>();
 
         public T GetModdedData<T>(string key) => (T)ModdedData[key].Value;
 
-        public void LoadPlayers() => throw new NotImplementedException();
+        private static ulong[] States(params Xoroshiro128Plus[] rngs) => rngs.SelectMany(r => new[] { r.state0, r.state1 }).ToArray();
+
+        internal static void Save(Stage stage)
+        {
+            Run run = Run.instance;
+            if (!run) return;
+            var save = new SaveFile { RunData = { sceneName = stage.sceneDef.cachedName, seed = run.seed, stageClearCount = run.stageClearCount, rng = States(run.runRNG, run.nextStageRng, run.stageRngGenerator) } };
+            foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances)
+            {
+                Inventory inventory = player.master.inventory;
+                double[] stats = player.master.GetComponent<PlayerStatsComponent>().currentStats.fields.Select(f => f.value).ToArray();
+                // Loading the stage counts its visit again.
+                stats[(int)PerStageStatDef.totalTimesVisited.FindStatDef(save.RunData.sceneName).index]--;
+                save.PlayersData.Add(new PlayerData { items = inventory.itemAcquisitionOrder.ToList(), counts = inventory.itemAcquisitionOrder.Select(inventory.GetItemCountPermanent).ToList(), stats = stats });
+            }
+            var data = new Dictionary<string, object>();
+            OnGatherSaveData?.Invoke(data);
+            foreach (KeyValuePair<string, object> entry in data)
+                save.ModdedData[entry.Key] = new ModdedData { ObjectType = entry.Value?.GetType().AssemblyQualifiedName, Value = entry.Value };
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, JsonConvert.SerializeObject(save));
+        }
+
+        internal static SaveFile Read()
+        {
+            var save = JsonConvert.DeserializeObject<SaveFile>(File.ReadAllText(path));
+            foreach (ModdedData data in save.ModdedData.Values)
+                data.Value = (data.Value as JToken)?.ToObject(Type.GetType(data.ObjectType));
+            return save;
+        }
+
+        /// <summary>Gives the players back their items and stats.</summary>
+        public void LoadPlayers()
+        {
+            for (int i = 0; i < PlayersData.Count && i < PlayerCharacterMasterController.instances.Count; i++)
+            {
+                CharacterMaster master = PlayerCharacterMasterController.instances[i].master;
+                foreach (ItemIndex item in master.inventory.itemAcquisitionOrder.ToArray()) master.inventory.ResetItemPermanent(item);
+                for (int j = 0; j < PlayersData[i].items.Count; j++) master.inventory.GiveItemPermanent(PlayersData[i].items[j], PlayersData[i].counts[j]);
+                StatSheet sheet = master.GetComponent<PlayerStatsComponent>().currentStats;
+                sheet.fields = PlayersData[i].stats.Select(v => new StatField { value = v }).ToArray();
+            }
+        }
+
+        internal void LoadRun(Run run)
+        {
+            run.seed = RunData.seed;
+            run.stageClearCount = RunData.stageClearCount;
+            Xoroshiro128Plus[] rngs = { run.runRNG, run.nextStageRng, run.stageRngGenerator };
+            for (int i = 0; i < rngs.Length; i++)
+            {
+                rngs[i].state0 = RunData.rng[2 * i];
+                rngs[i].state1 = RunData.rng[2 * i + 1];
+            }
+        }
     }
 
+    /// <summary>The lobby's continue button starts the saved run: the run takes back its state as it
+    /// starts and goes to the saved stage.</summary>
     public static class Loading
     {
         public static event Action<SaveFile> OnLoadingStarted;
         public static SaveFile CurrentSave { get; private set; }
+        private static bool _starting;
+
+        internal static void Init()
+        {
+            Stage.onServerStageBegin += SaveFile.Save;
+            Run.onRunStartGlobal += run =>
+            {
+                if (!_starting) return;
+                CurrentSave.LoadRun(run);
+                if (CurrentSave.PlayersData.Count > 0) CurrentSave.LoadPlayers();
+                CurrentSave.PlayersData.Clear();
+            };
+            Run.onRunDestroyGlobal += _ => CurrentSave = null;
+            On.RoR2.Run.PickNextStageScene += (orig, run, choices) =>
+            {
+                if (!_starting)
+                {
+                    orig(run, choices);
+                    return;
+                }
+                _starting = false;
+                run.nextStageScene = SceneCatalog.GetSceneDefFromSceneName(CurrentSave.RunData.sceneName);
+            };
+        }
+
+        internal static void Load()
+        {
+            CurrentSave = SaveFile.Read();
+            _starting = true;
+            OnLoadingStarted?.Invoke(CurrentSave);
+            PreGameController.instance.StartRun();
+        }
+    }
+
+    /// <summary>The mod's object: hooks the game in and adds the continue button to the lobby when a
+    /// save exists.</summary>
+    public class ProperSavePlugin : MonoBehaviour
+    {
+        private GameObject _continueButton;
+
+        private void Awake() => Loading.Init();
+
+        private void Update()
+        {
+            if (!PreGameController.instance || _continueButton || !File.Exists(SaveFile.path)) return;
+            _continueButton = new GameObject("ContinueButton", typeof(RectTransform), typeof(UnityEngine.UI.Button));
+            _continueButton.transform.SetParent(PreGameController.instance.transform);
+            _continueButton.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(Loading.Load);
+        }
     }
 }
 
