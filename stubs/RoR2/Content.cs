@@ -281,6 +281,7 @@ namespace RoR2
         {
             public static ItemDef ItemDropChanceOnKill;
             public static ItemDef LowerPricedChests;
+            public static ItemDef ExtraShrineItem;
         }
     }
 

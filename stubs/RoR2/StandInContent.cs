@@ -46,6 +46,7 @@ namespace RoR2
             RegisterLazarus();
             RegisterDLC2();
             RegisterDLC3();
+            RegisterSeeded();
         }
 
         private static void RegisterItems()
