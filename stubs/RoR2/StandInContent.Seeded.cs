@@ -1,7 +1,5 @@
-// Stand-in for the game's content behind the seeded rolls: the chance doll, the sonorous whispers
-// drop table, and each master prefab's reference to its own inventory.
-using RoR2.ContentManagement;
-using UnityEngine;
+// Stand-in for the game's content behind the seeded rolls: the chance doll and the sonorous whispers
+// drop table.
 
 namespace RoR2
 {
@@ -16,8 +14,6 @@ namespace RoR2
                 t.tier2Weight = 0.2f;
                 t.tier3Weight = 0.05f;
             });
-            foreach (GameObject master in ContentManager.masterPrefabs)
-                master.GetComponent<CharacterMaster>().inventory = master.GetComponent<Inventory>();
         }
     }
 }

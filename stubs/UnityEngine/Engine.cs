@@ -324,8 +324,15 @@ namespace UnityEngine
         {
             for (Type t = type; t != typeof(Component) && t != typeof(MonoBehaviour) && t != typeof(Transform); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && !f.IsInitOnly) yield return f;
+                    if (!f.IsNotSerialized && !f.IsInitOnly && Serialized(f.FieldType)) yield return f;
         }
+
+        /// <summary>What Unity serializes, and so copies: values, strings, structs, Unity objects,
+        /// [Serializable] classes, UnityEvents, and arrays or lists of those. Other classes (a plain
+        /// runtime object, a delegate, a dictionary) keep what the clone's constructor made.</summary>
+        private static bool Serialized(Type t) =>
+            t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || typeof(Events.UnityEventBase).IsAssignableFrom(t)
+            || (t.IsArray ? Serialized(t.GetElementType()) : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? Serialized(t.GetGenericArguments()[0]) : t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t));
 
         private static object Remap(object value, Dictionary<Object, Object> map)
         {
@@ -335,11 +342,14 @@ namespace UnityEngine
                     return mapped;
                 case Events.UnityEventBase e:
                     return Activator.CreateInstance(e.GetType());
-                case Object[] array:
-                    var copy = (Object[])array.Clone();
-                    for (int i = 0; i < copy.Length; i++)
-                        if (copy[i] is Object o2 && map.TryGetValue(o2, out Object m)) copy[i] = m;
+                case Array array:
+                    var copy = (Array)array.Clone();
+                    for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map), i);
                     return copy;
+                case System.Collections.IList list when value.GetType().IsGenericType:
+                    var listCopy = (System.Collections.IList)Activator.CreateInstance(value.GetType());
+                    foreach (object item in list) listCopy.Add(Remap(item, map));
+                    return listCopy;
                 default:
                     return value;
             }
