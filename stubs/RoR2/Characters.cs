@@ -342,6 +342,12 @@ namespace RoR2
 
         public void OnCharacterDeath(DamageReport damageReport)
         {
+            // Ghor's Tome: each one the killer holds gives a 4% chance of a pack of money.
+            CharacterMaster attackerMaster = damageReport.attackerMaster;
+            int tomes = attackerMaster && attackerMaster.inventory ? attackerMaster.inventory.GetItemCountEffective(RoR2Content.Items.BonusGoldPackOnKill) : 0;
+            if (tomes > 0 && Util.CheckRoll(4f * tomes, attackerMaster))
+                Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/NetworkedObjects/BonusMoneyPack"), damageReport.damageInfo.position, Quaternion.identity);
+
             CharacterBody victimBody = damageReport.victimBody;
             Inventory inventory = damageReport.attackerBody ? damageReport.attackerBody.inventory : null;
             if (victimBody && inventory)

@@ -267,6 +267,7 @@ namespace RoR2
         {
             public static ItemDef LunarTrinket, BonusGoldPackOnKill, Syringe, Hoof, Tooth, Crowbar, ScrapWhite, PriorityScrapWhite,
                 Feather, Infusion, Missile, ScrapGreen, Behemoth, ExtraLife, Clover, ScrapRed, Knurl, CloverVoid;
+            public static ItemDef RandomlyLunar;
         }
 
         public static class Buffs

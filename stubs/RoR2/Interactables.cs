@@ -211,11 +211,15 @@ namespace RoR2
         public MultiShopController serverMultiShopController;
         public Xoroshiro128Plus rng;
 
+        /// <summary>A terminal with a drop table of its own (not filled by a multi-shop) draws its pickup.</summary>
         private void Start()
         {
-            if (NetworkServer.active) rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+            if (!NetworkServer.active) return;
+            rng = new Xoroshiro128Plus(Run.instance.treasureRng.nextUlong);
+            if (dropTable && !pickup.isValid) SetPickup(dropTable.GeneratePickup(rng), hidden);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetPickup(UniquePickup newPickup, bool newHidden)
         {
             pickup = newPickup;
@@ -223,6 +227,7 @@ namespace RoR2
         }
 
         /// <summary>The bought terminal drops what it holds.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropPickup()
         {
             hasBeenPurchased = true;
@@ -318,7 +323,14 @@ namespace RoR2
             foreach (PortalSpawner spawner in GetComponents<PortalSpawner>()) spawner.SpawnPortal();
         }
 
-        public void DropRewards() => throw new NotImplementedException();
+        /// <summary>The drained shrine pays a green item per player, thrown out from a random angle.</summary>
+        public void DropRewards()
+        {
+            int count = Math.Max(1, PlayerCharacterMasterController.instances.Count);
+            float angle = UnityEngine.Random.Range(0, 360);
+            for (int i = 0; i < count; i++)
+                PickupDropletController.CreatePickupDroplet(new UniquePickup(rng.NextElementUniform(Run.instance.availableTier2DropList)), transform.position, BossGroup.DropVelocity(angle + 360f * i / count));
+        }
     }
 
     public class SpawnCard : ScriptableObject
@@ -411,7 +423,21 @@ namespace RoR2
         /// <summary>The boss rewards follow the run's boss reward stream.</summary>
         private void Awake() => rng = new Xoroshiro128Plus(Run.instance.bossRewardRng.nextUlong);
 
-        public void DropRewards() => throw new NotImplementedException();
+        /// <summary>A reward per player from the drop table (a green item without one), thrown out
+        /// around the group from a random angle.</summary>
+        public void DropRewards()
+        {
+            int count = Math.Max(1, PlayerCharacterMasterController.instances.Count);
+            float angle = UnityEngine.Random.Range(0, 360);
+            for (int i = 0; i < count; i++)
+            {
+                UniquePickup pickup = dropTable ? dropTable.GeneratePickup(rng) : new UniquePickup(rng.NextElementUniform(Run.instance.availableTier2DropList));
+                PickupDropletController.CreatePickupDroplet(pickup, transform.position, DropVelocity(angle + 360f * i / count));
+            }
+        }
+
+        /// <summary>Up and outwards, the angle in degrees around the vertical.</summary>
+        internal static Vector3 DropVelocity(float angle) => new Vector3(5f * (float)Math.Sin(angle * Math.PI / 180), 20f, 5f * (float)Math.Cos(angle * Math.PI / 180));
     }
 
     public class TeleporterInteraction : NetworkBehaviour
@@ -641,11 +667,26 @@ namespace RoR2.PointOfInterest
 
 namespace RoR2.Items
 {
+    /// <summary>Eulogy Zero: each one the players hold gives a pickup that is not lunar a 5% chance
+    /// to become one of the run's lunar drops.</summary>
     public static class RandomlyLunarUtils
     {
-        public static UniquePickup CheckForLunarReplacement(UniquePickup pickup, Xoroshiro128Plus rng) => throw new NotImplementedException();
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static UniquePickup CheckForLunarReplacement(UniquePickup pickup, Xoroshiro128Plus rng) => pickup.WithPickupIndex(Replace(pickup.pickupIndex, rng));
 
-        public static void CheckForLunarReplacementUniqueArray(PickupIndex[] pickupIndices, Xoroshiro128Plus rng) => throw new NotImplementedException();
+        public static void CheckForLunarReplacementUniqueArray(PickupIndex[] pickupIndices, Xoroshiro128Plus rng)
+        {
+            for (int i = 0; i < pickupIndices.Length; i++) pickupIndices[i] = Replace(pickupIndices[i], rng);
+        }
+
+        private static PickupIndex Replace(PickupIndex pickupIndex, Xoroshiro128Plus rng)
+        {
+            int count = PlayerCharacterMasterController.instances.Sum(p => p.master.inventory.GetItemCountEffective(RoR2Content.Items.RandomlyLunar));
+            PickupDef def = PickupCatalog.GetPickupDef(pickupIndex);
+            List<PickupIndex> lunar = Run.instance.availableLunarCombinedDropList;
+            if (count == 0 || def == null || def.itemTier == ItemTier.Lunar || EquipmentCatalog.GetEquipmentDef(def.equipmentIndex)?.isLunar == true || lunar.Count == 0) return pickupIndex;
+            return rng.nextNormalizedFloat < 0.05f * count ? rng.NextElementUniform(lunar) : pickupIndex;
+        }
     }
 }
 
@@ -655,9 +696,28 @@ namespace RoR2.Artifacts
     {
         public static Xoroshiro128Plus serverInitialEquipmentRng, serverActivationEquipmentRng;
 
-        public static EquipmentIndex GetRandomEquipment(Xoroshiro128Plus rng, int offset) => throw new NotImplementedException();
+        /// <summary>Both streams follow the run's seed.</summary>
+        [SystemInitializer]
+        private static void Init() => Run.onRunStartGlobal += run =>
+        {
+            var generator = new Xoroshiro128Plus(run.seed);
+            serverInitialEquipmentRng = new Xoroshiro128Plus(generator.nextUlong);
+            serverActivationEquipmentRng = new Xoroshiro128Plus(generator.nextUlong);
+        };
 
-        public static void TriggerEnigmaServer(EquipmentSlot equipmentSlot, EquipmentIndex equipmentIndex, in EquipmentLocation location) => throw new NotImplementedException();
+        /// <summary>An equipment of the Enigma list: a draw moved along the list by the offset.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static EquipmentIndex GetRandomEquipment(Xoroshiro128Plus rng, int offset)
+        {
+            List<EquipmentIndex> list = EquipmentCatalog.enigmaEquipmentList;
+            return list[(rng.RangeInt(0, list.Count) + offset) % list.Count];
+        }
+
+        /// <summary>Using equipment under Enigma swaps it for one drawn from the activation stream,
+        /// moved past the one used.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TriggerEnigmaServer(EquipmentSlot equipmentSlot, EquipmentIndex equipmentIndex, in EquipmentLocation location) =>
+            equipmentSlot.characterBody.inventory.SetEquipmentIndex(GetRandomEquipment(serverActivationEquipmentRng, (int)equipmentIndex + 1));
     }
 }
 

@@ -161,6 +161,7 @@ namespace RoR2
             else ForceChoice(mustInclude, mustExclude, choice);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void GenerateStageRNG()
         {
             stageRng = new Xoroshiro128Plus(stageRngGenerator.nextUlong);
@@ -169,19 +170,22 @@ namespace RoR2
             spawnRng = new Xoroshiro128Plus(stageRng.nextUlong);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void PickNextStageScene(WeightedSelection<SceneDef> choices)
         {
             if (choices.Count > 0) nextStageScene = choices.Evaluate(nextStageRng.nextNormalizedFloat);
         }
 
-        /// <summary>The stage is cleared: the next one gets its own streams and is loaded.</summary>
+        /// <summary>The stage is left: a cleared stage counts (a hidden realm does not), the next one
+        /// gets its own streams and is loaded.</summary>
         public virtual void AdvanceStage(SceneDef nextScene)
         {
-            stageClearCount++;
+            if (Stage.instance && Stage.instance.sceneDef && Stage.instance.sceneDef.sceneType == SceneType.Stage) stageClearCount++;
             GenerateStageRNG();
             Stage.Load(nextScene);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RefreshLunarCombinedDropList()
         {
             availableLunarCombinedDropList.Clear();

@@ -69,8 +69,8 @@ namespace RoR2
         public float gameOverCheckTimerDuration = 0.25f;
         private float _gameOverCheckTimer;
 
-        /// <summary>Stand-in only: the run loads the stage's scene, with its teleporter, and counts
-        /// the visit in every player's stats.</summary>
+        /// <summary>Stand-in only: the run loads the stage's scene, with its teleporter and the
+        /// scene's own objects, and counts the visit in every player's stats.</summary>
         public static Stage Load(SceneDef scene)
         {
             SceneCatalog.mostRecentSceneDef = scene;
@@ -81,6 +81,8 @@ namespace RoR2
             stage.sceneDef = scene;
             new GameObject("Teleporter1", typeof(TeleporterInteraction), typeof(SceneExitController), typeof(BossGroup));
             new GameObject("RunTimer", typeof(UI.TimerText), typeof(UI.RunTimerUIController));
+            if (Content.sceneObjects.TryGetValue(scene.cachedName, out GameObject[] prefabs))
+                foreach (GameObject prefab in prefabs) Instantiate(prefab).name = prefab.name;
             return stage;
         }
 
@@ -115,22 +117,19 @@ namespace RoR2
         public bool useRunNextStageScene = true, isAlternatePath;
         public SceneDef destinationScene;
 
-        /// <summary>Leaves the stage: for the run's next stage, picked from the current scene's
-        /// destinations, or for this exit's own destination.</summary>
+        /// <summary>Leaves the stage: the run picks the stage after this scene from its destinations
+        /// (a hidden realm has none, so the pick made before it stands), then goes there or to this
+        /// exit's own destination.</summary>
         public void Begin()
         {
             Run run = Run.instance;
-            if (useRunNextStageScene || !destinationScene)
+            if (SceneCatalog.mostRecentSceneDef?.destinationsGroup)
             {
                 var choices = new WeightedSelection<SceneDef>();
-                SceneCatalog.mostRecentSceneDef?.destinationsGroup?.AddToWeightedSelection(choices);
+                SceneCatalog.mostRecentSceneDef.destinationsGroup.AddToWeightedSelection(choices);
                 run.PickNextStageScene(choices);
-                run.AdvanceStage(run.nextStageScene);
             }
-            else
-            {
-                run.AdvanceStage(destinationScene);
-            }
+            run.AdvanceStage(useRunNextStageScene || !destinationScene ? run.nextStageScene : destinationScene);
         }
     }
 

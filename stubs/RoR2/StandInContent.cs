@@ -47,6 +47,7 @@ namespace RoR2
             RegisterDLC2();
             RegisterDLC3();
             RegisterSeeded();
+            RegisterRun();
         }
 
         private static void RegisterItems()
