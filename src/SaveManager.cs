@@ -96,9 +96,9 @@ namespace RoRGauntlet
             {
                 SceneDef scene = SceneCatalog.GetSceneDefFromSceneName(save.RunData.sceneName);
                 On.RoR2.Run.GenerateStageRNG -= generateStageRng;
-                // Stage orders of 0 or below, or above 6, are hidden realms, as in StageRNG's stage
-                // advance: their rng is generated from the scene instead of the normal path.
-                if (scene != null && (scene.stageOrder <= 0 || 6 < scene.stageOrder))
+                // Stage orders below 0 or above 6 are treated as hidden realms, whose rng is
+                // generated from the scene instead of the normal path.
+                if (scene != null && (scene.stageOrder < 0 || 6 < scene.stageOrder))
                 {
                     Loading.CurrentSave.LoadPlayers();
                     Loading.CurrentSave.PlayersData.Clear();

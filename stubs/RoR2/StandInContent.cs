@@ -196,7 +196,7 @@ namespace RoR2
             dlc2[1].destinationsGroup = dlc2[2].destinationsGroup = groups[3];
             foreach (SceneDef scene in dlc2) Asset($"RoR2/DLC2/{scene.cachedName}/{scene.cachedName}.asset", () => scene);
             foreach (string hidden in new[] { "bazaar", "arena", "goldshores", "mysteryspace", "solusweb", "computationalexchange" })
-                Scene(hidden, 0, SceneType.Intermission);
+                Scene(hidden, -1, SceneType.Intermission);
             Scene("moon2", 6);
             SceneCatalog.allSceneDefs = scenes.ToArray();
         }
