@@ -375,14 +375,8 @@ namespace RoR2
     {
     }
 
-    public enum ItemDisplayRuleType
-    {
-        ParentedPrefab,
-    }
-
     public struct ItemDisplayRule
     {
-        public ItemDisplayRuleType ruleType;
         public GameObject followerPrefab;
         public AssetReferenceGameObject followerPrefabAddress;
         public string childName;

@@ -84,14 +84,10 @@ namespace RoR2
 
         public ulong nextUlong => Next();
         public int nextInt => (int)Next();
-        public uint nextUint => (uint)Next();
-        public bool nextBool => (Next() & 1) == 1;
         public float nextNormalizedFloat => (Next() >> 40) * (1f / (1 << 24));
 
         /// <summary>Upper bound exclusive.</summary>
         public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(Next() % (ulong)(maxExclusive - minInclusive));
-
-        public float RangeFloat(float minInclusive, float maxInclusive) => minInclusive + nextNormalizedFloat * (maxInclusive - minInclusive);
 
         public T NextElementUniform<T>(IList<T> list) => list[RangeInt(0, list.Count)];
 
@@ -224,8 +220,6 @@ namespace RoR2
         public int? TryGetArgInt(int index) => index < Count && int.TryParse(userArgs[index], out int v) ? v : (int?)null;
 
         public ulong GetArgULong(int index) => index < Count && ulong.TryParse(userArgs[index], out ulong v) ? v : throw new ConCommandException($"Argument {index} must be an unsigned integer.");
-
-        public bool GetArgBool(int index) => GetArgInt(index) != 0;
     }
 
     /// <summary>The game console: registered commands run by name; an argument error is logged.</summary>

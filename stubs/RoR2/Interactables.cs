@@ -476,8 +476,6 @@ namespace RoR2
         public int _numRequiredBatteries;
         public GameObject[] batteryHolders = new GameObject[4];
 
-        public int numRequiredBatteries => _numRequiredBatteries;
-
         /// <summary>Every pillar on the moon must be charged.</summary>
         private void Awake() => _numRequiredBatteries = batteryHolders.Length;
     }

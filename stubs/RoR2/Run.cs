@@ -36,7 +36,6 @@ namespace RoR2
         }
 
         public int stageClearCountInCurrentLoop => stageClearCount % 5;
-        public int loopClearCount => stageClearCount / 5;
 
         public struct FixedTimeStamp
         {
@@ -46,7 +45,6 @@ namespace RoR2
 
             public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : Time.fixedTime);
             public static readonly FixedTimeStamp negativeInfinity = new FixedTimeStamp(float.NegativeInfinity);
-            public static readonly FixedTimeStamp positiveInfinity = new FixedTimeStamp(float.PositiveInfinity);
             public bool isInfinity => float.IsInfinity(t);
 
             public static bool operator >(FixedTimeStamp a, FixedTimeStamp b) => a.t > b.t;

@@ -57,7 +57,6 @@ namespace RoR2
 
         public static SceneDef GetSceneDefFromSceneName(string sceneName) => allSceneDefs.FirstOrDefault(s => s.cachedName == sceneName);
         public static SceneIndex FindSceneIndex(string sceneName) => GetSceneDefFromSceneName(sceneName)?.sceneDefIndex ?? SceneIndex.Invalid;
-        public static SceneDef GetSceneDef(SceneIndex index) => allSceneDefs.GetSafe((int)index);
     }
 
     public class Stage : NetworkBehaviour
@@ -173,7 +172,6 @@ namespace RoR2.Stats
             return def;
         }
 
-        public static int statCount => all.Count;
         public static readonly StatDef totalTimeAlive = Register("totalTimeAlive");
     }
 

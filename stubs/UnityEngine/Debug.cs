@@ -21,7 +21,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static bool IsLoggingEnabled() => true;
 
         private static void Write(LogType type, object message) => Console.WriteLine($"[{type}: Unity] {message}");
@@ -33,14 +32,11 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = Engine.FrameTime;
         public static float fixedDeltaTime => Engine.FrameTime;
         public static float fixedTime => time;
-        public static float unscaledTime => time;
     }
 
     public static class Application
     {
         private static readonly HttpClient browser = new HttpClient();
-
-        public static bool isPlaying => true;
 
         /// <summary>Does what a browser does with the URL: a GET, in the background.</summary>
         public static void OpenURL(string url)

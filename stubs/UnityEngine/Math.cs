@@ -130,7 +130,6 @@ namespace UnityEngine
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Clamp(float v, float min, float max) => Math.Min(Math.Max(v, min), max);
         public static int Clamp(int v, int min, int max) => Math.Min(Math.Max(v, min), max);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
     }
 
     public static class Random

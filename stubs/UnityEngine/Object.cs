@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => base.GetHashCode();
 
-        public int GetInstanceID() => base.GetHashCode();
-
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         public static void Destroy(Object obj)
@@ -193,8 +191,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
         public void StopAllCoroutines() => Engine.coroutines.RemoveAll(c => c.owner == this);
-
-        public void StopCoroutine(Coroutine routine) => Engine.coroutines.Remove(routine);
     }
 
     public class ScriptableObject : Object
@@ -231,7 +227,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent ? _parent.root : this;
-        public int childCount => children.Count;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -255,8 +250,6 @@ namespace UnityEngine
             _parent.children.Remove(this);
             _parent.children.Insert(Math.Min(Math.Max(index, 0), _parent.children.Count), this);
         }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
