@@ -29,9 +29,26 @@ namespace RoRGauntlet.Tests
                 Assert.Equal(new Vector3(3, 507, 4), brother.transform.position);
                 Assert.Equal(467, larva.transform.position.y);
                 Assert.Equal(480, low.transform.position.y); // started below the arena: not contained
+
+                Main.instance.DisableGauntlet();
+                Engine.Frame();
+                GameObject off = Spawn("RoR2/Base/Brother/BrotherBody.prefab", 500);
+                Main.instance.EnableGauntlet();
+                GameObject on = Spawn("RoR2/Base/Brother/BrotherBody.prefab", 500);
+                off.transform.position = on.transform.position = new Vector3(3, 480, 4);
+                Engine.Frame();
+                Assert.Equal(480, off.transform.position.y);
+                Assert.Equal(507, on.transform.position.y);
+
+                SceneManager.LoadScene("golemplains");
+                GameObject elsewhere = Spawn("RoR2/Base/Brother/BrotherBody.prefab", 500);
+                elsewhere.transform.position = new Vector3(3, 480, 4);
+                Engine.Frame();
+                Assert.Equal(480, elsewhere.transform.position.y);
             }
             finally
             {
+                Main.instance.EnableGauntlet();
                 MainMenuController.ShowTitleScreen();
             }
         }
