@@ -85,7 +85,6 @@ namespace RoR2
             foreach (string name in new[] { "DLC1", "DLC2", "DLC3" })
             {
                 EntitlementDef entitlement = Def<EntitlementDef>("entitlement" + name);
-                EntitlementManager.networkUserEntitlementTracker.owned.Add(entitlement);
                 ContentManager.expansionDefs.Add(Def<ExpansionDef>(name, e =>
                 {
                     e.requiredEntitlement = entitlement;

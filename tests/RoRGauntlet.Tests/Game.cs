@@ -3,6 +3,8 @@ using System.IO;
 using System.Text;
 using RaceServer;
 using RoR2;
+using RoR2.EntitlementManagement;
+using RoR2.ExpansionManagement;
 using RoR2.UI.MainMenu;
 using RoRGauntlet.Example;
 using UnityEngine;
@@ -23,6 +25,9 @@ namespace RoRGauntlet.Tests
             if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
             System.Console.SetOut(TextWriter.Synchronized(new Tee(System.Console.Out)));
             Host.Start(properSave: true, debugToolkit: true, scrollableLobbyUI: true);
+            // No expansion is owned until bought; the tests own them all.
+            foreach (ExpansionDef expansion in ExpansionCatalog.expansionDefs)
+                EntitlementManager.networkUserEntitlementTracker.owned.Add(expansion.requiredEntitlement);
         }
 
         /// <summary>Where the output stands now, to read what comes after it.</summary>

@@ -116,13 +116,14 @@ namespace RoRGauntlet.Tests
         }
 
         [Fact]
-        public void J13_AnyForcesNoDifficultyAndAnExpansionNoOneOwnsStaysAsTheGameChose()
+        public void J13_AnyForcesNoDifficultyAndAnExpansionNoOneOwnsStaysOff()
         {
-            // Loadout 2: every expansion on, Command; Devotion needs the first expansion.
-            ExpansionDef first = ExpansionCatalog.expansionDefs[0];
-            var tracker = EntitlementManager.networkUserEntitlementTracker;
+            // Loadout 2: every expansion on, Command; Devotion needs the first expansion. No
+            // expansion is owned, as in the host example.
+            var owned = EntitlementManager.networkUserEntitlementTracker.owned;
+            EntitlementDef[] bought = owned.ToArray();
             Main.DifficultySelect.Value = "Any";
-            tracker.owned.Remove(first.requiredEntitlement);
+            owned.Clear();
             try
             {
                 Hub.Join("OPEN1");
@@ -131,15 +132,15 @@ namespace RoRGauntlet.Tests
                 Run run = Start(2);
 
                 Assert.Equal("Normal", Choice(run, "Difficulty"));
-                Assert.Equal(new[] { "Off", "On", "On" }, ExpansionCatalog.expansionDefs.Select(e => Choice(run, e.enabledChoice.ruleDef.globalName)));
+                Assert.All(ExpansionCatalog.expansionDefs, e => Assert.Equal("Off", Choice(run, e.enabledChoice.ruleDef.globalName)));
                 Assert.Equal("On", Choice(run, "Artifacts.Command"));
                 Assert.Equal("Off", Choice(run, "Artifacts.Devotion"));
-                Assert.Equal(2, Game.Since(mark).Split("Missing entitlement for required expansion.").Length - 1);
+                Assert.Equal(4, Game.Since(mark).Split("Missing entitlement for required expansion.").Length - 1);
             }
             finally
             {
                 Main.DifficultySelect.Value = "Eclipse8";
-                tracker.owned.Add(first.requiredEntitlement);
+                owned.UnionWith(bought);
             }
         }
     }
