@@ -21,7 +21,7 @@ namespace ProperSave.Data
 
     public class RunData
     {
-        public string sceneName;
+        public string sceneName, nextSceneName;
         public ulong seed;
         public int stageClearCount;
         public ulong[] rng = Array.Empty<ulong>();
@@ -57,13 +57,22 @@ namespace ProperSave
 
         public T GetModdedData<T>(string key) => (T)ModdedData[key].Value;
 
+        // The stage generator that drew the streams of the stage being entered, and its state before.
+        private static (Xoroshiro128Plus generator, ulong[] state) _beforeDraw;
+
         private static ulong[] States(params Xoroshiro128Plus[] rngs) => rngs.SelectMany(r => new[] { r.state0, r.state1 }).ToArray();
 
+        internal static void BeforeDraw(Run run) => _beforeDraw = (run.stageRngGenerator, States(run.stageRngGenerator));
+
+        /// <summary>Saves the run as the stage began: a stage drawn from the run's own generator keeps
+        /// the generator as it stood before the draw, so a loaded run draws the same stage streams;
+        /// a hidden realm draws from a generator of its own and leaves the run's as it is.</summary>
         internal static void Save(Stage stage)
         {
             Run run = Run.instance;
             if (!run) return;
-            var save = new SaveFile { RunData = { sceneName = stage.sceneDef.cachedName, seed = run.seed, stageClearCount = run.stageClearCount, rng = States(run.runRNG, run.nextStageRng, run.stageRngGenerator) } };
+            ulong[] generator = _beforeDraw.generator == run.stageRngGenerator ? _beforeDraw.state : States(run.stageRngGenerator);
+            var save = new SaveFile { RunData = { sceneName = stage.sceneDef.cachedName, nextSceneName = run.nextStageScene?.cachedName, seed = run.seed, stageClearCount = run.stageClearCount, rng = States(run.runRNG, run.nextStageRng).Concat(generator).ToArray() } };
             foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances)
             {
                 Inventory inventory = player.master.inventory;
@@ -114,8 +123,9 @@ namespace ProperSave
         }
     }
 
-    /// <summary>The lobby's continue button starts the saved run: the run takes back its state as it
-    /// starts and goes to the saved stage.</summary>
+    /// <summary>The lobby's continue button starts the saved run: the run takes back its streams
+    /// before it draws the first stage's, goes to the saved stage, and from there to the stage the
+    /// saved run would have gone to.</summary>
     public static class Loading
     {
         public static event Action<SaveFile> OnLoadingStarted;
@@ -124,11 +134,20 @@ namespace ProperSave
 
         internal static void Init()
         {
-            Stage.onServerStageBegin += SaveFile.Save;
+            Stage.onServerStageBegin += stage =>
+            {
+                if (_starting) Run.instance.nextStageScene = SceneCatalog.GetSceneDefFromSceneName(CurrentSave.RunData.nextSceneName);
+                _starting = false;
+                SaveFile.Save(stage);
+            };
+            On.RoR2.Run.GenerateStageRNG += (orig, run) =>
+            {
+                SaveFile.BeforeDraw(run);
+                orig(run);
+            };
             Run.onRunStartGlobal += run =>
             {
                 if (!_starting) return;
-                CurrentSave.LoadRun(run);
                 if (CurrentSave.PlayersData.Count > 0) CurrentSave.LoadPlayers();
                 CurrentSave.PlayersData.Clear();
             };
@@ -140,7 +159,6 @@ namespace ProperSave
                     orig(run, choices);
                     return;
                 }
-                _starting = false;
                 run.nextStageScene = SceneCatalog.GetSceneDefFromSceneName(CurrentSave.RunData.sceneName);
             };
         }
@@ -150,6 +168,15 @@ namespace ProperSave
             CurrentSave = SaveFile.Read();
             _starting = true;
             OnLoadingStarted?.Invoke(CurrentSave);
+            // Added last, so it runs before the other mods' hooks on the run's first draw.
+            On.RoR2.Run.hook_GenerateStageRNG restore = null;
+            restore = (orig, run) =>
+            {
+                On.RoR2.Run.GenerateStageRNG -= restore;
+                CurrentSave.LoadRun(run);
+                orig(run);
+            };
+            On.RoR2.Run.GenerateStageRNG += restore;
             PreGameController.instance.StartRun();
         }
     }

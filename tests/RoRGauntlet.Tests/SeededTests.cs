@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using RoR2;
 using UnityEngine;
@@ -226,6 +227,15 @@ namespace RoRGauntlet.Tests
                 Assert.True(Engine.RunUntil(() => Stage.instance && Run.instance));
                 Engine.Frames(2);
             }
+            // The stage, and its streams as it begins: the game's and the plug-in's.
+            string Streams()
+            {
+                Run run = Run.instance;
+                Xoroshiro128Plus Field(Type type, string name, object of = null) => (Xoroshiro128Plus)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(of);
+                var rngs = new[] { run.stageRng, run.bossRewardRng, run.treasureRng, run.spawnRng, TeleporterInteraction.instance.rng,
+                    Field(typeof(StageRNG), "requestRng", UnityEngine.Object.FindObjectOfType<StageRNG>()), Field(typeof(DLC2), "stage"), Field(typeof(DLC2), "item") };
+                return Stage.instance.sceneDef.cachedName + string.Concat(rngs.Select(r => $" {r.state0}:{r.state1}"));
+            }
 
             // Stage one moves the lockbox and recycler streams; stage two's save is then loaded.
             Start();
@@ -234,7 +244,9 @@ namespace RoRGauntlet.Tests
             string saved = Stage.instance.sceneDef.cachedName;
             Continue();
             Assert.Equal(saved, Stage.instance.sceneDef.cachedName);
+            string[] continued = { Streams(), null };
             Exit();
+            continued[1] = Streams();
             List<PickupIndex> loaded = Play();
 
             Start();
@@ -247,20 +259,30 @@ namespace RoRGauntlet.Tests
             Chainloader.PluginInfos[properSave] = info;
             new OrderedTransformationGenerator<int>(seed + 1, new[] { 1, 2 });
             Exit();
+            Assert.Equal(continued[0], Streams());
             string save = System.IO.File.ReadAllText("ProperSave/Saves/save.json");
             Assert.DoesNotContain($"_queuedTransformations#{seed}\"", save);
             Assert.Contains($"_queuedTransformations#{seed + 1}\"", save);
             Exit();
+            Assert.Equal(continued[1], Streams());
             Assert.Equal(Play(), loaded);
 
-            // A save made in a hidden realm loads with the realm's own stage streams.
+            // A save made in a hidden realm, entered by its portal, loads with the realm's own
+            // stage streams and leaves for the stage the run would have gone to.
             Start();
-            Run.instance.AdvanceStage(SceneCatalog.GetSceneDefFromSceneName("arena"));
+            var portal = New<SceneExitController>("Portal");
+            (portal.useRunNextStageScene, portal.destinationScene) = (false, SceneCatalog.GetSceneDefFromSceneName("arena"));
+            portal.Begin();
             Engine.Frames(2);
-            ulong realm = TeleporterInteraction.instance.rng.state0;
+            string realm = Streams();
+            save = System.IO.File.ReadAllText("ProperSave/Saves/save.json");
+            Exit();
+            string after = Streams();
+            System.IO.File.WriteAllText("ProperSave/Saves/save.json", save);
             Continue();
-            Assert.Equal("arena", Stage.instance.sceneDef.cachedName);
-            Assert.Equal(realm, TeleporterInteraction.instance.rng.state0);
+            Assert.Equal(realm, Streams());
+            Exit();
+            Assert.Equal(after, Streams());
         }
     }
 }
