@@ -227,6 +227,7 @@ namespace RoRGauntlet.Tests
                 Assert.True(Engine.RunUntil(() => Stage.instance && Run.instance));
                 Engine.Frames(2);
             }
+            const string saveFile = "ProperSave/Saves/save.json";
             // The stage, and its streams as it begins: the game's and the plug-in's.
             string Streams()
             {
@@ -244,9 +245,9 @@ namespace RoRGauntlet.Tests
             string saved = Stage.instance.sceneDef.cachedName;
             Continue();
             Assert.Equal(saved, Stage.instance.sceneDef.cachedName);
-            string[] continued = { Streams(), null };
+            string continuedSaved = Streams();
             Exit();
-            continued[1] = Streams();
+            string continuedNext = Streams();
             List<PickupIndex> loaded = Play();
 
             Start();
@@ -259,12 +260,12 @@ namespace RoRGauntlet.Tests
             Chainloader.PluginInfos[properSave] = info;
             new OrderedTransformationGenerator<int>(seed + 1, new[] { 1, 2 });
             Exit();
-            Assert.Equal(continued[0], Streams());
-            string save = System.IO.File.ReadAllText("ProperSave/Saves/save.json");
+            Assert.Equal(continuedSaved, Streams());
+            string save = System.IO.File.ReadAllText(saveFile);
             Assert.DoesNotContain($"_queuedTransformations#{seed}\"", save);
             Assert.Contains($"_queuedTransformations#{seed + 1}\"", save);
             Exit();
-            Assert.Equal(continued[1], Streams());
+            Assert.Equal(continuedNext, Streams());
             Assert.Equal(Play(), loaded);
 
             // A save made in a hidden realm, entered by its portal, loads with the realm's own
@@ -275,10 +276,10 @@ namespace RoRGauntlet.Tests
             portal.Begin();
             Engine.Frames(2);
             string realm = Streams();
-            save = System.IO.File.ReadAllText("ProperSave/Saves/save.json");
+            save = System.IO.File.ReadAllText(saveFile);
             Exit();
             string after = Streams();
-            System.IO.File.WriteAllText("ProperSave/Saves/save.json", save);
+            System.IO.File.WriteAllText(saveFile, save);
             Continue();
             Assert.Equal(realm, Streams());
             Exit();
