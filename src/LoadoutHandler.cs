@@ -19,9 +19,8 @@ namespace RoRGauntlet
         public Race Race { get; private set; }
 
         /// <summary>
-        /// Loadout numbers are 1-based Ids, matching the survivor icon index + 1 set in the lobby.
-        /// Returns null when no Id matches. Race must be registered first, because Race.Loadouts is
-        /// read without a null check.
+        /// Loadout numbers are 1-based Ids, the ones the survivor icons set in the lobby.
+        /// Returns null when no Id matches, and when no race is registered.
         /// </summary>
         public Loadout GetLoadout(int loadoutNumber)
         {
@@ -29,13 +28,13 @@ namespace RoRGauntlet
             Loadout loadout = null;
             // Numbers above the loadout count skip the search. Example: with 3 loadouts, 4 is
             // rejected at once and logged as out of bounds.
-            if (loadoutNumber <= Race.Loadouts.Count)
+            if (loadoutNumber <= GetLoadouts().Count)
             {
-                loadout = Race.Loadouts.FirstOrDefault(l => l.Id == loadoutNumber);
+                loadout = GetLoadouts().FirstOrDefault(l => l.Id == loadoutNumber);
                 _log.LogDebug($"Found Loadout : {loadout}");
             }
             if (loadout == null)
-                _log.LogWarning($"`{loadoutNumber}` not found or out of bounds of {Race.Loadouts.Count} loadout(s)");
+                _log.LogWarning($"`{loadoutNumber}` not found or out of bounds of {GetLoadouts().Count} loadout(s)");
             return loadout;
         }
 

@@ -22,6 +22,12 @@ namespace RoRGauntlet
         private MonoMod.RuntimeDetour.ILHook _scrollableLobbyUIHook;
 
         internal static bool allowArtifacts = false;
+
+        /// <summary>
+        /// The loadout number of each survivor icon, in bar order; empty while no race is registered.
+        /// </summary>
+        private static readonly List<int> iconLoadoutNumbers = new List<int>();
+
         private void Start()
         {
             // dynamically hook onto ScrollableLobbyUI if is is present, important step to get full char list
@@ -132,7 +138,7 @@ namespace RoRGauntlet
             self.ForceChoice(mustInclude, mustExclude, $"Items.{DLC4Content.Items.PageDie.name}.Off");
 
             // expansions
-            var expansions = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value).Expansions;
+            var expansions = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value)?.Expansions ?? new List<bool>();
             // The loadout's expansion flags line up by index with ExpansionCatalog order. Indices
             // past the end of the list count as disabled.
             for (int i = 0; i < ExpansionCatalog.expansionDefs.Length; i++)
@@ -166,7 +172,7 @@ namespace RoRGauntlet
             }
 
             // artifacts
-            var artifacts = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value).Artifacts ?? new List<String>();
+            var artifacts = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value)?.Artifacts ?? new List<String>();
             foreach (var artifactDef in ArtifactCatalog.artifactDefs)
             {
                 if (artifacts.Contains(artifactDef.cachedName))
@@ -208,6 +214,7 @@ namespace RoRGauntlet
                 c.Emit(OpCodes.Dup);
                 c.EmitDelegate<Action<List<SurvivorDef>>>(survivors =>
                 {
+                    iconLoadoutNumbers.Clear();
                     var loadouts = LoadoutHandler.Instance.GetLoadouts();
                     // bail out
                     if (loadouts.Count == 0) return;
@@ -215,8 +222,8 @@ namespace RoRGauntlet
                     // Survivors are keyed by display token; two survivors sharing a token would
                     // make ToDictionary throw.
                     var lookup = SurvivorCatalog.allSurvivorDefs.ToDictionary(s => s.displayNameToken, s => s);
-                    // The bar shows only loadout survivors, in loadout order, so icon index i
-                    // belongs to loadout i + 1.
+                    // The bar shows only loadout survivors, in loadout order. A loadout whose
+                    // survivor is missing gets no icon, so each icon's loadout number is kept.
                     survivors.Clear();
                     foreach (var loadout in loadouts)
                     {
@@ -225,6 +232,7 @@ namespace RoRGauntlet
                         if (!lookup.TryGetValue(token, out var survivorDef)) continue;
 
                         survivors.Add(survivorDef);
+                        iconLoadoutNumbers.Add(loadout.Id);
                     }
                 });
             }
@@ -248,8 +256,9 @@ namespace RoRGauntlet
 
             controller.hgButton.onClick.AddListener(() =>
             {
-                // Icon indices are 0-based and loadout numbers 1-based.
-                Main.CurrentLoadout.Value = index + 1;
+                // Without a race the bar lists every survivor, and no icon has a loadout.
+                if (index >= iconLoadoutNumbers.Count) return;
+                Main.CurrentLoadout.Value = iconLoadoutNumbers[index];
                 var loadout = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value);
                 // Rule choices depend on the loadout, so they are recalculated before the skills
                 // are applied.
@@ -262,7 +271,7 @@ namespace RoRGauntlet
 
             void OnSelectIcon(CharacterSelectBarController.SurvivorPickInfo s)
             {
-                if (Main.CurrentLoadout.Value == index + 1)
+                if (index < iconLoadoutNumbers.Count && Main.CurrentLoadout.Value == iconLoadoutNumbers[index])
                     self.PickIcon(self.survivorIconControllers.elements[index]);
                 self.onSurvivorPicked.RemoveListener(OnSelectIcon);
             }

@@ -33,16 +33,16 @@ internal static class SetupCommands
     static void SetEnvironment(ConCommandArgs args)
     {
         LogEnv();
-        // The value is stored before validation, so an invalid name still replaces the configured
-        // environment; "dbg" is accepted though the help text lists only 'prd' and 'dev'.
+        // Only a valid name replaces the configured environment; "dbg" is accepted though the help
+        // text lists only 'prd' and 'dev'.
         var env = args.GetArgString(0).ToLower();
-        Main.EnvironmentName.Value = env;
         if (!env.Equals("prd") && !env.Equals("dev") && !env.Equals("dbg"))
         {
             Debug.LogError("Invalid environment. Use 'prd' or 'dev'");
         }
         else
         {
+            Main.EnvironmentName.Value = env;
             Debug.Log("Environment set to : " + env);
         }
     }

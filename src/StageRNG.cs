@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using MonoMod.Cil;
@@ -275,7 +276,8 @@ namespace RoRGauntlet
 
         private void StartRun(On.RoR2.Run.orig_Start orig, Run self)
         {
-            self.seed = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value).Seed;
+            // Without a loadout the run keeps the game's own seed.
+            self.seed = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value)?.Seed ?? self.seed;
             orig(self);
             stageRng = self.stageRngGenerator;
             voidboxRng = SaveManager.RNG(self.runRNG, 289);
@@ -294,7 +296,7 @@ namespace RoRGauntlet
             GalmeTor.Loadout loadout = LoadoutHandler.Instance.GetLoadout(Main.CurrentLoadout.Value);
             Log.Info($"Selecting the next stage for loadout:\n{loadout}");
 
-            var stages = loadout.Stages;
+            var stages = loadout?.Stages ?? new List<string>();
 
             var options = new WeightedSelection<SceneDef>(selection.Count);
             foreach (var opt in selection.choices)

@@ -50,13 +50,17 @@ namespace GalmeTor
                 var tcs = new TaskCompletionSource<object>();
                 var webUrl = EnvironmentService.Instance.GetEnvironment().WebUrl;
                 Application.OpenURL($"{webUrl}/authorize?callback=http://localhost:{WebService.Instance.NegotiatedPort}/");
-                WebService.Instance.SignedIn += (_, _) => { tcs.TrySetResult(null); };
+                EventHandler<UserInfo> onSignedIn = null;
+                onSignedIn = (_, _) => { WebService.Instance.SignedIn -= onSignedIn; tcs.TrySetResult(null); };
+                WebService.Instance.SignedIn += onSignedIn;
                 return tcs.Task;
             }
 
             return Task.Run(async () =>
             {
                 UserInfo userInfo = await this.InvokeSignInWeb();
+                // The listener has logged why no user came.
+                if (userInfo == null) return;
                 if (Debug.IsLoggingEnabled()) Debug.LogWarning("Received user Id from web: " + userInfo.User.Id);
                 Debug.LogWarning("Login successful: " + userInfo.User.Username);
                 var base64auth = Convert.ToBase64String(Encoding.UTF8.GetBytes(Serializer.ToJson(userInfo.Auth))).Replace("=","");
@@ -218,7 +222,7 @@ namespace GalmeTor
                 {
                     try
                     {
-                        listener.Prefixes.Add($"http://*:{port}/");
+                        listener.Prefixes.Add($"http://localhost:{port}/");
                         listener.Start();
                         hasBoundPort = true;
                         if (Debug.IsLoggingEnabled()) Debug.Log($"Listening for user on port {port}");
@@ -245,9 +249,10 @@ namespace GalmeTor
 
                     void AddResponseHeaders(HttpListenerResponse response)
                     {
-                        if (origin != null)
+                        // Compared by host, so that a name that only ends like a trusted one is not trusted.
+                        if (Uri.TryCreate(origin, UriKind.Absolute, out var originUri))
                         {
-                            if (origin.EndsWith("races.example") || origin.EndsWith("localhost"))
+                            if (originUri.Host == "races.example" || originUri.Host.EndsWith(".races.example") || originUri.Host == "localhost")
                             {
                                 response.AddHeader("Access-Control-Allow-Headers", "Authorization,Content-Type");
                                 response.AddHeader("Access-Control-Allow-Methods", "POST,OPTIONS");
@@ -270,7 +275,10 @@ namespace GalmeTor
                     {
                         using (var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                         {
-                            return JsonConvert.DeserializeObject<UserInfo>(await reader.ReadToEndAsync());
+                            var userInfo = JsonConvert.DeserializeObject<UserInfo>(await reader.ReadToEndAsync());
+                            // Answered before the listener is disposed, so the page's post succeeds.
+                            context.Response.Close();
+                            return userInfo;
                         }
                     }
                     else

@@ -30,7 +30,7 @@ namespace RoRGauntlet.Web
             {
                 try
                 {
-                    _listener.Prefixes.Add($"http://*:{port}/");
+                    _listener.Prefixes.Add($"http://localhost:{port}/");
                     _listener.Start();
                     success = true;
                     Logger.Info($"Listening for user on port {port}");
@@ -87,6 +87,8 @@ namespace RoRGauntlet.Web
             catch (Exception e)
             {
                 Logger.Error_NoCallerPrefix($"Failed to handle request {e}");
+                response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                response.OutputStream.Close();
             }
         }
 
@@ -118,6 +120,14 @@ namespace RoRGauntlet.Web
 
         private void HandleAuthorize(HttpListenerRequest request, HttpListenerResponse response)
         {
+            // A JSON body needs a CORS preflight, which only trusted origins pass, so no other web
+            // page can sign the game in.
+            if (request.ContentType?.StartsWith("application/json") != true)
+            {
+                response.StatusCode = (int)HttpStatusCode.UnsupportedMediaType;
+                response.OutputStream.Close();
+                return;
+            }
             using var reader = new StreamReader(request.InputStream,
                 request.ContentEncoding);
             var content = reader.ReadToEnd();
@@ -141,7 +151,7 @@ namespace RoRGauntlet.Web
                 return;
             }
 
-            if (_username != auth)
+            if (Main.instance.authorization != auth)
             {
                 response.StatusCode = (int)HttpStatusCode.Forbidden;
                 var bs = Encoding.UTF8.GetBytes("Authorization changed, need to re-authorize mod");
@@ -173,9 +183,10 @@ namespace RoRGauntlet.Web
         private void addCorsHeaders(HttpListenerRequest request, HttpListenerResponse response)
         {
             // Append CORS headers for allowed origins only
+            // Compared by host, so that a name that only ends like a trusted one is not trusted.
             var origin = request.Headers.Get("origin");
-            if (origin != null
-                && (origin.EndsWith("racehub.example") || origin.EndsWith("localhost")))
+            if (Uri.TryCreate(origin, UriKind.Absolute, out var originUri)
+                && (originUri.Host == "races.example" || originUri.Host.EndsWith(".races.example") || originUri.Host == "localhost"))
             {
 
                 response.AddHeader("Access-Control-Allow-Headers", "Authorization,Content-Type");

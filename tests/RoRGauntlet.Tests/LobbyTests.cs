@@ -99,6 +99,32 @@ namespace RoRGauntlet.Tests
         }
 
         [Fact]
+        public void J12_EachIconSetsItsOwnLoadoutWhenASurvivorIsMissingAndNoneWithoutARace()
+        {
+            static string[] Icons() => Object.FindObjectOfType<CharacterSelectBarController>()?.survivorIconControllers.elements.Select(i => i.survivorDef.cachedName).ToArray();
+            try
+            {
+                Hub.Join("OPEN1");
+                LoadoutHandler.Instance.GetLoadout(1).Survivor = "Nobody";
+                Game.Type("host 0");
+                Assert.True(Engine.RunUntil(() => Icons()?.SequenceEqual(new[] { "Commando", "Loader" }) == true));
+                Game.Type("click SurvivorIcon0");
+                Assert.Equal(2, Main.CurrentLoadout.Value);
+                Assert.Equal("Commando", PreGameController.instance.pickedSurvivor.cachedName);
+
+                LoadoutHandler.Instance.RegisterRace(null);
+                Game.Type("host 0");
+                Assert.True(Engine.RunUntil(() => Icons()?.Length == SurvivorCatalog.allSurvivorDefs.Count()));
+                Game.Type("click SurvivorIcon2");
+                Assert.Equal(2, Main.CurrentLoadout.Value);
+            }
+            finally
+            {
+                Main.CurrentLoadout.Value = 1;
+            }
+        }
+
+        [Fact]
         public void J13_RunStartsWithTheDifficultyPageDieOffAndTheLoadoutsExpansionsAndArtifacts()
         {
             // Loadout 1: expansions on, off, on; no artifacts.
@@ -141,6 +167,24 @@ namespace RoRGauntlet.Tests
             {
                 Main.DifficultySelect.Value = "Eclipse8";
                 owned.UnionWith(bought);
+            }
+        }
+
+        [Fact]
+        public void J13_ALoadoutNumberMatchingNoLoadoutStartsARunWithoutTheLoadoutsRules()
+        {
+            try
+            {
+                Hub.Join("OPEN1");
+                Game.Type("set_loadout 9");
+                Game.Type("click ReadyButton");
+                Assert.True(Engine.RunUntil(() => Stage.instance && Run.instance));
+                Assert.Equal("Eclipse8", Choice(Run.instance, "Difficulty"));
+                Assert.All(ArtifactCatalog.artifactDefs, a => Assert.Equal("Off", Choice(Run.instance, "Artifacts." + a.cachedName)));
+            }
+            finally
+            {
+                Main.CurrentLoadout.Value = 1;
             }
         }
     }

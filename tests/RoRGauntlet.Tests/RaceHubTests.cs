@@ -62,7 +62,7 @@ namespace RoRGauntlet.Tests
         }
 
         [Fact]
-        public void J6_SetEnvironmentIsSavedEvenWhenInvalid()
+        public void J6_SetEnvironmentIsSavedOnlyWhenValid()
         {
             string before = Main.EnvironmentName.Value;
             try
@@ -71,7 +71,7 @@ namespace RoRGauntlet.Tests
                 Assert.Contains("Environment = dev", File.ReadAllText("BepInEx/config/BelviDor.RoRGauntlet.cfg"));
                 int mark = Game.Mark();
                 Game.Type("set_env xyz");
-                Assert.Equal("xyz", Main.EnvironmentName.Value);
+                Assert.Equal("dev", Main.EnvironmentName.Value);
                 Assert.Contains("Invalid environment", Game.Since(mark));
             }
             finally
@@ -148,12 +148,12 @@ namespace RoRGauntlet.Tests
             Assert.False(Run.instance);
         }
 
-        private static HttpResponseMessage Send(HttpMethod method, string path, string auth = null, string body = null, string origin = "http://localhost")
+        private static HttpResponseMessage Send(HttpMethod method, string path, string auth = null, string body = null, string origin = "http://localhost", string type = "application/json")
         {
             var request = new HttpRequestMessage(method, $"http://localhost:{WebService.Instance.NegotiatedPort}/{path}");
             if (auth != null) request.Headers.TryAddWithoutValidation("Authorization", auth);
             request.Headers.Add("Origin", origin);
-            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, type);
             var response = http.SendAsync(request);
             Assert.True(Engine.RunUntil(() => response.IsCompleted));
             return response.Result;
@@ -166,6 +166,8 @@ namespace RoRGauntlet.Tests
             Assert.Equal("pong", pong.Content.ReadAsStringAsync().Result);
             Assert.Equal("http://localhost", pong.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.False(Send(HttpMethod.Get, "ping", origin: "http://localhost.evil.example").Headers.Contains("Access-Control-Allow-Origin"));
+            Assert.False(Send(HttpMethod.Get, "ping", origin: "http://evillocalhost").Headers.Contains("Access-Control-Allow-Origin"));
+            Assert.Equal("http://localhost:3001", Send(HttpMethod.Get, "ping", origin: "http://localhost:3001").Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "nope").StatusCode);
             HttpResponseMessage options = Send(HttpMethod.Options, "joinRace");
             Assert.Equal((HttpStatusCode.OK, ""), (options.StatusCode, options.Content.ReadAsStringAsync().Result));
@@ -180,9 +182,16 @@ namespace RoRGauntlet.Tests
                 Game.Type("join_race SANC1 0 hunter2");
                 AssertHosted("SANC1");
                 var lobby = PreGameController.instance;
-                Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "joinRace", "alice", "{\"lobbyCode\":\"OPEN1\"}").StatusCode);
-                Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "joinRace", "racer", "{}").StatusCode);
-                Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "joinRace", "racer", "{\"lobbyCode\":\"OPEN1\"}").StatusCode);
+                // A page that is not a trusted origin cannot post a simple request to sign in.
+                string mallory = "{\"user\":{\"id\":\"666\",\"username\":\"mallory\"},\"auth\":{}}";
+                Assert.Equal(HttpStatusCode.UnsupportedMediaType, Send(HttpMethod.Post, "authorize", body: mallory, type: "text/plain").StatusCode);
+                Assert.Equal(IdOf("racer"), Main.UserId.Value);
+                // Joins take the signed-in authorization, not a user name.
+                string auth = Hub.Instance.Authorization("racer");
+                Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "joinRace", Hub.Instance.Authorization("alice"), "{\"lobbyCode\":\"OPEN1\"}").StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "joinRace", "racer", "{\"lobbyCode\":\"OPEN1\"}").StatusCode);
+                Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "joinRace", auth, "{}").StatusCode);
+                Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "joinRace", auth, "{\"lobbyCode\":\"OPEN1\"}").StatusCode);
                 AssertHosted("OPEN1", lobby);
                 Assert.Equal(LoadoutHandler.Instance.Race.GetCurrentLoadoutIndex(Main.UserId.Value), Main.CurrentLoadout.Value);
             }
