@@ -42,7 +42,7 @@ namespace RoRGauntlet
             
             IL.RoR2.GlobalEventManager.OnCharacterDeath += SeedTome;
             
-                IL.RoR2.MultiShopController.Awake += SeedShippingRequest;
+            IL.RoR2.MultiShopController.Awake += SeedShippingRequest;
             IL.RoR2.ShopTerminalBehavior.Start += SeedShippingRequest;
             IL.RoR2.PurchaseInteraction.Awake += SeedShippingRequest;
             

@@ -43,23 +43,23 @@ namespace RoRGauntlet {
     }
     
     public sealed class SeededTinkerRerollController : MonoBehaviour {
-            [SerializeField]
-            private int _rngId;
-            public int RngId => _rngId;
+        [SerializeField]
+        private int _rngId;
+        public int RngId => _rngId;
 
-            [SystemInitializer]
-            static void Init() {
-                // Fixed seed, so the same prefabs get the same ids on every launch as long as the
-                // prefab list order is unchanged.
-                Xoroshiro128Plus rng = new(0x8FF6D67D8);
-                foreach(var prefab in ContentManager.networkedObjectPrefabs) {
-                    // Skips prefabs that already carry the component so their existing id is kept.
-                    if(prefab.GetComponent<TinkerableObjectAttributes>() && !prefab.GetComponent<SeededTinkerRerollController>()) {
-                        prefab.AddComponent<SeededTinkerRerollController>()._rngId = rng.nextInt;
-                    }
+        [SystemInitializer]
+        static void Init() {
+            // Fixed seed, so the same prefabs get the same ids on every launch as long as the
+            // prefab list order is unchanged.
+            Xoroshiro128Plus rng = new(0x8FF6D67D8);
+            foreach(var prefab in ContentManager.networkedObjectPrefabs) {
+                // Skips prefabs that already carry the component so their existing id is kept.
+                if(prefab.GetComponent<TinkerableObjectAttributes>() && !prefab.GetComponent<SeededTinkerRerollController>()) {
+                    prefab.AddComponent<SeededTinkerRerollController>()._rngId = rng.nextInt;
                 }
             }
         }
+    }
     
     public sealed class SolusPathPortalTracker : MonoBehaviour {
         [SystemInitializer]
