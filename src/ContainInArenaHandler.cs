@@ -43,9 +43,9 @@ public sealed class ContainInArenaHandler : MonoBehaviour
         }
     }
 
-    private void OnLoadBody(AsyncOperationHandle<GameObject> obj)
+    private void OnLoadBody(AsyncOperationHandle<GameObject> handle)
     {
-        if (!obj.Result.TryGetComponent<CharacterBody>(out var characterBody))
+        if (!handle.Result.TryGetComponent<CharacterBody>(out var characterBody))
         {
             Log.Warning("No Character body");
             return;

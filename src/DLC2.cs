@@ -26,12 +26,12 @@ namespace RoRGauntlet;
 public sealed class DLC2 : MonoBehaviour
 {
     private event Action? _onDisable;
-    private static Xoroshiro128Plus stage;
+    private static Xoroshiro128Plus stageRng;
     /// <summary>
     /// Both generators are rebuilt from the run's spawn RNG each stage, so rolls repeat for the
     /// same seed.
     /// </summary>
-    private static Xoroshiro128Plus item;
+    private static Xoroshiro128Plus itemRng;
 
     private void OnEnable()
     {
@@ -82,16 +82,16 @@ public sealed class DLC2 : MonoBehaviour
         orig.Invoke(self);
         // Only the server reseeds; the result reaches clients through synced state.
         if (!NetworkServer.active) return; // client will sync rng state
-        self.rng = new Xoroshiro128Plus(stage.nextUlong);
+        self.rng = new Xoroshiro128Plus(stageRng.nextUlong);
     }
 
     private void OnGenerateStageRng(On.RoR2.Run.orig_GenerateStageRNG orig, Run self)
     {
         orig.Invoke(self);
-        stage = new Xoroshiro128Plus(self.spawnRng.nextUlong);
-        // item is seeded from stage, so each stage's item sequence follows from its stage
+        stageRng = new Xoroshiro128Plus(self.spawnRng.nextUlong);
+        // itemRng is seeded from stageRng, so each stage's item sequence follows from its stage
         // sequence.
-        item = new Xoroshiro128Plus(stage.nextUlong);
+        itemRng = new Xoroshiro128Plus(stageRng.nextUlong);
     }
 
     private void MarkFalseSonComplete(Run instance)
@@ -105,29 +105,29 @@ public sealed class DLC2 : MonoBehaviour
         // Inherit Chest Item RNG, allows chance pierce chests to be more repeatable near moon
         // result is taken from stack, allowing us to insert before the method is called
         // copy the result instead of pulling it off the stack
-        var tmpVar = new VariableDefinition(context.Import(typeof(int)));
+        var dropCountLocal = new VariableDefinition(context.Import(typeof(int)));
         // At the dropCount store the stack holds the chest then the count; the count is saved, the
         // chest duplicated for the delegate, and the count restored for the original store.
         cursor.GotoNext(MoveType.Before, i => i.MatchStfld<ChestBehavior>("dropCount"));
-        context.Method.Body.Variables.Add(tmpVar);
-        cursor.Emit(OpCodes.Stloc, tmpVar);
+        context.Method.Body.Variables.Add(dropCountLocal);
+        cursor.Emit(OpCodes.Stloc, dropCountLocal);
         cursor.Emit(Mono.Cecil.Cil.OpCodes.Dup); // this shadow chest
-        cursor.EmitDelegate<Action<ChestBehavior>>(chest => { chest.rng = item; });
-        cursor.Emit(OpCodes.Ldloc, tmpVar);
+        cursor.EmitDelegate<Action<ChestBehavior>>(chest => { chest.rng = itemRng; });
+        cursor.Emit(OpCodes.Ldloc, dropCountLocal);
     }
 
     private void SeedSaleStarRoll(ILContext context)
     {
         var cursor = new ILCursor(context);
-        var tmpVar = new VariableDefinition(context.Import(typeof(Xoroshiro128Plus)));
+        var saleStarRngLocal = new VariableDefinition(context.Import(typeof(Xoroshiro128Plus)));
         cursor.GotoNext(MoveType.After, i => i.MatchLdfld<PurchaseInteraction>("saleStarCompatible"));
         cursor.Emit(Mono.Cecil.Cil.OpCodes.Dup);
         // Shrines that can't take a sale star get a fixed zero seed, so they never draw from the
         // stage sequence.
         cursor.EmitDelegate<Func<bool, Xoroshiro128Plus>>(compatible =>
-            compatible ? new Xoroshiro128Plus(stage.nextUlong) : new Xoroshiro128Plus(0));
-        context.Method.Body.Variables.Add(tmpVar);
-        cursor.Emit(OpCodes.Stloc, tmpVar);
+            compatible ? new Xoroshiro128Plus(stageRng.nextUlong) : new Xoroshiro128Plus(0));
+        context.Method.Body.Variables.Add(saleStarRngLocal);
+        cursor.Emit(OpCodes.Stloc, saleStarRngLocal);
 
         var method = SymbolExtensions.GetMethodInfo(() =>
             Util.CheckRoll(0f, null)); // type doesn't matter, just feed it something else if changed for some reason
@@ -136,7 +136,7 @@ public sealed class DLC2 : MonoBehaviour
         while (cursor.TryGotoNext(i => i.MatchCall(method)))
         {
             cursor.Remove();
-            cursor.Emit(OpCodes.Ldloc, tmpVar);
+            cursor.Emit(OpCodes.Ldloc, saleStarRngLocal);
             cursor.Emit(OpCodes.Call, GetType().GetMethod(nameof(CheckRoll)));
         }
     }
@@ -144,7 +144,7 @@ public sealed class DLC2 : MonoBehaviour
     private void FixEdgeCase(On.RoR2.ChestBehavior.orig_BaseItemDrop orig, ChestBehavior self)
     {
         // Only chests holding the shared item generator get special handling.
-        if (self.rng != item)
+        if (self.rng != itemRng)
         {
             orig.Invoke(self);
             return;
@@ -152,11 +152,11 @@ public sealed class DLC2 : MonoBehaviour
 
         // The chest gets a copy, so the shared generator moves only by the loop below: one step
         // per drop past the first, so three drops advance it by two.
-        self.rng = new Xoroshiro128Plus(item);
+        self.rng = new Xoroshiro128Plus(itemRng);
         orig.Invoke(self); // replaces rng with its copy
 
         // advance the item RNG by 1 per drop other than drop 1
-        for (var i = 1; i < self.dropCount; i++) item.Next();
+        for (var i = 1; i < self.dropCount; i++) itemRng.Next();
     }
 
     private void SkipHalcyonRoll(ILContext context)

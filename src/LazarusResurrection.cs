@@ -68,26 +68,26 @@ namespace RoRGauntlet {
             // Chooses the connected master that died most recently; its death spot becomes the
             // shared respawn point. Masters without a death time only win when nothing has been
             // chosen yet.
-            CharacterMaster lastMasterDeathInfo = null;
+            CharacterMaster lastDeadMaster = null;
             Run.FixedTimeStamp lastMasterDeathTimeStamp = Run.FixedTimeStamp.negativeInfinity;
             foreach(var master in masters) {
                 Run.FixedTimeStamp masterTimeStamp = Run.FixedTimeStamp.negativeInfinity;
                 if(master.TryGetComponent<MasterDeathInfoProvider>(out var masterDeathInfo)) {
                     masterTimeStamp = masterDeathInfo.LastDeathTime;
                 }
-                if(!lastMasterDeathInfo || (!masterTimeStamp.isInfinity && masterTimeStamp > lastMasterDeathTimeStamp)) {
-                    lastMasterDeathInfo = master;
+                if(!lastDeadMaster || (!masterTimeStamp.isInfinity && masterTimeStamp > lastMasterDeathTimeStamp)) {
+                    lastDeadMaster = master;
                     lastMasterDeathTimeStamp = masterTimeStamp;
                 }
             }
 
             Vector3? respawnPosition = null;
-            if (lastMasterDeathInfo) {
-                respawnPosition = lastMasterDeathInfo.deathFootPosition;
+            if (lastDeadMaster) {
+                respawnPosition = lastDeadMaster.deathFootPosition;
                 // A death position inside an unsafe area is replaced with a safe teleport
                 // destination when one can be found.
-                if (lastMasterDeathInfo.killedByUnsafeArea) {
-                    CharacterBody characterBody = lastMasterDeathInfo.bodyPrefab.GetComponent<CharacterBody>();
+                if (lastDeadMaster.killedByUnsafeArea) {
+                    CharacterBody characterBody = lastDeadMaster.bodyPrefab.GetComponent<CharacterBody>();
                     var validPosition = TeleportHelper.FindSafeTeleportDestination(respawnPosition.Value, characterBody, RoR2Application.rng);
                     if (validPosition != null) {
                         respawnPosition = validPosition;
@@ -153,7 +153,7 @@ namespace RoRGauntlet {
                             // The last player to die is revived on their own death spot unless
                             // they died to an unsafe area. Everyone else is moved to the nearest
                             // free node around that spot.
-                            if (master.killedByUnsafeArea || master != lastMasterDeathInfo) {
+                            if (master.killedByUnsafeArea || master != lastDeadMaster) {
                                 position = encounterNodePosition;
                             }
                         }

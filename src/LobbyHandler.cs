@@ -189,8 +189,8 @@ namespace RoRGauntlet
                     self.ForceChoice(mustInclude, mustExclude, ruleChoice);
                     continue;
                 }
-                var ruleChoiceOf = RuleCatalog.FindRuleDef($"Artifacts.{artifactDef.cachedName}").FindChoice("Off");
-                self.ForceChoice(mustInclude, mustExclude, ruleChoiceOf);
+                var ruleChoiceOff = RuleCatalog.FindRuleDef($"Artifacts.{artifactDef.cachedName}").FindChoice("Off");
+                self.ForceChoice(mustInclude, mustExclude, ruleChoiceOff);
             }
 
         }

@@ -136,8 +136,8 @@ namespace RoRGauntlet
 
             // The scaler is turned off while the new element is built and turned back on at the
             // end, so layout is worked out once with the finished element.
-            CanvasScaler input = self.GetComponent<CanvasScaler>();
-            input.enabled = false;
+            CanvasScaler canvasScaler = self.GetComponent<CanvasScaler>();
+            canvasScaler.enabled = false;
 
             // Let's make an input box for people to type the lobby code in.
             var joinCode = new GameObject("GenericMenuButton (LobbyInput)");
@@ -185,13 +185,13 @@ namespace RoRGauntlet
             });
             //cancels restriction on editing.
             inputField.m_PreventCallback = true;
-            inputField.m_DragCoroutine = StartCoroutine(foo());
+            inputField.m_DragCoroutine = StartCoroutine(WaitOneFrame());
             joinCode.SetActive(true);
 
-            input.enabled = true;
+            canvasScaler.enabled = true;
         }
 
-        internal static IEnumerator foo()
+        internal static IEnumerator WaitOneFrame()
         {
             yield return null;
         }

@@ -118,13 +118,13 @@ namespace RoRGauntlet
 
             // Attempts are capped at the square of the choice count; with 3 choices, 9 rejected
             // draws end in failure.
-            int succeed = _availableValuesSelection.Count * _availableValuesSelection.Count;
-            int curSucceed = 0;
+            int maxAttempts = _availableValuesSelection.Count * _availableValuesSelection.Count;
+            int attempts = 0;
             T next = generateNext();
 
             while (selector is not null && !selector(next))
             {
-                if (curSucceed >= succeed)
+                if (attempts >= maxAttempts)
                 {
                     result = default;
                     return false;
@@ -134,7 +134,7 @@ namespace RoRGauntlet
                 // reproducible for later calls.
                 _queuedTransformations.Add(next); // Cache for next run
                 next = generateNext();
-                curSucceed++;
+                attempts++;
             }
 
             result = next;

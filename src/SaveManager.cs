@@ -80,12 +80,12 @@ namespace RoRGauntlet
                 // treated as rng states.
                 if (kvp.Key.Contains(separator) && typeName == kvp.Value.ObjectType)
                 {
-                    (ulong _state0, ulong _state1) = save.GetModdedData<(ulong, ulong)>(kvp.Key);
+                    (ulong savedState0, ulong savedState1) = save.GetModdedData<(ulong, ulong)>(kvp.Key);
                     // The seed is overwritten right away by the saved state words.
                     cache[kvp.Key] = new Xoroshiro128Plus(0uL)
                     {
-                        state0 = _state0,
-                        state1 = _state1
+                        state0 = savedState0,
+                        state1 = savedState1
                     };
                 }
             }

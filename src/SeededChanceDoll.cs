@@ -50,7 +50,7 @@ namespace RoRGauntlet
         {
             ILCursor c = new ILCursor(il);
 
-            var resultLocal = PatchExtensions.AddVariable<float>(il);
+            var rollThresholdLocal = PatchExtensions.AddVariable<float>(il);
 
             // The shrine compares its roll against failureChance with a ble.un; the threshold is
             // computed right after that branch so it is only drawn on the success path.
@@ -61,7 +61,7 @@ namespace RoRGauntlet
                 patternLocationCursor.Index++;
                 patternLocationCursor.Emit(OpCodes.Ldarg_0);
                 patternLocationCursor.EmitDelegate(getChanceDollRollThreshold);
-                patternLocationCursor.Emit(OpCodes.Stloc, resultLocal);
+                patternLocationCursor.Emit(OpCodes.Stloc, rollThresholdLocal);
             }
             else
             {
@@ -102,7 +102,7 @@ namespace RoRGauntlet
 
                 c.Emit(OpCodes.Ldloc, rollPercentLocal);
                 c.Emit(OpCodes.Ldloc, currentCharacterMasterLocal);
-                c.Emit(OpCodes.Ldloc, resultLocal);
+                c.Emit(OpCodes.Ldloc, rollThresholdLocal);
                 // CheckForLuck gets the percent, the master and the seeded threshold, so the
                 // outcome depends on the shrine's seed rather than a live random draw.
                 c.Emit(OpCodes.Call, typeof(DLC2).GetMethod("CheckForLuck"));

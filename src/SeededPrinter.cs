@@ -108,8 +108,8 @@ namespace RoRGauntlet
             ILCursor c = new ILCursor(il);
 
             // Find parameters
-            var payCostContextParamter = il.Method.Parameters.FirstOrDefault(p => p.ParameterType.Is(typeof(CostTypeDef.PayCostContext)));
-            if (payCostContextParamter == null)
+            var payCostContextParameter = il.Method.Parameters.FirstOrDefault(p => p.ParameterType.Is(typeof(CostTypeDef.PayCostContext)));
+            if (payCostContextParameter == null)
             {
                 Log.Error("Failed to find PayCostContext parameter");
                 return;
@@ -197,7 +197,7 @@ namespace RoRGauntlet
             }
 
             c.Goto(beginChange, MoveType.AfterLabel);
-            c.Emit(OpCodes.Ldarg, payCostContextParamter);
+            c.Emit(OpCodes.Ldarg, payCostContextParameter);
             Instruction? afterPatchInstruction = c.Prev;
             c.Emit(OpCodes.Ldarg, payCostResultsParameter);
             c.Emit(OpCodes.Ldloc, itemsToTakeContainerLocal);
@@ -265,8 +265,8 @@ namespace RoRGauntlet
                     weightedPairArray[i] = new GenericCountPair<ItemIndex>(choice.value, weight);
                 }
 
-                var rng2 = new Xoroshiro128Plus(rng.nextUlong);
-                var stackSelector = new StackItemPicker<ItemIndex>(availableItems.Select(item => item.itemIndex).ToList(), weightedPairArray, rng2);
+                var pickerRng = new Xoroshiro128Plus(rng.nextUlong);
+                var stackSelector = new StackItemPicker<ItemIndex>(availableItems.Select(item => item.itemIndex).ToList(), weightedPairArray, pickerRng);
 
                 // All three selections fill the same list, so a later one only adds items while
                 // the list is still short of the cost.

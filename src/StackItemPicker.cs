@@ -42,8 +42,8 @@ public sealed class StackItemPicker<T>
     {
         for (int i = 0; i < _availableStacks.Length; i++)
         {
-            GenericCountPair<T> kvp = _availableStacks[i];
-            if (_comparer.Equals(kvp.Value, value))
+            GenericCountPair<T> pair = _availableStacks[i];
+            if (_comparer.Equals(pair.Value, value))
             {
                 return i;
             }
@@ -59,9 +59,9 @@ public sealed class StackItemPicker<T>
         // The largest stack count sets how many tiers are built; when all counts are zero the list
         // stays empty and nothing is taken.
         int weight = 0;
-        foreach (GenericCountPair<T> q in _availableStacks)
+        foreach (GenericCountPair<T> stack in _availableStacks)
         {
-            weight = Mathf.Max(weight, q.Count);
+            weight = Mathf.Max(weight, stack.Count);
         }
 
         // Temporary generated list, not used elsewhere
@@ -73,31 +73,31 @@ public sealed class StackItemPicker<T>
             {
                 // Each value goes in once per tier 1..weight, so a value with count 3 matches
                 // three entries and gets more chances to be first.
-                var kvp = new GenericCountPair<T>(x, i + 1);
+                var pair = new GenericCountPair<T>(x, i + 1);
 
                 // This is weird but whatever added 1 to range max - not indexer. huh
-                availableValuesPerCount.Insert(_rng.RangeInt(0, availableValuesPerCount.Count + 1), kvp);
+                availableValuesPerCount.Insert(_rng.RangeInt(0, availableValuesPerCount.Count + 1), pair);
             }
         }
 
         // Random order into the ordered _availableStacks
-        foreach (GenericCountPair<T> kvp in availableValuesPerCount)
+        foreach (GenericCountPair<T> pair in availableValuesPerCount)
         {
-            int availableIndex = findStackIndex(kvp.Value);
+            int availableIndex = findStackIndex(pair.Value);
             if (availableIndex >= 0)
             {
-                ref GenericCountPair<T> tuple = ref _availableStacks[availableIndex];
+                ref GenericCountPair<T> stack = ref _availableStacks[availableIndex];
 
                 // An entry of tier k matches only while the stack still holds at least k, which
                 // weights picks toward fuller stacks.
-                if (tuple.Count > 0 && tuple.Count >= kvp.Count)
+                if (stack.Count > 0 && stack.Count >= pair.Count)
                 {
                     // A rejected entry doesn't stop the scan; later entries of other values can
                     // still match.
-                    if (selector == null || selector(kvp.Value))
+                    if (selector == null || selector(pair.Value))
                     {
-                        tuple.Count--;
-                        result = kvp.Value;
+                        stack.Count--;
+                        result = pair.Value;
                         return true;
                     }
                 }

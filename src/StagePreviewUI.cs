@@ -81,7 +81,7 @@ public sealed class StagePreviewUI : MonoBehaviour
         {
             stagePreviewPanel = new GameObject("StagePreviewPanel");
             RectTransform stagePreviewPanelTransform = stagePreviewPanel.AddComponent<RectTransform>();
-            HorizontalLayoutGroup stagePreviewPanelVLG = stagePreviewPanel.AddComponent<HorizontalLayoutGroup>();
+            HorizontalLayoutGroup stagePreviewPanelHLG = stagePreviewPanel.AddComponent<HorizontalLayoutGroup>();
             stagePreviewPanelTransform.SetParent(leftCluster.transform, false);
             stagePreviewPanelTransform.anchorMin = new Vector2(0, 0);
             stagePreviewPanelTransform.anchorMax = new Vector2(1, 1);
@@ -89,11 +89,11 @@ public sealed class StagePreviewUI : MonoBehaviour
             // above.
             stagePreviewPanelTransform.offsetMin = new Vector2(-5, -150);
             stagePreviewPanelTransform.offsetMax = new Vector2(5, 15);
-            stagePreviewPanelVLG.childControlWidth = true;
-            stagePreviewPanelVLG.childControlHeight = true;
-            stagePreviewPanelVLG.childForceExpandWidth = true;
-            stagePreviewPanelVLG.childForceExpandHeight = true;
-            stagePreviewPanelVLG.spacing = 10;
+            stagePreviewPanelHLG.childControlWidth = true;
+            stagePreviewPanelHLG.childControlHeight = true;
+            stagePreviewPanelHLG.childForceExpandWidth = true;
+            stagePreviewPanelHLG.childForceExpandHeight = true;
+            stagePreviewPanelHLG.spacing = 10;
             // Starts hidden; only OnActivateScoreboard shows it.
             stagePreviewPanel.SetActive(false);
 
@@ -126,8 +126,8 @@ public sealed class StagePreviewUI : MonoBehaviour
                 // height.
                 imageRectTransform.sizeDelta = new Vector2(216, 130); // Width and Height
                 layoutElement.preferredHeight = 100;
-                Image image2 = image.AddComponent<Image>();
-                image2.sprite = stagePreviewImages[i];
+                Image previewImage = image.AddComponent<Image>();
+                previewImage.sprite = stagePreviewImages[i];
             }
 
             GameObject expansionIconPanel = new GameObject("ExpansionPanel");

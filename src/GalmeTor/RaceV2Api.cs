@@ -118,14 +118,14 @@ namespace GalmeTor
                 }
                 else
                 {
-                    void SubmitRun(On.RoR2.UI.MainMenu.BaseMainMenuScreen.orig_OnEnter orig, BaseMainMenuScreen self, MainMenuController controller)
+                    void HookMainMenuOnEnter(On.RoR2.UI.MainMenu.BaseMainMenuScreen.orig_OnEnter orig, BaseMainMenuScreen self, MainMenuController controller)
                     {
                         orig.Invoke(self, controller);
                         Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0; \"");
-                        On.RoR2.UI.MainMenu.BaseMainMenuScreen.OnEnter -= SubmitRun;
+                        On.RoR2.UI.MainMenu.BaseMainMenuScreen.OnEnter -= HookMainMenuOnEnter;
                     }
-                    On.RoR2.UI.MainMenu.BaseMainMenuScreen.OnEnter -= SubmitRun;
-                    On.RoR2.UI.MainMenu.BaseMainMenuScreen.OnEnter += SubmitRun;
+                    On.RoR2.UI.MainMenu.BaseMainMenuScreen.OnEnter -= HookMainMenuOnEnter;
+                    On.RoR2.UI.MainMenu.BaseMainMenuScreen.OnEnter += HookMainMenuOnEnter;
                     Console.instance.SubmitCmd(null, "transition_command \"disconnect; \"");
                 }
                 Debug.Log($"Auditing lobby: {id}");
@@ -345,7 +345,7 @@ namespace GalmeTor
             }));
         }
 
-        private IEnumerator InvokeGetUsersCurrentRace<Race>(Action<Race, string> onDone)
+        private IEnumerator InvokeGetUsersCurrentRace<T>(Action<T, string> onDone)
         {
             var endpoint = EnvironmentService.Instance.GetEnvironment().Endpoint;
             var getEndpoint = $"{endpoint}/race/current";
@@ -364,7 +364,7 @@ namespace GalmeTor
                 else
                 {
                     _log.LogInfo("Updated race data fetched : " + uwr.downloadHandler.text);
-                    var race = JsonConvert.DeserializeObject<Race>(uwr.downloadHandler.text, Converter.Settings);
+                    var race = JsonConvert.DeserializeObject<T>(uwr.downloadHandler.text, Converter.Settings);
                     var auth = uwr.GetRequestHeader("Authorization");
                     onDone(race, auth);
                 }

@@ -78,8 +78,8 @@ namespace RoRGauntlet.Web
                 return;
             }
 
-            var rType = request.Url.Segments[request.Url.Segments.Length - 1];
-            HttpHandler handler = GetHandlerForResource(rType);
+            var resource = request.Url.Segments[request.Url.Segments.Length - 1];
+            HttpHandler handler = GetHandlerForResource(resource);
             try
             {
                 handler(request, response);

@@ -13,7 +13,7 @@ namespace RoRGauntlet.Tests
     {
         private static T Load<T>(string key) => Addressables.LoadAssetAsync<T>(key).WaitForCompletion();
 
-        /// <summary>A copy of the plug-in's per-stage stream ("stage" or "item") as it stands.</summary>
+        /// <summary>A copy of the plug-in's per-stage stream ("stageRng" or "itemRng") as it stands.</summary>
         private static Xoroshiro128Plus Stream(string name) =>
             new Xoroshiro128Plus((Xoroshiro128Plus)typeof(DLC2).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
 
@@ -49,7 +49,7 @@ namespace RoRGauntlet.Tests
             // A drained shrine on the first stage opens the colossus portal with the storm's words;
             // its rng comes from the stage's stream as it starts and draining keeps it.
             Assert.Equal(1, Stage.instance.sceneDef.stageOrder);
-            var expected = new Xoroshiro128Plus(Stream("stage").nextUlong);
+            var expected = new Xoroshiro128Plus(Stream("stageRng").nextUlong);
             GameObject shrine = Object.Instantiate(Load<GameObject>("RoR2/DLC2/ShrineHalcyonite.prefab"));
             Engine.Frame();
             var halcyonite = shrine.GetComponent<HalcyoniteShrineInteractable>();
@@ -105,13 +105,13 @@ namespace RoRGauntlet.Tests
                     var purchase = chests[i].GetComponent<PurchaseInteraction>();
                     chest.dropTable = table;
                     purchase.saleStarCompatible = i % 4 != 3;
-                    Xoroshiro128Plus stage = Stream("stage"), item = Stream("item");
+                    Xoroshiro128Plus stage = Stream("stageRng"), item = Stream("itemRng");
                     bool roll = purchase.saleStarCompatible && new Xoroshiro128Plus(stage.nextUlong).nextNormalizedFloat * 100f < 51f;
                     purchase.OnInteractionBegin(activator);
                     Assert.Equal(roll ? 2 : 1, chest.dropCount);
-                    AssertSame(stage, Stream("stage"));
+                    AssertSame(stage, Stream("stageRng"));
                     for (int d = 1; d < chest.dropCount; d++) item.Next();
-                    AssertSame(item, Stream("item"));
+                    AssertSame(item, Stream("itemRng"));
                     extra += chest.dropCount - 1;
                 }
                 Assert.True(extra > 0);

@@ -234,7 +234,7 @@ namespace RoRGauntlet.Tests
                 Run run = Run.instance;
                 Xoroshiro128Plus Field(Type type, string name, object of = null) => (Xoroshiro128Plus)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(of);
                 var rngs = new[] { run.stageRng, run.bossRewardRng, run.treasureRng, run.spawnRng, TeleporterInteraction.instance.rng,
-                    Field(typeof(StageRNG), "requestRng", UnityEngine.Object.FindObjectOfType<StageRNG>()), Field(typeof(DLC2), "stage"), Field(typeof(DLC2), "item") };
+                    Field(typeof(StageRNG), "requestRng", UnityEngine.Object.FindObjectOfType<StageRNG>()), Field(typeof(DLC2), "stageRng"), Field(typeof(DLC2), "itemRng") };
                 return Stage.instance.sceneDef.cachedName + string.Concat(rngs.Select(r => $" {r.state0}:{r.state1}"));
             }
 
