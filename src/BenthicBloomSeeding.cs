@@ -5,7 +5,6 @@ using MonoMod.Cil;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using MonoMod.Utils;
-using MonoMod.Cil;
 using RoR2;
 using RoRGauntlet.Utilities.Extensions;
 using UnityEngine;

@@ -111,7 +111,7 @@ public sealed class DLC2 : MonoBehaviour
         cursor.GotoNext(MoveType.Before, i => i.MatchStfld<ChestBehavior>("dropCount"));
         context.Method.Body.Variables.Add(dropCountLocal);
         cursor.Emit(OpCodes.Stloc, dropCountLocal);
-        cursor.Emit(Mono.Cecil.Cil.OpCodes.Dup); // this shadow chest
+        cursor.Emit(OpCodes.Dup); // this shadow chest
         cursor.EmitDelegate<Action<ChestBehavior>>(chest => { chest.rng = itemRng; });
         cursor.Emit(OpCodes.Ldloc, dropCountLocal);
     }
@@ -121,7 +121,7 @@ public sealed class DLC2 : MonoBehaviour
         var cursor = new ILCursor(context);
         var saleStarRngLocal = new VariableDefinition(context.Import(typeof(Xoroshiro128Plus)));
         cursor.GotoNext(MoveType.After, i => i.MatchLdfld<PurchaseInteraction>("saleStarCompatible"));
-        cursor.Emit(Mono.Cecil.Cil.OpCodes.Dup);
+        cursor.Emit(OpCodes.Dup);
         // Shrines that can't take a sale star get a fixed zero seed, so they never draw from the
         // stage sequence.
         cursor.EmitDelegate<Func<bool, Xoroshiro128Plus>>(compatible =>
@@ -318,7 +318,7 @@ public sealed class DLC2 : MonoBehaviour
         if (success && wasLucky)
         {
             var bodyObject = master.GetBodyObject();
-            if ((bool)bodyObject && bodyObject.TryGetComponent<CharacterBody>(out var component)) component.wasLucky = true;
+            if (bodyObject && bodyObject.TryGetComponent<CharacterBody>(out var component)) component.wasLucky = true;
         }
 
         return success;

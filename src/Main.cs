@@ -140,8 +140,7 @@ namespace RoRGauntlet
                     StartCoroutine(raceApi.JoinLobby(lobbyCodeUserInput, null, (race) =>
                     {
                         CurrentLoadout.Value = race.GetCurrentLoadoutIndex(UserId.Value);
-                        var loadoutHandler = LoadoutHandler.Instance;
-                        loadoutHandler.RegisterRace(race);
+                        LoadoutHandler.Instance.RegisterRace(race);
                         // The loadout is stored and the race registered before the transition, so
                         // both are in place when the run starts.
                         RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0; \"");
@@ -153,8 +152,7 @@ namespace RoRGauntlet
                     raceApi.JoinCurrentRace((race) =>
                     {
                         CurrentLoadout.Value = race.GetCurrentLoadoutIndex(UserId.Value);
-                        var loadoutHandler = LoadoutHandler.Instance;
-                        loadoutHandler.RegisterRace(race);
+                        LoadoutHandler.Instance.RegisterRace(race);
                         RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0; \"");
                     });
                 }

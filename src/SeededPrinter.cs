@@ -178,12 +178,12 @@ namespace RoRGauntlet
             // Verify pattern looks right
             if (itemSelectionVariables.Count < 3)
             {
-                Log.Error($"Failed to find all item WeightedSelection variables: {itemSelectionVariables.Count} found, {3} expected");
+                Log.Error($"Failed to find all item WeightedSelection variables: {itemSelectionVariables.Count} found, 3 expected");
                 return;
             }
             if (itemSelectionVariables.Count > 3)
             {
-                Log.Error($"Found too many item WeightedSelection variables: {itemSelectionVariables.Count} found, {3} expected");
+                Log.Error($"Found too many item WeightedSelection variables: {itemSelectionVariables.Count} found, 3 expected");
             }
             if (beginChange == null)
             {

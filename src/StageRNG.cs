@@ -7,7 +7,6 @@ using RoR2;
 using Mono.Cecil.Cil;
 using RoR2.Stats;
 using UnityEngine;
-using Logger = RoRGauntlet.Log;
 using Object = System.Object;
 
 namespace RoRGauntlet
@@ -153,7 +152,7 @@ namespace RoRGauntlet
             }
             else
             {
-                Logger.Error($"Unable to apply IL hook to {name}."); 
+                Log.Error($"Unable to apply IL hook to {name}."); 
             }
         }
        

@@ -43,7 +43,6 @@ namespace RoRGauntlet
                 gameEnding.isWin = false;
                 gameEnding.showCredits = false;
                 gameEnding.lunarCoinReward = 0;
-                gameEnding.showCredits = false;
                 result = orig(run, gameEnding);
             }
 
