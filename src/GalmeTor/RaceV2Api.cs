@@ -247,19 +247,7 @@ namespace GalmeTor
 
                     string origin = context.Request.Headers.Get("origin");
 
-                    void AddResponseHeaders(HttpListenerResponse response)
-                    {
-                        // Compared by host, so that a name that only ends like a trusted one is not trusted.
-                        if (Uri.TryCreate(origin, UriKind.Absolute, out var originUri))
-                        {
-                            if (originUri.Host == "races.example" || originUri.Host.EndsWith(".races.example") || originUri.Host == "localhost")
-                            {
-                                response.AddHeader("Access-Control-Allow-Headers", "Authorization,Content-Type");
-                                response.AddHeader("Access-Control-Allow-Methods", "POST,OPTIONS");
-                                response.AddHeader("Access-Control-Allow-Origin", origin);
-                            }
-                        }
-                    }
+                    void AddResponseHeaders(HttpListenerResponse response) => WebService.addCorsHeaders(origin, response);
 
                     if (context.Request.HttpMethod == HttpMethod.Options.Method)
                     {

@@ -58,7 +58,7 @@ namespace RoRGauntlet.Web
                     var context = await _listener.GetContextAsync();
                     var request = context.Request;
                     var response = context.Response;
-                    addCorsHeaders(request, response);
+                    addCorsHeaders(request.Headers.Get("origin"), response);
                     Handle(request, response);
 
                 } while (_listener.IsListening);
@@ -178,13 +178,12 @@ namespace RoRGauntlet.Web
         }
 
         /// <summary>
-        /// Only accept requests from origins we trust
+        /// Only accept requests from origins we trust; the sign-in listener answers through it too.
         /// </summary>
-        private void addCorsHeaders(HttpListenerRequest request, HttpListenerResponse response)
+        internal static void addCorsHeaders(string origin, HttpListenerResponse response)
         {
             // Append CORS headers for allowed origins only
             // Compared by host, so that a name that only ends like a trusted one is not trusted.
-            var origin = request.Headers.Get("origin");
             if (Uri.TryCreate(origin, UriKind.Absolute, out var originUri)
                 && (originUri.Host == "races.example" || originUri.Host.EndsWith(".races.example") || originUri.Host == "localhost"))
             {
